@@ -43,7 +43,7 @@ namespace Renvinia.Quality2Go.Contracts.Common
 
             this._connectivity.ConnectChanges().Subscribe(connection =>
             {
-                if (connection == ConnectivityLevel.None)
+                if (connection == ConnectivityLevel.Offline)
                 {
                     this._logger.Information("Device is offline. Preventing sync.");
                     // Assigning to the SerialDisposable disposes the previous prevention, so

@@ -51,13 +51,13 @@ namespace Renvinia.Quality2Go.Modules.Common
                     return await _appSetupAccessor.DocumentBaseEndpoint.ConfigureAwait(false);
                 case BaseEndpoint.Graphics:
                     return await _appSetupAccessor.GraphicsBaseEndpoint.ConfigureAwait(false);
-                case BaseEndpoint.Favorites:
+                case BaseEndpoint.Favorite:
                     return await _appSetupAccessor.FavoriteBaseEndpoint.ConfigureAwait(false);
                 case BaseEndpoint.MyPage:
                     return await _appSetupAccessor.MyPageBaseEndpoint.ConfigureAwait(false);
-                case BaseEndpoint.Authentication:
+                case BaseEndpoint.Login:
                     return _preferences.GetUri("LoginEndpoint");
-                case BaseEndpoint.ApprovalSystemSetting:
+                case BaseEndpoint.ApproveBase:
                     return _preferences.GetUri("ApproveBaseEndpoint");
                 case BaseEndpoint.Domain:
                     return await _appSetupAccessor.Domain.ConfigureAwait(false);

@@ -355,7 +355,7 @@ namespace Renvinia.Quality2Go.Modules.Common
             _waitForLoad.OnNext(true);
             try
             {
-                var graphicsSetupUrl = await _urlProvider.GetAsync(BaseEndpoint.AzureFunction, "GetAppConfigMetadata").ConfigureAwait(false);
+                var graphicsSetupUrl = await _urlProvider.GetAsync(BaseEndpoint.Graphics, "GetAppConfigMetadata").ConfigureAwait(false);
                 GraphicsSetupDto graphicsSetup;
                 try
                 {

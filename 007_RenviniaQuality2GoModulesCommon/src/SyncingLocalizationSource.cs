@@ -133,7 +133,7 @@ namespace Renvinia.Quality2Go.Modules.Common
                             dictModified = _dictionary.GetValueOrDefault("modified", "");
 
                         var endpointUrl = await _urlProvider
-                            .GetAsync(BaseEndpoint.RosterEndpoint, "GetAppLanguageText", ("language", language), ("modified", dictModified))
+                            .GetAsync(BaseEndpoint.Admin, "GetAppLanguageText", ("language", language), ("modified", dictModified))
                             .ConfigureAwait(false);
 
                         using (var responseMessage = await _httpClient.GetAsync(endpointUrl).ConfigureAwait(false))

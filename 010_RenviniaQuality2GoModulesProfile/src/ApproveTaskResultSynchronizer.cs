@@ -58,7 +58,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             _logger.Debug("Run {Method}", "SyncTaskResult");
 
             var uri = await _urlProvider
-                .GetAsync(BaseEndpoint.Api, $"{model.DbFilePath}/aUpdateInfoDoc", query.ToArray())
+                .GetAsync(BaseEndpoint.ApproveBase, $"{model.DbFilePath}/aUpdateInfoDoc", query.ToArray())
                 .ConfigureAwait(false);
             using var responseMessage = await _httpClient.GetAsync(uri).ConfigureAwait(false);
             responseMessage.EnsureSuccessStatusCode();

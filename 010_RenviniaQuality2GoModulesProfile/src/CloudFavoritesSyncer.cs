@@ -65,7 +65,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 {
                     // Login status is read when the sync runs, not when it was requested, because
                     // a logout request runs through this same path.
-                    if (_loginService.LoginStatus == LoginStatus.LoggedIn)
+                    if (_loginService.LoginStatus == LoginStatus.Verified)
                     {
                         _logger.Debug("Starting sync: logged in");
 

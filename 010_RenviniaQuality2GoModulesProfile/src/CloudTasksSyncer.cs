@@ -60,7 +60,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 .SelectAndSwitch((s) => s.WhenShouldStart())
                 .DoAsync(async (progressReporter) =>
                 {
-                    if (_loginService.LoginStatus == LoginStatus.LoggedIn)
+                    if (_loginService.LoginStatus == LoginStatus.Verified)
                     {
                         // Pending results are pushed before the download, so tasks completed
                         // offline are sent before the local list is replaced.
@@ -127,7 +127,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             using var _ = progressReporter;
             _logger.Debug("Run {Method}", "LoadTasksAsync");
 
-            var uri = await _urlProvider.GetAsync(BaseEndpoint.Profile, "GetMyTasks").ConfigureAwait(false);
+            var uri = await _urlProvider.GetAsync(BaseEndpoint.MyPage, "GetMyTasks").ConfigureAwait(false);
             using var responseMessage = await _httpClient.GetAsync(uri).ConfigureAwait(false);
             responseMessage.EnsureSuccessStatusCode();
             progressReporter.OnProgress(0.5, "Tasks downloaded");

@@ -99,7 +99,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
                             _userProfile.OnNext(null);
                         }
 
-                        if (_loginService.LoginStatus == LoginStatus.Success)
+                        if (_loginService.LoginStatus == LoginStatus.Verified)
                         {
                             // Wait for the coordinator's go-ahead before downloading; the reporter
                             // it returns is handed to GetUserProfileAsync, which disposes it.
@@ -179,7 +179,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             {
                 try
                 {
-                    var makeUrl = await _urlProvider.GetAsync(BaseEndpoint.Webapi, "GetUserOrgLevel").ConfigureAwait(false);
+                    var makeUrl = await _urlProvider.GetAsync(BaseEndpoint.MyPage, "GetUserOrgLevel").ConfigureAwait(false);
                     progressReporter.OnNext((0.5, "Organizational affiliations downloaded"));
 
                     using (var responseMessage = await _httpClient.GetAsync(makeUrl).ConfigureAwait(false))

@@ -29,7 +29,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
         /// in the other file.
         /// </summary>
         internal string FileName => GetFavoritesFileName(
-            _loginService.LoginStatus == LoginStatus.User
+            _loginService.LoginStatus == LoginStatus.Verified
                 ? FavoritesFile.User
                 : FavoritesFile.Local
         );
@@ -66,12 +66,12 @@ namespace Renvinia.Quality2Go.Modules.Profile
             _loginService
                 .ConnectLoginStatus()
                 .DistinctUntilChanged()
-                .Where(status => status == LoginStatus.User || status == LoginStatus.None)
+                .Where(status => status == LoginStatus.Verified || status == LoginStatus.None)
                 .DoAsync(async status =>
                 {
                     // On logout the user file is removed and the local file is then loaded,
                     // because FileName now resolves to it.
-                    if (status != LoginStatus.User)
+                    if (status != LoginStatus.Verified)
                     {
                         DeleteFavoritesFile(FavoritesFile.User);
                     }

@@ -54,13 +54,13 @@ namespace Renvinia.Quality2Go.Modules.Profile
 
             _loginService
                 .ConnectLoginStatus()
-                .Where(status => status == LoginStatus.User || status == LoginStatus.None)
+                .Where(status => status == LoginStatus.Verified || status == LoginStatus.None)
                 .DistinctUntilChanged()
                 .DoAsync(async status =>
                 {
                     // On logout the file is deleted and the in-memory tasks are left unchanged;
                     // only a User status loads from disc.
-                    if (status != LoginStatus.User)
+                    if (status != LoginStatus.Verified)
                     {
                         DeleteTasksFile();
                     }

@@ -76,13 +76,13 @@ namespace Renvinia.Quality2Go.Modules.Profile
                     {
                         // Logged-out users get their notes deleted instead of synced; any other
                         // login status does nothing but complete the reporter.
-                        if (_loginService.LoginStatus == LoginStatus.NotLoggedIn)
+                        if (_loginService.LoginStatus == LoginStatus.None)
                         {
                             _logger.Information("Clearing private notes due to not being logged in...");
                             _privateNotesHandler.DeleteAllPrivateNotes();
                             _logger.Information("Cleared private notes due to not being logged in.");
                         }
-                        else if (_loginService.LoginStatus == LoginStatus.LoggedIn)
+                        else if (_loginService.LoginStatus == LoginStatus.Verified)
                         {
                             await SyncPrivateNotesAsync(progressReporter).ConfigureAwait(false);
                         }
@@ -127,7 +127,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 try
                 {
                     _logger.Debug("Uploading private note to server: " + privateNote.DocumentId + "#" + privateNote.SectionId);
-                    var url = await _urlProvider.GetAsync(BaseEndpoint.Ams4, "PrivateNotesPost",
+                    var url = await _urlProvider.GetAsync(BaseEndpoint.Favorite, "PrivateNotesPost",
                         ("action", "save"),
                         ("docid", privateNote.DocumentId),
                         ("sectionid", privateNote.SectionId),
@@ -219,7 +219,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 {
                     try
                     {
-                        var url = await _urlProvider.GetAsync(BaseEndpoint.Ams4,
+                        var url = await _urlProvider.GetAsync(BaseEndpoint.Favorite,
                             "PrivateNotesPost", ("action", "user")).ConfigureAwait(false);
                         using (var responseMessage = await _httpClient.GetAsync(url).ConfigureAwait(false))
                         {

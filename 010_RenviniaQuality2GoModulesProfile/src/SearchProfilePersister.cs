@@ -61,7 +61,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             // Load from file
             if (await ReadFromDiskAsync().ConfigureAwait(false) is { } searchProfiles
                 && searchProfiles.Any()
-                && _loginService.LoginStatus == LoginStatus.NotLoggedIn)
+                && _loginService.LoginStatus == LoginStatus.None)
             {
                 _logger.Information("Read {SearchProfileCount} search profiles from disk.", searchProfiles.Count);
                 await _profileService.UpdateSearchProfile(_ => searchProfiles).ConfigureAwait(false);

@@ -40,7 +40,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             // {"success":true}
             _logger.Debug("Run {Method}", nameof(SyncTaskResult));
 
-            var url = await _urlProvider.GetAsync(BaseEndpoint.Service, model.DbFilePath + "/aSetReadReceipt", queryParameters).ConfigureAwait(false);
+            var url = await _urlProvider.GetAsync(BaseEndpoint.ApproveBase, model.DbFilePath + "/aSetReadReceipt", queryParameters).ConfigureAwait(false);
             using var responseMessage = await _httpClient.GetAsync(url).ConfigureAwait(false);
             responseMessage.EnsureSuccessStatusCode();
             var response = JsonConvert.DeserializeAnonymousType(await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false), new { success = true, msg = "error" });

@@ -129,7 +129,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             // Only logged-in and logged-out statuses count, and repeats collapse to one. The
             // sequence is published so that both subscribers below share one upstream
             // subscription.
-            var loginStatuses = loginService.ConnectLoginStatus().Where(ls => ls == LoginStatus.LoggedOutUser || ls == LoginStatus.LoggedInUser).DistinctUntilChanged().Publish();
+            var loginStatuses = loginService.ConnectLoginStatus().Where(ls => ls == LoginStatus.None || ls == LoginStatus.Verified).DistinctUntilChanged().Publish();
 
             // Pairs each status with the one before it. A real switch between logged in and logged
             // out clears the stored per-level and per-collection sync times, so the next sync for
@@ -812,30 +812,30 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 string uri, syncfield;
                 Uri uri_syncservice;
                 if (synctype == 2) {
-                    uri_syncservice=await this._urlProvider.GetAsync(BaseEndpoint.DocApi, "GetDocumentsByLevel", ("publevelid", level)).ConfigureAwait(false);
+                    uri_syncservice=await this._urlProvider.GetAsync(BaseEndpoint.Document, "GetDocumentsByLevel", ("publevelid", level)).ConfigureAwait(false);
                     uri = DataProvider.ContentOrglevelIdUri + "/" + level;
                     syncfield = "pubsynctime";
                 }
                 else if (synctype == 1) {
-                    uri_syncservice=await this._urlProvider.GetAsync(BaseEndpoint.DocApi, "GetDocumentsByLevel", ("id", level)).ConfigureAwait(false);
+                    uri_syncservice=await this._urlProvider.GetAsync(BaseEndpoint.Document, "GetDocumentsByLevel", ("id", level)).ConfigureAwait(false);
                     uri = DataProvider.ContentOrglevelIdUri + "/" + level;
                     syncfield = "valsynctime";
                 }
 
                 else if (synctype == 3) {
-                     uri_syncservice = await this._urlProvider.GetAsync(BaseEndpoint.DocApi, "GetDocumentsForCollection", ("id", level)).ConfigureAwait(false);
+                     uri_syncservice = await this._urlProvider.GetAsync(BaseEndpoint.Document, "GetDocumentsForCollection", ("id", level)).ConfigureAwait(false);
                     
                     uri = DataProvider.ContentCollectionIdUri + "/" + level;
                     
                     syncfield = SYNC_STATUS_TIME;
                 }
                 else if (synctype == 5) {
-                    uri_syncservice = await this._urlProvider.GetAsync(BaseEndpoint.DocApi, "GetDocumentsForCollection", ("id", level)).ConfigureAwait(false);
+                    uri_syncservice = await this._urlProvider.GetAsync(BaseEndpoint.Document, "GetDocumentsForCollection", ("id", level)).ConfigureAwait(false);
                     uri = DataProvider.ContentCollectionIdUri + "/" + level;
                     syncfield = "pubsynctime";
                 }
                 else if (synctype == 6) {
-                    uri_syncservice = await this._urlProvider.GetAsync(BaseEndpoint.DocApi, "GetDocumentsForCollection", ("id", level)).ConfigureAwait(false);
+                    uri_syncservice = await this._urlProvider.GetAsync(BaseEndpoint.Document, "GetDocumentsForCollection", ("id", level)).ConfigureAwait(false);
                     
                     uri = DataProvider.ContentCollectionIdUri + "/" + level;
                     syncfield = "favoritesynctime";
@@ -1027,7 +1027,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                     queryParams.Add(("version", documentRequest.Version));
                 }
 
-               var url = await this._urlProvider.GetAsync(BaseEndpoint.DocApi, "GetDocumentByID", queryParams.ToArray()).ConfigureAwait(false);
+               var url = await this._urlProvider.GetAsync(BaseEndpoint.Document, "GetDocumentByID", queryParams.ToArray()).ConfigureAwait(false);
                 _logger.Debug("sync single document from: " + url?.ToString());
 
                 var document = await GetFromUrl<Document>(url).ConfigureAwait(false);
@@ -1147,7 +1147,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 var lastsync = _preferences.GetLong(PREFERENCE_LASTORGANIZATIONSYNC, 0);
 
                 _logger.Debug("get org: " + lastsync.ToString());
-                var uri = await this._urlProvider.GetAsync(BaseEndpoint.Api, "aGetOrganisation", ("date", $"{lastsync}")).ConfigureAwait(false);
+                var uri = await this._urlProvider.GetAsync(BaseEndpoint.Organization, "aGetOrganisation", ("date", $"{lastsync}")).ConfigureAwait(false);
             
                 var orgroot = await GetFromUrl<OrganisationRoot>(uri).ConfigureAwait(false);
                 
@@ -1221,7 +1221,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             {
                 _logger.Debug("get localaddition: " + level);
                 var laarr = await _dataProvider.Query(new Uri(DataProvider.ContentLocalAdditionUri), new[] { "_id" }, "validfor=?", new[] { level }, null, r => r.GetString(0), vs => vs.ToList(), transaction).ConfigureAwait(false);
-                var uri = await this._urlProvider.GetAsync(BaseEndpoint.DocApi, "getlocaladditionsbylevel", ("date", 0), ("id", level)).ConfigureAwait(false);
+                var uri = await this._urlProvider.GetAsync(BaseEndpoint.Document, "getlocaladditionsbylevel", ("date", 0), ("id", level)).ConfigureAwait(false);
                 var laroot = await GetFromUrl<LocalAdditionsRoot>(uri).ConfigureAwait(false);
 
                _logger.Debug("localadditions found: {localAdditions}", laroot?.docs?.Length);
@@ -1328,7 +1328,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 var lastsync = _preferences.GetLong(PREFERENCE_LASTCOLLECTIONSSYNC, 0);
                 _logger.Debug("get collections: " + lastsync.ToString());
 
-                var uri= await this._urlProvider.GetAsync(BaseEndpoint.Reporting, "GetCollectionsApp", ("publisher", "ALL"), ("date", $"{lastsync}")).ConfigureAwait(false);
+                var uri= await this._urlProvider.GetAsync(BaseEndpoint.Collection, "GetCollectionsApp", ("publisher", "ALL"), ("date", $"{lastsync}")).ConfigureAwait(false);
 
                var collroot = await GetFromUrl<CollectionsRoot>(uri).ConfigureAwait(false);
                 // create operations
@@ -1413,7 +1413,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 var lastsync = _preferences.GetLong(PREFERENCE_LASTTEMPLATESYNC, 0);
 
                 _logger.Debug("get templates: {syncdate}",lastsync);
-                var uri = await this._urlProvider.GetAsync(BaseEndpoint.App, "GetTemplatesApp", ("date", $"{lastsync}")).ConfigureAwait(false);
+                var uri = await this._urlProvider.GetAsync(BaseEndpoint.Graphics, "GetTemplatesApp", ("date", $"{lastsync}")).ConfigureAwait(false);
 
                 var templates = await GetFromUrl<TemplateRoot>(uri).ConfigureAwait(false);
 
@@ -1432,7 +1432,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                         upsertBuilder.WithValues(cv);
                         operations.Add(upsertBuilder.Build());
 
-                        var downloadurl = await this._urlProvider.GetAsync(BaseEndpoint.App, $"vLookupAttachmentsByID/{cv.GetAsString("_id")}image/$FILE/{cv.GetAsString("imagename")}").ConfigureAwait(false);
+                        var downloadurl = await this._urlProvider.GetAsync(BaseEndpoint.Graphics, $"vLookupAttachmentsByID/{cv.GetAsString("_id")}image/$FILE/{cv.GetAsString("imagename")}").ConfigureAwait(false);
 
                         await DownloadFile(downloadurl, cv.GetAsString("_id") + "_" + cv.GetAsString("imagename")).ConfigureAwait(false);
 
@@ -1448,7 +1448,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                             cv.Remove("_id");
                             updateBuilder.WithValues(cv);
                             operations.Add(updateBuilder.Build());
-                            var downloadurl = await this._urlProvider.GetAsync(BaseEndpoint.App, $"vLookupAttachmentsByID/{template.id}image/$FILE/{cv.GetAsString("imagename")}").ConfigureAwait(false);
+                            var downloadurl = await this._urlProvider.GetAsync(BaseEndpoint.Graphics, $"vLookupAttachmentsByID/{template.id}image/$FILE/{cv.GetAsString("imagename")}").ConfigureAwait(false);
                             await DownloadFile(downloadurl, template.id + "_" + cv.GetAsString("imagename")).ConfigureAwait(false);
                             updated++;
                         }
@@ -1489,7 +1489,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             {
                 _logger.Debug("sync app files");
 
-               var url = await this._urlProvider.GetAsync(BaseEndpoint.App, "getAppHTMLDocs").ConfigureAwait(false);
+               var url = await this._urlProvider.GetAsync(BaseEndpoint.Admin, "getAppHTMLDocs").ConfigureAwait(false);
                 var appsetupdocs = await GetFromUrl<AppSetupDocumentsRoot>(url).ConfigureAwait(false);
 
                 // Every setup document is deleted before the new list is inserted. If the response

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reactive.Linq;
 
 namespace Renvinia.Quality2Go.Common.Helpers
 {
@@ -104,5 +105,36 @@ namespace Renvinia.Quality2Go.Common.Helpers
             }
             return preferences.Get(key, defaultValue);
         }
+
+        /// <summary>
+        /// The current value, then the value again after each write of the key or Clear.
+        /// </summary>
+        public static IObservable<T> ConnectPreference<T>(this IScopedPreferences preferences, string key, T defaultValue = default)
+        {
+            if (preferences == null)
+            {
+                throw new ArgumentNullException(nameof(preferences));
+            }
+            return preferences.ConnectPreferencesChanged()
+                .Where(change => change.Key == key || change.Key == "*")
+                .Select(_ => key)
+                .StartWith(key)
+                .Select(_ => (T)GetValue(preferences, key, defaultValue));
+        }
+
+        private static object GetValue<T>(IScopedPreferences preferences, string key, T defaultValue) =>
+            defaultValue switch
+            {
+                bool value => preferences.Get(key, value),
+                int value => preferences.Get(key, value),
+                double value => preferences.Get(key, value),
+                float value => preferences.Get(key, value),
+                long value => preferences.Get(key, value),
+                DateTime value => preferences.Get(key, value),
+                TimeSpan value => preferences.Get(key, value),
+                _ when typeof(T) == typeof(Uri) => preferences.Get(key, (Uri)(object)defaultValue),
+                _ when typeof(T) == typeof(string) => preferences.Get(key, (string)(object)defaultValue),
+                _ => preferences.Get(key, (IReadOnlyCollection<string>)defaultValue)
+            };
     }
 }

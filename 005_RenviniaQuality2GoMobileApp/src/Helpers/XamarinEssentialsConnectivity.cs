@@ -51,13 +51,13 @@ namespace Renvinia.Quality2Go.MobileApp.Helpers
         {
             // Any access short of full Internet counts as None.
             if (networkAccess != global::Xamarin.Essentials.NetworkAccess.Internet)
-                return ConnectivityLevel.None;
+                return ConnectivityLevel.Offline;
 
             // A WiFi profile anywhere in the list makes the connection Unmetered. Internet over
             // other profiles only is Full.
             var isUnmetered = connectionProfiles.Any(cp => cp == global::Xamarin.Essentials.ConnectionProfile.WiFi);
 
-            return isUnmetered ? ConnectivityLevel.Unmetered : ConnectivityLevel.Full;
+            return isUnmetered ? ConnectivityLevel.UnMetered : ConnectivityLevel.Metered;
         }
     }
 }

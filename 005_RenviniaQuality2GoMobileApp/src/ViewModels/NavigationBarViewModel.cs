@@ -46,7 +46,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
 
             // These subscriptions are disposed together with the view model.
             _isLoggedIn = loginService.ConnectLoginStatus()
-               .Select(s => s == LoginStatus.LoggedIn)
+               .Select(s => s == LoginStatus.Verified)
                .ToPropertyWithDisposer(this, nameof(IsLoggedIn))
                .DisposeWith(this);
 
@@ -67,7 +67,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
                .CombineLatest(
                     loginService
                        .ConnectLoginStatus()
-                       .Select(s => s == LoginStatus.LoggedIn),
+                       .Select(s => s == LoginStatus.Verified),
                     (hasOpenTasks, loggedIn) => hasOpenTasks && loggedIn)
                .ToPropertyWithDisposer(this, nameof(HasTasks))
                .DisposeWith(this);

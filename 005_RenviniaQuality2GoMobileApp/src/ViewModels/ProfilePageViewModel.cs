@@ -91,7 +91,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
                         yield return CreateNavigateTo("DownloadDocumentsSettingsPage", "ProfilePage_MenuItem_DownloadDocuments");
                         // The tasks entry needs both a logged-in user and at least one of
                         // approvals or reading receipts; a logged-out user never sees it.
-                        if ((useApproval || useReaderReceipt) && loginStatus == LoginStatus.LoggedIn)
+                        if ((useApproval || useReaderReceipt) && loginStatus == LoginStatus.Verified)
                         {
                             // Badge is null for zero tasks, so ShowBadge is false; for example 3
                             // open tasks show a badge of 3, 0 shows none.
@@ -115,7 +115,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
                 .ToPropertyWithDisposer<IReadOnlyList<MenuItem>>(this, nameof(MenuItems), null, false);
 
             _isLoggedIn = loginService.ConnectLoginStatus()
-                .Select(s => s == LoginStatus.LoggedIn)
+                .Select(s => s == LoginStatus.Verified)
                 .ToPropertyWithDisposer(this, nameof(IsLoggedIn), false, false)
                 .DisposeWith(this);
 
@@ -153,7 +153,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
                                 (hospital, department) => department == hospital ? hospital : $"{department}, {hospital}");
                     }
                 })
-                .Select(n => string.IsNullOrWhiteSpace(n) && loginService.LoginStatus == LoginStatus.LoggedOut ? localizer["ProfilePage_Organization_NotLoggedIn"] : n)
+                .Select(n => string.IsNullOrWhiteSpace(n) && loginService.LoginStatus == LoginStatus.None ? localizer["ProfilePage_Organization_NotLoggedIn"] : n)
                 .ToPropertyWithDisposer(this, nameof(Organization), null, false);
 
             _syncStatus = syncCoordinator.ConnectProgressChanged()

@@ -151,7 +151,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                             .ConnectPropertyChanged()
                             .Where(kvp => kvp.Key == nameof(IAppSetupAccessor.UsePrivateNotes))
                             .Select(kvp => (bool)kvp.Value)),
-                    loginService.ConnectLoginStatus().Select(s => s == LoginStatus.LoggedIn),
+                    loginService.ConnectLoginStatus().Select(s => s == LoginStatus.Verified),
                     document.Select(d => d?.Sections).Select(sections => sections?.Count > 0)
                 }
                 .CombineLatest()

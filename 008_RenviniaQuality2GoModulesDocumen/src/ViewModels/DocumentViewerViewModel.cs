@@ -45,7 +45,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             _loginService = loginService ?? throw new ArgumentNullException(nameof(loginService));
 
             _ = urlProvider
-                .GetAsync(BaseEndpoint.InsideSalesIIS)
+                .GetAsync(BaseEndpoint.Document)
                 .ContinueWith(t => BaseUrl = t.Result)
                 .LogErrorsAndSilence(Logger, "Error getting base URL.");
 
@@ -209,7 +209,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                 if (credential != null)
                 {
                     url = await _urlProvider.GetAsync(
-                            BaseEndpoint.InsideSalesIIS, 
+                            BaseEndpoint.Document, 
                             "/names.nsf", 
                             ("login", ""), 
                             ("username", credential.Value.Item1),
@@ -221,7 +221,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 
             if (url.IsFile)
             {
-                url = await _urlProvider.GetAsync(BaseEndpoint.InsideSalesIIS, url.AbsolutePath).ConfigureAwait(true);
+                url = await _urlProvider.GetAsync(BaseEndpoint.Document, url.AbsolutePath).ConfigureAwait(true);
             }
 
             if (openDeviceBrowser)

@@ -81,13 +81,13 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             // Only the NotLoggedIn status gets its own text; every other status shows the
             // logged-in text.
             _emptyDocumentListText = loginService.ConnectLoginStatus()
-                .Select(ls => ls == LoginStatus.NotLoggedIn
+                .Select(ls => ls == LoginStatus.None
                     ? localizer["DocumentsMainPage_EmptyDocumentListText_NotLoggedIn"]
                     : localizer["DocumentsMainPage_EmptyDocumentListText_LoggedIn"])
                 .ToPropertyWithDisposer(this, vm => vm.EmptyDocumentListText);
 
             _emptyCollectionListText = loginService.ConnectLoginStatus()
-                .Select(ls => ls == LoginStatus.NotLoggedIn
+                .Select(ls => ls == LoginStatus.None
                     ? localizer["DocumentsMainPage_EmptyCollectionListText_NotLoggedIn"]
                     : localizer["DocumentsMainPage_EmptyCollectionListText_LoggedIn"])
                 .ToPropertyWithDisposer(this, vm => vm.EmptyCollectionListText);

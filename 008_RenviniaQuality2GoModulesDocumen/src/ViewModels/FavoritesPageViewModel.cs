@@ -163,7 +163,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             _emptyDocumentListText = loginService
                 .ConnectLoginStatus()
                 .Select(
-                    ls => ls == LoginStatus.Failed
+                    ls => ls == LoginStatus.Invalid
                         ? localizer[key: "FavoritesPage_EmptyDocumentListText_NotLoggedIn"]
                         : localizer[key: "FavoritesPage_EmptyDocumentListText_LoggedIn"])
                 .ToPropertyWithDisposer(this, nameof(EmptyDocumentListText));
@@ -172,7 +172,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             _emptyCollectionListText = loginService
                 .ConnectLoginStatus()
                 .Select(
-                    ls => ls == LoginStatus.Failed
+                    ls => ls == LoginStatus.Invalid
                         ? localizer[key: "FavoritesPage_EmptyCollectionListText_NotLoggedIn"]
                         : localizer[key: "FavoritesPage_EmptyCollectionListText_LoggedIn"])
                 .ToPropertyWithDisposer(this, nameof(EmptyCollectionListText));
