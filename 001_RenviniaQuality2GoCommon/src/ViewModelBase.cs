@@ -2,6 +2,7 @@ using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Prism.Navigation;
+using Renvinia.Quality2Go.Common.Helpers;
 using ReactiveUI;
 using Serilog;
 
@@ -52,20 +53,5 @@ namespace Renvinia.Quality2Go.Common
         public virtual void Destroy() => Dispose();
 
         public void Dispose() => _disposables.Dispose();
-    }
-
-    public static class ViewModelBaseExtensions
-    {
-        public static T DisposeWith<T>(this T item, ViewModelBase viewModel) where T : IDisposable
-        {
-            viewModel.DisposeOnDestroy(item);
-            return item;
-        }
-
-        public static T DisposeWith<T>(this T item, SerialDisposable serialDisposable) where T : IDisposable
-        {
-            serialDisposable.Disposable = item;
-            return item;
-        }
     }
 }

@@ -118,6 +118,9 @@ namespace DryIoc
 
     public class Container : IContainer
     {
+        [ThreadStatic]
+        private static HashSet<Type> _building;
+
         private readonly Dictionary<Type, List<(Factory Factory, object Key)>> _registry = new Dictionary<Type, List<(Factory, object)>>();
 
         public Container() : this(Rules.Default)
@@ -319,26 +322,34 @@ namespace DryIoc
             if (constructor == null)
                 throw new ContainerException($"Unable to resolve {type}: no public constructor has only resolvable parameters.");
 
-            var values = constructor.GetParameters().Select(p =>
-            {
-                var arg = args.FirstOrDefault(a => p.ParameterType.IsInstanceOfType(a));
-                if (arg != null)
-                    return arg;
-
-                if (p.IsOptional)
-                    return Resolve(p.ParameterType, null, IfUnresolved.ReturnDefaultIfNotRegistered, null) ?? p.DefaultValue;
-
-                return Resolve(p.ParameterType, null, IfUnresolved.Throw, null);
-            }).ToArray();
+            _building ??= new HashSet<Type>();
+            if (!_building.Add(type))
+                throw new ContainerException($"Unable to resolve {type}: it depends on itself.");
 
             try
             {
+                var values = constructor.GetParameters().Select(p =>
+                {
+                    var arg = args.FirstOrDefault(a => p.ParameterType.IsInstanceOfType(a));
+                    if (arg != null)
+                        return arg;
+
+                    if (p.IsOptional)
+                        return Resolve(p.ParameterType, null, IfUnresolved.ReturnDefaultIfNotRegistered, null) ?? p.DefaultValue;
+
+                    return Resolve(p.ParameterType, null, IfUnresolved.Throw, null);
+                }).ToArray();
+
                 return constructor.Invoke(values);
             }
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {
                 ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                 throw;
+            }
+            finally
+            {
+                _building.Remove(type);
             }
         }
     }

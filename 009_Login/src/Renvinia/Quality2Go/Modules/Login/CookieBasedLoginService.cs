@@ -108,7 +108,7 @@ namespace Renvinia.Quality2Go.Modules.Login
             {
                 UpdateLoginStatus(LoginStatus.None);
 
-                _syncCoordinator.RequestSync(SyncReason.LogoutPerformed);
+                _syncCoordinator.RequestSync(SyncReason.Logout);
             }
         }
 
@@ -133,7 +133,7 @@ namespace Renvinia.Quality2Go.Modules.Login
             // outcome rather than the intermediate state.
             await ConnectLoginStatus().Where(ls => ls != LoginStatus.Processing).FirstAsync().ToTask().ConfigureAwait(false);
 
-            _syncCoordinator.RequestSync(SyncReason.LoginPerformed);
+            _syncCoordinator.RequestSync(SyncReason.Login);
 
             return LoginStatus;
         }
