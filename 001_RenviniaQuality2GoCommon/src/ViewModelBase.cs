@@ -12,7 +12,7 @@ namespace Renvinia.Quality2Go.Common
     /// Base of the app's view models: the page's navigation service, a logger, a loading flag and
     /// the subscriptions that end when the page is destroyed.
     /// </summary>
-    public class ViewModelBase : ReactiveObject, IDestructible, IDisposable
+    public partial class ViewModelBase : ReactiveObject, IDestructible, IDisposable
     {
         private readonly CompositeDisposable _disposables = new CompositeDisposable();
         private ObservableAsPropertyHelper<bool> _isLoading;

@@ -11,6 +11,6 @@ namespace Renvinia.Quality2Go.Contracts.Common
         /// pairs; a null path means the base alone.
         /// </summary>
         Task<Uri> GetAsync(BaseEndpoint baseEndpoint, [CanBeNull] string path = null,
-            params (string, object)[] queryString);
+            params (string key, object value)[] queryString);
     }
 }

@@ -15,7 +15,7 @@ namespace Renvinia.Quality2Go.Contracts.Common
     {
         /// <param name="include">Covering (OR) reasons: SyncReasons.Ui | SyncReasons.CollectionChanged</param>
         /// <param name="exclude">Covering (OR) reasons: SyncReasons.Ui | SyncReasons.CollectionChanged</param>
-        public static IObservable<Sync> ConnectPerformSync(this ISyncCoordinator syncCoordinator, int order,
+        public static IObservable<Sync> ConnectPerformSync(this ISyncCoordinator syncCoordinator, int order = 0,
             SyncReason include = SyncReason.All, SyncReason exclude = SyncReason.None,
             bool observeOnly = false, string? tag = null, bool ignoreForProgressCalculation = false,
             [CallerFilePath] string callerFilePath = null!, [CallerMemberName] string callerMemberName = null!, [CallerLineNumber] int callerLineNumber = 0)

@@ -9,7 +9,7 @@ namespace Renvinia.Quality2Go.Contracts.Profile
 {
 	public interface IProfileService
 	{
-		IReadOnlyCollection<(FavoriteType Type, string DocumentId)> Favorites { get; }
+		IReadOnlyCollection<(FavoriteType type, string id)> Favorites { get; }
 		IOrganizationalAffiliations OrganizationalAffiliations { get; }
 		IOrganizationalAffiliations SearchProfile { get; }
 		string UserName { get; }

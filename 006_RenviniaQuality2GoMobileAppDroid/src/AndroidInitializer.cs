@@ -29,5 +29,6 @@ public class AndroidInitializer : IExtendedPlatformInitializer
 
     public void RegisterTypes(Prism.Ioc.IContainerRegistry containerRegistry)
     {
+        containerRegistry.RegisterSingleton(typeof(Renvinia.Quality2Go.Common.Localization.ICultureInfoManager), typeof(Services.AndroidCultureInfoManager));
     }
 }

@@ -28,6 +28,7 @@ namespace Renvinia.Quality2Go.Modules.Common
             // Set before anything else starts, because the markup extension reads this static
             // provider rather than resolving it per use.
             CategoryIconExtension.GraphicsProvider = containerProvider.Resolve<IGraphicsProvider>();
+            TranslateExtension.Localizer = containerProvider.Resolve<ILocalizer>();
 
             // Initialize environment manager
             var appEnv = containerProvider.GetContainer().Resolve<AppEnvironment?>(IfUnresolved.ReturnDefaultIfNotRegistered);

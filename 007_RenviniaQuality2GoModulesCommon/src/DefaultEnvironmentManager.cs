@@ -31,7 +31,7 @@ namespace Renvinia.Quality2Go.Modules.Common
                     return parseResult;
                 }
 
-                return AppEnvironment.Prod;
+                return AppEnvironment.Production;
             }
 
             private set { _preferences.Set(nameof(CurrentEnvironment), value.ToString()); }
@@ -82,7 +82,7 @@ namespace Renvinia.Quality2Go.Modules.Common
         /// May be called only once; a second call throws, and switching throws until this has been
         /// called.
         /// </summary>
-        public async Task StartAsync(AppEnvironment? initialEnvironment = AppEnvironment.Prod)
+        public async Task StartAsync(AppEnvironment? initialEnvironment = AppEnvironment.Production)
         {
             lock (this)
             {

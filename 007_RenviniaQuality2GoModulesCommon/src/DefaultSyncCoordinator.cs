@@ -215,7 +215,7 @@ namespace Renvinia.Quality2Go.Modules.Common
             try
             {
                 _logger.Information("Performing sync because {SyncReason}", reason);
-                _progressUpdater.OnNext(new ProgressInfo(ProgressStatus.Syncing, 0, "Starting..."));
+                _progressUpdater.OnNext(new ProgressInfo(ProgressStatus.Running, 0, "Starting..."));
                 var syncers = new List<(int, Action, IObservable<ProgressInfo>, string, bool)>();
                 foreach ((int order, IObserver<Sync> performSyncObserver, string tag, bool doNotCountInProgress) in _performSyncHandlers)
                 {
@@ -231,7 +231,7 @@ namespace Renvinia.Quality2Go.Modules.Common
                             reportProgressSubject
                                     // Ensures each syncer adds 0/null progress info if they don't currently publish anything...
                                     .DefaultIfEmpty(ProgressInfo.Success(""))
-                                    .Prepend(new ProgressInfo(ProgressStatus.Syncing, 0, ""))
+                                    .Prepend(new ProgressInfo(ProgressStatus.Running, 0, ""))
                                     .Select(pi => doNotCountInProgress ? ProgressInfo.Ignore : pi),
                             tag,
                             doNotCountInProgress));
@@ -242,12 +242,12 @@ namespace Renvinia.Quality2Go.Modules.Common
                         ? syncers.Select(p => p.Item3).CombineLatest(p => new CompositeProgressInfo(p))
                                 .Do(v => _progressUpdater.OnNext(v))
                                 .WhenCompleted()
-                                .IgnoreCancellationExceptions(_cancelledWhenDisposed)
+                                .WithCancellation(_cancelledWhenDisposed).IgnoreCancellationExceptions()
                         : Task.CompletedTask;
                 var failedSyncers = ImmutableList<ProgressInfo>.Empty;
                 // Keeps the latest set of syncers whose most recent status is Failure. A syncer
                 // that fails and then reports success is no longer counted as failed.
-                using var failedSyncersSubscription = syncers.Select(s => s.Item3).CombineLatest(ps => ps.Where(p => p.Status == ProgressStatus.Failure)).Subscribe(fs => failedSyncers = fs.ToImmutableList());
+                using var failedSyncersSubscription = syncers.Select(s => s.Item3).CombineLatest(ps => ps.Where(p => p.Status == ProgressStatus.Failed)).Subscribe(fs => failedSyncers = fs.ToImmutableList());
 
                 // Groups run one after another in ascending order, and all syncers within a group
                 // are started together.

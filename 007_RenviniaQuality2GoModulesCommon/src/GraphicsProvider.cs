@@ -485,7 +485,7 @@ namespace Renvinia.Quality2Go.Modules.Common
             }
 
             [JsonIgnore]
-            PublisherLevel IGraphicsPublisherLevel.Level => Level ?? PublisherLevel.Default;
+            PublisherLevel IGraphicsPublisherLevel.Level => Level ?? PublisherLevel.None;
             public PublisherLevel? Level { get; set; }
             public DateTime Modified { get; set; }
             public string? Name { get; set; }

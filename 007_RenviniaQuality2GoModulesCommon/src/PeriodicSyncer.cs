@@ -57,7 +57,7 @@ namespace Renvinia.Quality2Go.Modules.Common
                                      _logger.Information("SyncInterval has been changed to {SyncInterval}.", i);
                                      return Interval(i);
                                  })
-                .DoAsync(_ => _syncCoordinator.RequestSyncAsync(SyncReason.ScheduledSync).ContinueSilenced())
+                .DoAsync(_ => _syncCoordinator.RequestSyncAsync(SyncReason.Periodic).ContinueSilenced())
                 .Log(_logger)
                 .Subscribe()
                 .DisposeWith(_disposables);

@@ -39,7 +39,7 @@ namespace Renvinia.Quality2Go.Modules.Common
                                                        // Failures are silenced so one failed sync does not
                                                        // end the subscription and stop reacting to later
                                                        // switches.
-                                                       await _syncCoordinator.RequestSyncAsync(SyncReason.EnvironmentSwitch)
+                                                       await _syncCoordinator.RequestSyncAsync(SyncReason.DataMissing)
                                                                              .ContinueSilenced()
                                                                              .ConfigureAwait(false);
                                                        _logger.Information("Sync after environment switch completed.");

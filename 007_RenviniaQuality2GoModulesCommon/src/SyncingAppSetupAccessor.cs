@@ -242,7 +242,7 @@ namespace Renvinia.Quality2Go.Modules.Common
             case "favoritter":
                 return TabNames.Favorites;
             case "quickguides":
-                return TabNames.QuickGuides;
+                return TabNames.Quickguides;
             case "dokumenter":
                 return TabNames.Documents;
             }

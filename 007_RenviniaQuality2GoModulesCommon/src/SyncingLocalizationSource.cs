@@ -200,7 +200,7 @@ namespace Renvinia.Quality2Go.Modules.Common
 
                         // Failure goes to the sync progress rather than being thrown, so the sync
                         // pipeline keeps running.
-                        progressReporter.OnNext(ProgressInfo.Failure(FailureReason.External, "Unable to load dictionary"));
+                        progressReporter.OnNext(ProgressInfo.Failure(FailureReason.Unknown, "Unable to load dictionary"));
                         break;
                     }
 

@@ -36,7 +36,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             _profileService = profileService ?? throw new ArgumentNullException(nameof(profileService));
         }
 
-        public virtual bool HandlesTask(TaskType taskType) => taskType == TaskType.Approval;
+        public virtual bool HandlesTask(TaskType taskType) => taskType == TaskType.ApproveDocument;
 
         public async Task SyncTaskResult(ITask model)
         {
@@ -50,7 +50,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             };
             // The rejection comment is sent only for rejections; accepted tasks never carry a
             // rejecttxt parameter.
-            if (model.Result == TaskResult.Reject)
+            if (model.Result == TaskResult.Rejected)
             {
                 query.Add(("rejecttxt", model.Comment));
             }
@@ -78,10 +78,10 @@ namespace Renvinia.Quality2Go.Modules.Profile
         }
 
         /// <summary>
-        /// Any result other than Accept sends the reject code.
+        /// Any result other than Approved sends the reject code.
         /// </summary>
         private string GetCode(ITask taskModel) =>
-            taskModel.Result == TaskResult.Accept
+            taskModel.Result == TaskResult.Approved
                 ? taskModel.ApproveCode
                 : taskModel.RejectCode;
     }

@@ -59,7 +59,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             // SelectAndSwitch drops a sync that is still running when a newer sync request
             // arrives, so only the latest one completes.
             _syncCoordinator
-                .ConnectPerformSync(10, SyncReason.LogIn | SyncReason.LogOut | SyncReason.AppResume)
+                .ConnectPerformSync(10, SyncReason.Login | SyncReason.Logout | SyncReason.Startup)
                 .SelectAndSwitch((s) => s.WhenShouldStart())
                 .DoAsync(async (progressReporter) =>
                 {
@@ -88,9 +88,9 @@ namespace Renvinia.Quality2Go.Modules.Profile
             return base.StartAsync();
         }
 
-        protected override async Task OnFavoriteAdded((FavoriteType Doctype, string Id) favorite)
+        protected override async Task OnFavoriteAdded((FavoriteType type, string id) favorite)
         {
-            var uri = await _urlProvider.GetProfileAsync("wechat_zsdt_favorites", ("act", "add"), ("doctype", ((int)favorite.Doctype).ToString()), ("doctypeid", favorite.Id)).ConfigureAwait(false);
+            var uri = await _urlProvider.GetProfileAsync("wechat_zsdt_favorites", ("act", "add"), ("doctype", ((int)favorite.type).ToString()), ("doctypeid", favorite.id)).ConfigureAwait(false);
             using var responseMessage = await _httpClient.GetAsync(uri).ConfigureAwait(false);
             responseMessage.EnsureSuccessStatusCode();
             var respondText = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -104,9 +104,9 @@ namespace Renvinia.Quality2Go.Modules.Profile
             }
         }
 
-        protected override async Task OnFavoriteRemoved((FavoriteType Doctype, string Id) favorite)
+        protected override async Task OnFavoriteRemoved((FavoriteType type, string id) favorite)
         {
-            var uri = await _urlProvider.GetProfileAsync("wechat_zsdt_favorites", ("act", "del"), ("doctype", ((int)favorite.Doctype).ToString()), ("doctypeid", favorite.Id)).ConfigureAwait(false);
+            var uri = await _urlProvider.GetProfileAsync("wechat_zsdt_favorites", ("act", "del"), ("doctype", ((int)favorite.type).ToString()), ("doctypeid", favorite.id)).ConfigureAwait(false);
             using var responseMessage = await _httpClient.GetAsync(uri).ConfigureAwait(false);
             responseMessage.EnsureSuccessStatusCode();
             var respondText = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -133,8 +133,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             var data = DeserializeObject<FavoritesResponse>(content);
             progressReporter.OnProgress(0.75, "Favorites parsed");
             var loadedFavorites = data.GetFavorites();
-            await FavoritesManager
-                .UpdateFavoritesAsync(
+            await UpdateFavorites(
                     (_) => loadedFavorites.Select((f) => (f.Doctype, f.Id))
                 )
                 .ConfigureAwait(false);

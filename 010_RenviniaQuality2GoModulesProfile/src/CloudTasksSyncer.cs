@@ -56,7 +56,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
         public override Task StartAsync()
         {
             _syncCoordinator
-                .ConnectPerformSync(10, SyncReason.LogIn | SyncReason.LogOut | SyncReason.AppResume | SyncReason.Notification | SyncReason.Event)
+                .ConnectPerformSync(10, SyncReason.Login | SyncReason.Logout | SyncReason.Startup | SyncReason.Background | SyncReason.DataMissing)
                 .SelectAndSwitch((s) => s.WhenShouldStart())
                 .DoAsync(async (progressReporter) =>
                 {
@@ -86,7 +86,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             }
 
             var haveSynced = false;
-            foreach (var t in tasks.Where((t) => t.Status == TaskStatus.Completed))
+            foreach (var t in tasks.Where((t) => t.Status == TaskStatus.CompletedByUser))
             {
                 try
                 {
@@ -99,15 +99,15 @@ namespace Renvinia.Quality2Go.Modules.Profile
                     _logger.Error(e, "Exception occurred sync task completion to server: {Message}", e.Message);
                 }
 
-                // This is set even when the upload failed, so the following Event sync retries
+                // This is set even when the upload failed, so the following DataMissing sync retries
                 // failed results. A failure that keeps repeating can cause repeated syncs.
                 haveSynced = true;
             }
             if (haveSynced)
             {
-                // Event is one of this syncer's own triggers, so syncing again re-downloads tasks
+                // DataMissing is one of this syncer's own triggers, so syncing again re-downloads tasks
                 // the server may have closed.
-                _syncCoordinator.RequestSync(SyncReason.Event);
+                _syncCoordinator.RequestSync(SyncReason.DataMissing);
             }
         }
 
@@ -137,7 +137,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             var useReaderReceipt = await _appSetupAccessor.UseReaderReceipt;
             var useApproval = await _appSetupAccessor.UseApproval;
             var models = ConvertDtoToModel(data)
-                .Where((t) => t.Type == TaskType.Notice && useReaderReceipt || t.Type == TaskType.Approval && useApproval)
+                .Where((t) => t.Type == TaskType.SignForDocument && useReaderReceipt || t.Type == TaskType.ApproveDocument && useApproval)
                 .ToList();
 
             // The downloaded set replaces the local tasks completely.

@@ -88,12 +88,12 @@ namespace Renvinia.Quality2Go.Modules.Profile
         {
             _syncCoordinator
                 .ConnectPerformSync(10, 
-                    SyncReason.PhaseTwo | SyncReason.InitialLoad | SyncReason.UserLoginDone | SyncReason.UserSoftwareUpdate | SyncReason.UserDataRefresh)
+                    SyncReason.DataMissing | SyncReason.Startup | SyncReason.Login | SyncReason.Manual)
                 .DoAsync(async p =>
                     {
                         // when a user logs in or the data is refreshed, reset
                         // the current search and user profiles
-                        if (p.Reason.HasFlag(SyncReason.UserLoginDone) || p.Reason.HasFlag(SyncReason.UserDataRefresh))
+                        if (p.Reason.HasFlag(SyncReason.Login) || p.Reason.HasFlag(SyncReason.Manual))
                         {
                             _searchProfile.OnNext(null);
                             _userProfile.OnNext(null);

@@ -63,11 +63,11 @@ namespace Renvinia.Quality2Go.Modules.Profile
 		public IObservable<bool> ConnectHasOpenTasks()
 		{
 			return Observable
-				.Return(_tasks.Items.Any(t => t.Status == TaskStatus.TODO))
+				.Return(_tasks.Items.Any(t => t.Status == TaskStatus.ActionRequired))
 				.Concat(
 					_tasks
-						.Connect(f => f.Status == TaskStatus.TODO, true)
-						.Select(_ => _tasks.Items.Any(t => t.Status == TaskStatus.TODO))
+						.Connect(f => f.Status == TaskStatus.ActionRequired, true)
+						.Select(_ => _tasks.Items.Any(t => t.Status == TaskStatus.ActionRequired))
 				)
 				.DistinctUntilChanged();
 		}
@@ -76,10 +76,10 @@ namespace Renvinia.Quality2Go.Modules.Profile
 		public IObservable<bool> ConnectHasApprovalTasks()
 		{
 			return Observable
-				.Return(_tasks.Items.Any(t => t.Type == TaskType.QM_CHECK && t.Status == TaskStatus.TODO))
+				.Return(_tasks.Items.Any(t => t.Type == TaskType.ApproveDocument && t.Status == TaskStatus.ActionRequired))
 				.Concat(
-					_tasks.Connect(f => f.Status == TaskStatus.TODO, true)
-						.Select(_ => _tasks.Items.Any(t => t.Type == TaskType.QM_CHECK && t.Status == TaskStatus.TODO))
+					_tasks.Connect(f => f.Status == TaskStatus.ActionRequired, true)
+						.Select(_ => _tasks.Items.Any(t => t.Type == TaskType.ApproveDocument && t.Status == TaskStatus.ActionRequired))
 				)
 				.DistinctUntilChanged();
 		}
@@ -95,13 +95,13 @@ namespace Renvinia.Quality2Go.Modules.Profile
 
 			// Completes early when matching tasks already exist, since the connection's first
 			// change set may not arrive before a caller awaits firstLoad.
-			if (_tasks.Items.Any(t => includeCompleted || t.Status == TaskStatus.TODO))
+			if (_tasks.Items.Any(t => includeCompleted || t.Status == TaskStatus.ActionRequired))
 			{
 				s.OnCompleted();
 			}
 
 			return _tasks.Connect()
-				.Filter(t => includeCompleted || t.Status == TaskStatus.TODO)
+				.Filter(t => includeCompleted || t.Status == TaskStatus.ActionRequired)
 				.Do(
 					async v =>
 					{

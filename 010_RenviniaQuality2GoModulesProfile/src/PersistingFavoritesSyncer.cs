@@ -88,7 +88,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             await base.StartAsync().ConfigureAwait(false);
         }
 
-        protected override async Task OnFavoritesUpdated(IReadOnlyCollection<(FavoriteType Type, string Id)> favorites)
+        protected override async Task OnFavoritesUpdated(IReadOnlyCollection<(FavoriteType type, string id)> favorites)
         {
             var retries = 0;
             while (true)
@@ -98,7 +98,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
                     // Tuples are mapped to FavoriteDto so the JSON carries named Type and Id
                     // properties that LoadFavoritesFromDisc can read back.
                     var favoritesAsJson = Json.Serialize(favorites
-                        .Select(favorite => new FavoriteDto { Type = favorite.Type, Id = favorite.Id })
+                        .Select(favorite => new FavoriteDto { Type = favorite.type, Id = favorite.id })
                     );
 
                     // A failed write is retried right away, with no delay, until five retries have

@@ -93,7 +93,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
 
                 // Malformed JSON is not caught here; only a file vanishing between the exists
                 // check and the read is handled.
-                return text.Deserialize<OrganizationRef[]>(OrganizationRefJsonConverter.Instance);
+                return Json.Deserialize<OrganizationRef[]>(text, OrganizationRefJsonConverter.Instance);
             }
             catch (FileNotFoundException)
             {
@@ -109,7 +109,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 File.Delete(_filePath);
             }
             using var writer = new StreamWriter(_filePath, false);
-            await writer.WriteAsync(EnumerateOrganizationRefs(searchProfile).ToArray().Serialize(OrganizationRefJsonConverter.Instance)).ConfigureAwait(false);
+            await writer.WriteAsync(Json.Serialize(EnumerateOrganizationRefs(searchProfile).ToArray(), OrganizationRefJsonConverter.Instance)).ConfigureAwait(false);
         }
 
         private static IEnumerable<OrganizationRef> EnumerateOrganizationRefs(IOrganizationalAffiliations? searchProfile)

@@ -31,7 +31,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
             _httpClient = new HttpClient((loginService ?? throw new ArgumentNullException(nameof(loginService))).WrapHttpMessageHandler());
         }
 
-        public virtual bool HandlesTask(TaskType taskType) => taskType == TaskType.Signature;
+        public virtual bool HandlesTask(TaskType taskType) => taskType == TaskType.SignForDocument;
 
         public async Task SyncTaskResult(ITask model)
         {

@@ -14,7 +14,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
     internal class CollectionSqlFromQueryGenerator : SqlFromQueryGeneratorBase
     {
         /// <summary>
-        /// Keys and values are both (type, id) pairs. Only Approval entries count as collection
+        /// Keys and values are both (type, id) pairs. Only Collection entries count as collection
         /// favorites.
         /// </summary>
         private readonly DynamicData.SourceCache<(FavoriteType FavoriteType, string ResultId), (FavoriteType FavoriteType, string ResultId)> _favoriteIds;
@@ -51,7 +51,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
             // Single quotes are doubled to form SQL string literals, e.g. O'Neil becomes
             // 'O''Neil'.
-            var favorites = _favoriteIds.Items.Where(f => f.FavoriteType == FavoriteType.Approval)
+            var favorites = _favoriteIds.Items.Where(f => f.FavoriteType == FavoriteType.Collection)
                                         .Select(f => $"'{f.ResultId?.Replace("'", "''")}'");
             return Sql($"_id IN ({string.Join(", ", favorites)})");
         }
@@ -103,8 +103,8 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         /// </summary>
         protected override string MapOrderByProperty(string propertyName) =>
             propertyName switch {
-                nameof(SearchResult.Title) => "title",
-                nameof(SearchResult.Publisher) => "publisherdisplay",
+                nameof(Contracts.Common.INode.Title) => "title",
+                nameof(Contracts.Common.INode.Publisher) => "publisherdisplay",
                 _ => null,
             };
     }

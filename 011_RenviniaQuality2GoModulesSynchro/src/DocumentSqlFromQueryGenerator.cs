@@ -58,7 +58,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         }
 
         protected override IResult HandleIsApprovalTaskFacetTerm(FacetTerm term)
-            => HandleIsTaskFacetTerm(term, TaskType.Approval);
+            => HandleIsTaskFacetTerm(term, TaskType.ApproveDocument);
 
         protected override IResult HandleIsFavoriteFacetTerm(FacetTerm term)
         {
@@ -80,7 +80,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         }
 
         protected override IResult HandleIsReceiptTaskFacetTerm(FacetTerm term)
-            => HandleIsTaskFacetTerm(term, TaskType.Reception);
+            => HandleIsTaskFacetTerm(term, TaskType.SignForDocument);
 
         protected override IResult HandleIsSyncedFacetTerm(FacetTerm term)
             => ConstantTermResult.True;
@@ -107,7 +107,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
             var validIds = this._tasks.Items.Where(t =>
                 (taskType == null || t.Type == taskType) &&
-                (!isInclude || t.Status == Contracts.Profile.TaskStatus.AvailableForActivation)
+                (!isInclude || t.Status == Contracts.Profile.TaskStatus.ActionRequired)
             ).Select(task => "'" + task.DocumentId?.Replace("'", "''") + "'").ToList();
 
             // An empty id list would produce invalid SQL. The empty set is matched by nothing,
@@ -129,7 +129,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         }
 
         private static IResult HandleEmergencyCategoryFacetTerm(FacetTerm term)
-            => GenerateTextQuery("emergencycategoryid", term.Operator.ResolveDefault(), term.Value as String);
+            => GenerateTextQuery("emergencycategoryid", term.Operator.ResolveDefault(FacetQueryTermOperator.Equal), term.Value as String, false);
 
         private static IResult HandlePublishedByOrganizationFacetTerm(FacetTerm term)
         {
@@ -149,7 +149,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
         private static IResult HandleQuickguideCategoryFacetTerm(FacetTerm term)
         {
-            var op = term.Operator.ResolveDefault();
+            var op = term.Operator.ResolveDefault(FacetQueryTermOperator.Equal);
             String value = term.Value as String;
 
             // The stored column appears to hold ';'-delimited ids. Wrapping the value in ';' keeps
@@ -168,7 +168,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 };
             }
 
-            return GenerateTextQuery("quickguidecategoryid", op, value);
+            return GenerateTextQuery("quickguidecategoryid", op, value, true);
         }
 
         private static IResult HandleValidForOrganizationFacetTerm(FacetTerm term)

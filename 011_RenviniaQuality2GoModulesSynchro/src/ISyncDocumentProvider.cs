@@ -12,6 +12,6 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         /// </summary>
         /// <param name="documentsToSyncUpdater">The sync service calls this first with the current documents to sync. The callback then has the opportunity to return a set of added documents (documents that should be sync in addition to the current set). The list can be empty, but not null.</param>
         /// <param name="relationType">The relation type that the property should be updated for.</param>
-        Task UpdateSyncedDocumentsAsync(Func<IReadOnlyCollection<(string documentId, string relationId)>, IEnumerable<(string documentId, string relationId)>> documentsToSyncUpdater, int relationType);
+        Task UpdateSyncedDocumentsAsync(Func<IReadOnlyCollection<(string Id, string FilePath)>, IEnumerable<(string Id, string FilePath)>> documentsToSyncUpdater, int relationType);
     }
 }

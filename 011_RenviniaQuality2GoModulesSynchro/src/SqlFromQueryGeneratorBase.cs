@@ -179,7 +179,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                         columns.Select(
                             c => GenerateTextQuery(
                                 c,
-                                term.Operator.ResolveDefault(FacetQueryTermOperator.Contains),
+                                term.Operator.ResolveDefault(FacetQueryTermOperator.Like),
                                 t,
                                 true)))));
         }
@@ -276,9 +276,9 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
             return @operator switch
             {
-                FacetQueryTermOperator.Contains when value != null && supportsFullTextSearch => Sql($"{column} LIKE '%{value}%'"),
-                FacetQueryTermOperator.Contains when value != null => Sql($"{column} = '{value}'"),
-                FacetQueryTermOperator.Contains => Sql($"{column} IS NULL"),
+                FacetQueryTermOperator.Like when value != null && supportsFullTextSearch => Sql($"{column} LIKE '%{value}%'"),
+                FacetQueryTermOperator.Like when value != null => Sql($"{column} = '{value}'"),
+                FacetQueryTermOperator.Like => Sql($"{column} IS NULL"),
 
                 FacetQueryTermOperator.NotEqual when value != null => And(
                     Sql($"{column} != '{value}'"),
@@ -291,11 +291,11 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 FacetQueryTermOperator.Equal when value != null => Sql($"{column} = '{value}'"),
                 FacetQueryTermOperator.Equal => Sql($"{column} IS NULL"),
 
-                FacetQueryTermOperator.DoesNotContain when value != null => And(
+                FacetQueryTermOperator.NotLike when value != null => And(
                     Sql($"{column} NOT LIKE '%{value}%'"),
                     Sql($"{column} IS NOT NULL"),
                     Sql($"{column} != ''")),
-                FacetQueryTermOperator.DoesNotContain => And(
+                FacetQueryTermOperator.NotLike => And(
                     Sql($"{column} IS NOT NULL"),
                     Sql($"{column} != ''")),
 

@@ -1,4 +1,5 @@
 using DynamicData;
+using DynamicData.Kernel;
 using Renvinia.Quality2Go.Common.Helpers;
 using Renvinia.Quality2Go.Contracts.Common;
 using Renvinia.Quality2Go.Contracts.Common.Search;
@@ -14,6 +15,7 @@ using System.Collections.Immutable;
 using System.Data.Common;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
@@ -42,7 +44,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
               .PopulateInto(_favorites).DisposeWith(Disposables);
             _querySqlGenerator = new CollectionSqlFromQueryGenerator(_favorites);
 
-            _ = searchProvider.ConnectProvider(async q => await GetAllCollectionsAsync(q, onlySynced: false).ConfigureAwait(false), CountAllCollectionsAsync,
+            _ = searchProvider.ConnectProvider<Collection>(async q => await GetAllCollectionsAsync(q, onlySynced: false).ConfigureAwait(false), CountAllCollectionsAsync,
                     SyncCompleted.Merge(_favorites.Connect().Select(_ => Unit.Default)), SearchResultsUpdater)
               .DisposeWith(Disposables);
         }
@@ -60,7 +62,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 // fetched from the newest Category instance and not from a stale one.
                 return SyncCompleted
                     .SelectAndSwitch(_ => _index.Watch(parentId))
-                    .Log(_logger, "ParentUpdated", logResultWasUpdated: true, callingMethodName: nameof(ConnectChildren))
+                    .Log(_logger, "ParentUpdated", callerMemberName: nameof(ConnectChildren))
                     .Select(c => c.Current)
                     .SelectAndSwitch(v => (v as Category)?.GetChildrenAsync() ?? Task.FromResult<IReadOnlyList<INode>>(ImmutableList<INode>.Empty))
                     .Do(v =>
@@ -74,7 +76,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                         }
                         firstLoadSubject.OnCompleted();
                     }, e => firstLoadSubject.OnError(e), () => firstLoadSubject.OnCompleted())
-                    .Log(_logger, "ChildrenUpdated", logResultWasUpdated: true, callingMethodName: nameof(ConnectChildren))
+                    .Log(_logger, "ChildrenUpdated", callerMemberName: nameof(ConnectChildren))
                     .Subscribe(children => childrenCache.EditDiff(children, (c1, c2) => c1.Equals(c2)));
             }, n => n.Id).RemoveKey();
         }
@@ -134,7 +136,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                     // Removal never clears the flag to 0; it sets sync = 2 and asks for a cache
                     // clear, so a later sync can tell a dropped collection apart from one that was
                     // never kept.
-                    syncReason |= SyncReason.CacheClearRequested;
+                    syncReason |= SyncReason.DataRemoved;
                     var toRemoveInCommaSeparatedFormat = string.Join(", ", toRemove.Select(id => @"'" + id + @"'"));
                     await Database.ExecSql(@"UPDATE collection SET sync = 2" + @" WHERE _id in (" + toRemoveInCommaSeparatedFormat + @");", tx).ConfigureAwait(false);
                 }
@@ -142,8 +144,8 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 if (toAdd.Any())
                 {
                     // Both flags can be set in one call, e.g. one id added and one removed gives
-                    // CacheClearRequested | CollectionsChangeRequested.
-                    syncReason |= SyncReason.CollectionsChangeRequested;
+                    // DataRemoved | DataMissing.
+                    syncReason |= SyncReason.DataMissing;
                     var toAddInCommaSeparatedFormat = string.Join(", ", toAdd.Select(id => @"'" + id + @"'"));
                     await Database.ExecSql(@"UPDATE collection SET sync = 1" + @" WHERE _id in (" + toAddInCommaSeparatedFormat + @");", tx).ConfigureAwait(false);
                 }
@@ -184,7 +186,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
                 if (toRemove.Any())
                 {
-                    syncReason |= SyncReason.CacheClearRequested;
+                    syncReason |= SyncReason.DataRemoved;
                     var toRemoveInCommaSeparatedFormat = string.Join(", ", toRemove.Select(id => @"'" + id + @"'"));
                     // Favourites use the same 1/2 scheme as sync, but in the favoritesync column,
                     // and they raise the same change signal and sync reasons.
@@ -193,7 +195,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
                 if (toAdd.Any())
                 {
-                    syncReason |= SyncReason.CollectionsChangeRequested;
+                    syncReason |= SyncReason.DataMissing;
                     var toAddInCommaSeparatedFormat = string.Join(", ", toAdd.Select(id => @"'" + id + @"'"));
                     await Database.ExecSql(@"UPDATE collection SET favoritesync = 1" + @" WHERE _id in (" + toAddInCommaSeparatedFormat + @");", tx).ConfigureAwait(false);
                 }
@@ -331,7 +333,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
         private Task<IReadOnlyList<INode>> ParseChildrenFromJson(string encodedAndCompressedTreeJson)
         {
-            var treeNodes = Json.Deserialize<TreeNode[]>(value: DatabaseFormatUtilities.DecodeAndExpand(encodedAndCompressedTreeJson));
+            var treeNodes = Json.Deserialize<TreeNode[]>(json: DatabaseFormatUtilities.DecodeAndExpand(encodedAndCompressedTreeJson));
             return ParseTreeNodes(treeNodes);
         }
 
@@ -373,7 +375,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
                 // Items missing from a partial result are kept; they are removed only when the
                 // request reason says the set is complete.
-                if (queryRequest.Reason == QueryRequestReason.Complete)
+                if (queryRequest.Reason == QueryRequestReason.InitialPage)
                 {
                     editor.RemoveKeys(keysToRemove.Keys); // When we know it's the full set, remove what is left
                 }

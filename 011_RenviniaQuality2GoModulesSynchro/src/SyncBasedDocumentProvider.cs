@@ -65,8 +65,8 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
             profileService.ConnectFavorites(out var favoritesRefreshed)
-                .Filter(f => f.Type == FavoriteType.Document)
-                .Transform(f => f.Id)
+                .Filter(f => f.type == FavoriteType.Document)
+                .Transform(f => f.id)
                 .ChangeKey(id => id)
                 .PopulateInto(_favorites)
                 .DisposeWith(Disposables);
@@ -444,7 +444,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                         // The document might still be referenced from another row, if it's synced in another way
                         if (!syncedDueToOther.ContainsKey(toRemove))
                         {
-                            syncReason |= SyncReason.DelinkFromDatabase;
+                            syncReason |= SyncReason.DataRemoved;
 
                             // This delete is not awaited, so the next statement may start before
                             // it finishes within the same transaction.
@@ -464,7 +464,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                             // Only a document that no other relation already syncs triggers a new
                             // link. Adding a second reason for an already-synced document needs no
                             // sync.
-                            syncReason |= SyncReason.LinkToDatabase;
+                            syncReason |= SyncReason.DataMissing;
                         }
 
                         var cv = new ContentValues();
@@ -544,10 +544,10 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                         foreach (var toRemove in toRemoves)
                         {
                             // The documentrelation row is always removed. The document row itself
-                            // is left for the sync to clean up via DelinkFromDatabase.
+                            // is left for the sync to clean up via DataRemoved.
                             if (!syncedDueToOther.ContainsKey(toRemove))
                             {
-                                syncReason |= SyncReason.DelinkFromDatabase;
+                                syncReason |= SyncReason.DataRemoved;
                             }
 
                             await Database.Delete(
@@ -562,7 +562,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                         {
                             if (!syncedDueToOther.ContainsKey(toAdd))
                             {
-                                syncReason |= SyncReason.LinkToDatabase;
+                                syncReason |= SyncReason.DataMissing;
                             }
 
                             var cv = new ContentValues();
@@ -587,22 +587,22 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         }
 
         /// <summary>
-        /// The second level takes priority over the first. Both blank or whitespace means Local.
+        /// The second level takes priority over the first. Both blank or whitespace means Region.
         /// This mirrors GetPublisherId.
         /// </summary>
         internal PublisherLevel GetPublisherLevel(string publisherLevel1, string publisherLevel2)
         {
             if (!string.IsNullOrWhiteSpace(publisherLevel2))
             {
-                return PublisherLevel.All;
+                return PublisherLevel.Department;
             }
 
             if (!string.IsNullOrWhiteSpace(publisherLevel1))
             {
-                return PublisherLevel.National;
+                return PublisherLevel.Hospital;
             }
 
-            return PublisherLevel.Local;
+            return PublisherLevel.Region;
         }
 
         private async Task<int> CountSyncedDocumentsAsync(Query query)
@@ -1103,7 +1103,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                     });
                 }
 
-                if (queryRequest.Reason == QueryRequestReason.SearchChanged)
+                if (queryRequest.Reason == QueryRequestReason.InitialPage)
                 {
                     editor.RemoveKeys(ids.Keys);
                 }

@@ -21,6 +21,12 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
     {
         private readonly ISubject<Unit> _organizationsBeingSyncedChanged = new Subject<Unit>();
 
+        /// <summary>The value the orglevel sync flags and isregional hold for true (removed syncs are 2).</summary>
+        private static class Boolean
+        {
+            public const int True = 1;
+        }
+
         public SyncBasedOrganizationProvider(SqliteDatabase database, ISyncCoordinator syncCoordinator) : base(
             database, syncCoordinator)
         {
@@ -103,13 +109,13 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             string syncColumn;
             switch (syncType)
             {
-                case OrganizationSyncType.Validation:
+                case OrganizationSyncType.ValidFor:
                     syncColumn = "valsync";
                     break;
-                case OrganizationSyncType.Publication:
+                case OrganizationSyncType.PublishedBy:
                     syncColumn = "pubsync";
                     break;
-                case OrganizationSyncType.CollectionPublication:
+                case OrganizationSyncType.CollectionsPublishedBy:
                     syncColumn = "collectionspubsync";
                     break;
                 // Only the three known sync types map to a column; anything else is rejected
@@ -149,19 +155,19 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             string syncColumn;
             switch (syncType)
             {
-                case OrganizationSyncType.Validation:
+                case OrganizationSyncType.ValidFor:
                     syncColumn = "valsync";
                     break;
-                case OrganizationSyncType.Publication:
+                case OrganizationSyncType.PublishedBy:
                     syncColumn = "pubsync";
                     break;
-                case OrganizationSyncType.CollectionPublication:
+                case OrganizationSyncType.CollectionsPublishedBy:
                     syncColumn = "collectionspubsync";
                     break;
                 default: throw new ArgumentOutOfRangeException(nameof(syncType));
             }
 
-            var syncReason = SyncReason.NoOp;
+            var syncReason = SyncReason.None;
 
             // The read, diff and both updates share one transaction so the stored set moves from
             // old to new as a unit; syncReason is set inside and read only after the await
@@ -195,9 +201,9 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 if (toRemove.Any())
                 {
                     // remove
-                    syncReason |= SyncReason.CleanupRequired;
+                    syncReason |= SyncReason.DataRemoved;
                     // Removed ids are written as 2, not as the false value, so they still differ
-                    // from rows never selected; CleanupRequired asks the next sync to act on them.
+                    // from rows never selected; DataRemoved asks the next sync to act on them.
                     var removeList = string.Join(", ", toRemove.Select(id => $"'{id}'"));
 
                     await Database
@@ -210,7 +216,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 if (toAdd.Any())
                 {
                     // add
-                    syncReason |= SyncReason.DatabaseOutdated;
+                    syncReason |= SyncReason.DataMissing;
                     var addList = string.Join(", ", toAdd.Select(id => $"'{id}'"));
 
                     await Database
@@ -220,7 +226,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             })).ConfigureAwait(false);
 
             // re-trigger sync if needed
-            if (syncReason != SyncReason.NoOp)
+            if (syncReason != SyncReason.None)
             {
                 // Fired before the sync request so every connected view re-queries at once and
                 // shows the new selection without waiting for the sync to finish.
@@ -371,11 +377,11 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             {
                 switch (syncType)
                 {
-                    case OrganizationSyncType.Validation:
+                    case OrganizationSyncType.ValidFor:
                         return _isValidForSynced;
-                    case OrganizationSyncType.Publication:
+                    case OrganizationSyncType.PublishedBy:
                         return _isPublishedBySynced;
-                    case OrganizationSyncType.CollectionPublication:
+                    case OrganizationSyncType.CollectionsPublishedBy:
                         return _isCollectionsPublishedBySynced;
                     default:
                         // Mirrors the provider's column mapping; a new sync type must be added in

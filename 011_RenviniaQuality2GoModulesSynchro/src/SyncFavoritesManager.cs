@@ -95,7 +95,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             // change set ends up present.
             await _documentProvider.UpdateSyncedDocumentsAsync(sd => sd
                     .Except(documentsToRemove)
-                    .Concat(documentsToAdd))
+                    .Concat(documentsToAdd), DataModel.DocumentRelation.RELATION_TYPE_SELF)
                 .ConfigureAwait(false);
 
             await _collectionProvider.UpdateFavoriteCollectionsAsync(sc => sc

@@ -15,7 +15,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 {
     /// <summary>
     /// Follows the user's organizational affiliations and keeps the synced organization set equal
-    /// to them for the Training, Product and Authorization sync types, never while a sync started
+    /// to them for the ValidFor, PublishedBy and CollectionsPublishedBy sync types, never while a sync started
     /// through the coordinator is running.
     /// </summary>
     internal class SyncOrganizationalAffiliationsManager : IDisposable
@@ -109,21 +109,21 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                                                           currentlySynced => currentlySynced.Except(_previousAffiliations)
                                                                                             .Concat(
                                                                                                  currentAffiliations),
-                                                          OrganizationSyncType.Training)
+                                                          OrganizationSyncType.ValidFor)
                                                .ConfigureAwait(false);
 
                     await _organizationProvider.UpdateSyncedOrganizationsAsync(
                                                           currentlySynced => currentlySynced.Except(_previousAffiliations)
                                                                                             .Concat(
                                                                                                  currentAffiliations),
-                                                          OrganizationSyncType.Product)
+                                                          OrganizationSyncType.PublishedBy)
                                                .ConfigureAwait(false);
 
                     await _organizationProvider.UpdateSyncedOrganizationsAsync(
                                                           currentlySynced => currentlySynced.Except(_previousAffiliations)
                                                                                             .Concat(
                                                                                                  currentAffiliations),
-                                                          OrganizationSyncType.Authorization)
+                                                          OrganizationSyncType.CollectionsPublishedBy)
                                                .ConfigureAwait(false);
 
                     // Set only after all three sync types are updated, so a failure partway leaves

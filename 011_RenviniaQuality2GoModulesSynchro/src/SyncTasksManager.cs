@@ -84,7 +84,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
             await _documentProvider
                  .UpdateSyncedDocumentsAsync(
                       sd => sd.Except(documentsToRemove).Concat(documentsToAdd),
-                      DocumentSyncType.Training | DocumentSyncType.Product | DocumentSyncType.Authorization).ConfigureAwait(false);
+                      DataModel.DocumentRelation.RELATION_TYPE_TASK).ConfigureAwait(false);
         }
     }
 }

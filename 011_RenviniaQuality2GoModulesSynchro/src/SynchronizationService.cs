@@ -140,14 +140,14 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                                 try
                                 {
                                     // Rethrows the sync's exception wrapped in an
-                                    // AggregateException, which is reported as a network failure.
+                                    // AggregateException, which is reported as an unknown failure.
                                     t.Wait();
                                     _logger.Information("Synchronization completed successfully.");
                                 }
                                 catch (Exception ex)
                                 {
                                     _logger.Error(ex, "Exception synchronizing.");
-                                    progressReporter.OnFailure(FailureReason.NetworkError, $"Error synchronizing.");
+                                    progressReporter.OnFailure(FailureReason.Unknown, $"Error synchronizing.");
                                 }
 
                                 // Completion is reported after success or failure, so every

@@ -80,7 +80,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         private readonly IUrlProvider _urlProvider;
         private readonly IAppSetupAccessor _appSetupAccessor;
 
-        Resources res;
+        System.Resources res;
         /// <summary>
         /// Static, so a cancel request is shared by every instance. Only OnCreate clears it, so
         /// once set, later syncs stop at the first check until OnCreate runs again.
@@ -165,7 +165,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
             _logger.Debug("message received");
             try {
-                res = Resources.GetInstance();
+                res = System.Resources.GetInstance();
                 // The type is fixed to SYNC_TYPE_ALL, so the scheduled-only network checks and the
                 // org-only branches below never run.
                 var type = SYNC_TYPE_ALL;
@@ -1527,7 +1527,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         async Task<IReadOnlyList<DocumentRequestSource>> GetDocumentRequestSourcesFromRelationType(int relationType, SqliteTransaction transaction=null)
         {
             var documentsToSync = await _dataProvider
-                .Query(new Uri(DataProvider.ContentDocumentRelationUri), new[] { "docid", "dbfilepath" }, "reltype=" + relationType, null, null, async r => {
+                .Query<DocumentRequestSource, IReadOnlyList<DocumentRequestSource>>(new Uri(DataProvider.ContentDocumentRelationUri), new[] { "docid", "dbfilepath" }, "reltype=" + relationType, null, null, async r => {
                     var documentId = r.GetString(0);
                     var columnDbFilePath = r.GetString(1);
 
@@ -1548,7 +1548,10 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         {
             try
             { 
-                
+                // A bare file name lands in the app data folder, next to the database.
+                var path = global::System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), filename);
+                var bytes = await _httpClient.GetByteArrayAsync(url).ConfigureAwait(false);
+                await global::System.IO.File.WriteAllBytesAsync(path, bytes).ConfigureAwait(false);
             }
             catch (Exception e)
             {
@@ -1583,7 +1586,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                     PROGRESS_STATUS_FAILED => ProgressStatus.Failed,
                     PROGRESS_STATUS_FAILED_LOGIN => ProgressStatus.Failed,
                     PROGRESS_STATUS_RUNNING => ProgressStatus.Running,
-                    _ => ProgressStatus.NeverSynced
+                    _ => ProgressStatus.Unknown
                 };
             }
             
@@ -1592,7 +1595,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 return status switch
                 {
                     PROGRESS_STATUS_FAILED => FailureReason.Unknown,
-                    PROGRESS_STATUS_FAILED_LOGIN => FailureReason.LoginFailed,
+                    PROGRESS_STATUS_FAILED_LOGIN => FailureReason.Login,
                     _ => FailureReason.None
                 };
             }

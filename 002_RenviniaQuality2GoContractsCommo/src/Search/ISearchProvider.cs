@@ -32,10 +32,10 @@ namespace Renvinia.Quality2Go.Contracts.Common.Search
             [CanBeNull] IObservable<IChangeSet<Facet>> supportedFacetsObservable = null);
 
         /// <summary>
-        /// Runs paged searches; each tuple is a query plus its page number and page size.
+        /// Runs paged searches; each tuple is a query plus how many results to skip and to take.
         /// </summary>
         IObservable<IPagedChangeSet<INode, string>> ConnectSearcher(
-            IObservable<(Query queryNodes, int page, int pageSize)> query,
+            IObservable<(Query query, int skip, int take)> query,
             out IObservable<bool> isSearching,
             out IObservable<int> totalResultCount, [CanBeNull] Func<INode, INode> transformer = null);
     }

@@ -1,6 +1,6 @@
 using Renvinia.Quality2Go.Common;
-using Renvinia.Quality2Go.MobileApp.Pages;
-using Renvinia.Quality2Go.MobileApp.Pages.Settings;
+using Renvinia.Quality2Go.MobileApp.Views;
+using Renvinia.Quality2Go.MobileApp.Views.Settings;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;

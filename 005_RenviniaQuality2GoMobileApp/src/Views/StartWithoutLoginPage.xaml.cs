@@ -16,12 +16,6 @@ namespace Renvinia.Quality2Go.MobileApp.Views
     {
         private readonly CompositeDisposable _disposables = new CompositeDisposable();
 
-        public StartWithoutLoginPage(
-        )
-        {
-            InitializeComponent();
-        }
-
         protected override void OnAppearing()
         {
             // Publish shares one WhenAnyValue subscription between the Zip and its Skip(1) branch,

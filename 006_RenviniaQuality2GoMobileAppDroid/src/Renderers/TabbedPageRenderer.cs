@@ -8,6 +8,7 @@ using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Platform.Android.AppCompat;
 using TabbedPageRenderer = Xamarin.Forms.Platform.Android.AppCompat.TabbedPageRenderer;
 using View = Android.Views.View;
+using RelativeLayout = Android.Widget.RelativeLayout;
 
 namespace Renvinia.Quality2Go.MobileApp.Droid.Renderers
 {

@@ -266,8 +266,8 @@ namespace Renvinia.Quality2Go.Modules.Common.Search
         // skip/take is treated as paging, so callers must create a new Query object to restart a
         // search.
         var reason = ReferenceEquals(previousQuery, currentQuery)
-          ? QueryRequestReason.Paging
-          : QueryRequestReason.NewQuery;
+          ? QueryRequestReason.NextPage
+          : QueryRequestReason.InitialPage;
         previousQuery = currentQuery;
 
         return new QueryRequest(reason, currentQuery, skip, take, totalResultCounter);

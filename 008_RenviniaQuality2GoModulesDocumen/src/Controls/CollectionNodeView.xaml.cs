@@ -2,7 +2,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Renvinia.Quality2Go.Common.Xamarin;
 using Renvinia.Quality2Go.Contracts.Documents;
 using Renvinia.Quality2Go.Contracts.Profile;
 using Renvinia.Quality2Go.Modules.Documents.ViewModels;

@@ -124,14 +124,14 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             // document tasks.
             _showFavoriteButton =
                 task
-                    .Select(t => t == null || t.Type == TaskType.Document)
+                    .Select(t => t == null || t.Type == TaskType.SignForDocument)
                     .ToPropertyWithDisposer(this, nameof(ShowFavoriteButton));
 
             // DocumentInfoFields is read when each document arrives rather than combined in. This
             // is safe here because the document stream itself restarts whenever the field list
             // changes.
             _documentInfo = document
-                .Select(d => GetDocumentInfo(localizer, d, DocumentInfoFields).ToImmutableList())
+                .Select(d => (IReadOnlyCollection<KeyValuePair<string, string>>)GetDocumentInfo(localizer, d, DocumentInfoFields).ToImmutableList())
                 .ToPropertyWithDisposer(this, nameof(DocumentInfo));
 
             // Null documents are dropped, so Document keeps showing the last loaded document after
@@ -144,7 +144,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             // false.
             _showPrivateNotesButton = new[]
                 {
-                    task.Select(t => t == null || t.Type == TaskType.Document),
+                    task.Select(t => t == null || t.Type == TaskType.SignForDocument),
                     Observable.Concat(
                         Observable.FromAsync(() => appSetupAccessor.UsePrivateNotes),
                         appSetupAccessor

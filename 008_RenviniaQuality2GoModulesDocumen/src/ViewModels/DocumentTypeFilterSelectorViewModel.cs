@@ -81,7 +81,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                 // current state at once rather than waiting for the first change.
                 _isSelected = _owner.WhenAnyValue(vm => vm.SelectedDocumentTypes)
                     .SelectMany(s =>
-                        ObserveCollectionChanges(s)
+                        s.ObserveCollectionChanges()
                             .ToUnit()
                             .Prepend(Unit.Default)
                             .Select(_ => s.Contains(_value)))

@@ -44,7 +44,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 
             _loginService = loginService ?? throw new ArgumentNullException(nameof(loginService));
 
-            _ = urlProvider
+            urlProvider
                 .GetAsync(BaseEndpoint.Document)
                 .ContinueWith(t => BaseUrl = t.Result)
                 .LogErrorsAndSilence(Logger, "Error getting base URL.");
@@ -226,7 +226,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 
             if (openDeviceBrowser)
             {
-                _ = Launcher.OpenAsync(url).LogErrorsAndSilence(Logger, "Unable to open URI {Uri}.", url);
+                Launcher.OpenAsync(url).LogErrorsAndSilence(Logger, "Unable to open URI {Uri}.", url);
             }
             else
             {

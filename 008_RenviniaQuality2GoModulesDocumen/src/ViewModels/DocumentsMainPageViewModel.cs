@@ -47,7 +47,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                 .Select(l => l.Count > 0).Prepend(false).CombineLatest(this.WhenAnyValue(vm => vm.AreSyncedDocumentsVisible)
                     .Prepend(false),
                     (filteringEnabled, collectionsVisible) => filteringEnabled && collectionsVisible)
-                .ToPropertyWithDisposer(this, vm => vm.ShowFilterButton);
+                .ToPropertyWithDisposer(this, nameof(ShowFilterButton));
 
             // Every search term is limited to documents; the text match is added only for
             // non-blank input, so null, empty or whitespace text searches all documents.
@@ -61,18 +61,18 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 
                     return baseTerm;
                 })
-                .ToPropertyWithDisposer(this, vm => vm.FilterBaseTerm);
+                .ToPropertyWithDisposer(this, nameof(FilterBaseTerm));
 
             // Tracks the builder's term, so a new term from the filter picker flows into the
             // search without resubscribing.
             _additionalTerm = this.WhenAnyValue(vm => vm.FilterBuilder.Term)
-                .ToPropertyWithDisposer(this, vm => vm.AdditionalTerm);
+                .ToPropertyWithDisposer(this, nameof(AdditionalTerm));
 
             // Collections and documents are mutually exclusive views; this is always the negation
             // of AreSyncedDocumentsVisible, which is the single stored flag.
             _areSyncedCollectionsVisible = this.WhenAnyValue(vm => vm.AreSyncedDocumentsVisible)
                 .Select(v => !v)
-                .ToPropertyWithDisposer(this, vm => vm.AreSyncedCollectionsVisible)
+                .ToPropertyWithDisposer(this, nameof(AreSyncedCollectionsVisible))
                 .DisposeWith(this);
 
             EmptyDocumentSearchText = localizer["DocumentsMainPage_EmptyDocumentSearchText"];
@@ -84,13 +84,13 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                 .Select(ls => ls == LoginStatus.None
                     ? localizer["DocumentsMainPage_EmptyDocumentListText_NotLoggedIn"]
                     : localizer["DocumentsMainPage_EmptyDocumentListText_LoggedIn"])
-                .ToPropertyWithDisposer(this, vm => vm.EmptyDocumentListText);
+                .ToPropertyWithDisposer(this, nameof(EmptyDocumentListText));
 
             _emptyCollectionListText = loginService.ConnectLoginStatus()
                 .Select(ls => ls == LoginStatus.None
                     ? localizer["DocumentsMainPage_EmptyCollectionListText_NotLoggedIn"]
                     : localizer["DocumentsMainPage_EmptyCollectionListText_LoggedIn"])
-                .ToPropertyWithDisposer(this, vm => vm.EmptyCollectionListText);
+                .ToPropertyWithDisposer(this, nameof(EmptyCollectionListText));
 
             // Search mode counts only for the visible list, so a list still in search mode behind
             // a hidden tab does not turn it on.
@@ -100,7 +100,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                     (collectionsIsInSearchMode, documentsIsInSearchMode, areSyncedCollectionsVisible, areSyncedDocumentsVisible) =>
                         (collectionsIsInSearchMode && areSyncedCollectionsVisible)
                         || (documentsIsInSearchMode && areSyncedDocumentsVisible))
-                .ToPropertyWithDisposer(this, vm => vm.IsInSearchMode);
+                .ToPropertyWithDisposer(this, nameof(IsInSearchMode));
         }
 
         public Term AdditionalTerm => _additionalTerm.Value;

@@ -44,15 +44,15 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             // HaveAnyDocuments, which is computed from the collection rather than stored.
             searchProvider
                 .ConnectSearcher(
-                    query: new Query(Term.Match(WellKnownFacetNames.EmergencyCategory, null, FacetQueryTermOperator.Exists)),
-                    loadCompleteObservable: out var loadComplete)
+                    query: new Query(Term.Match(WellKnownFacetNames.EmergencyCategory, null, FacetQueryTermOperator.NotEqual)),
+                    isSearching: out var loadComplete)
                 .Filter(node => node is IDocumentRef)
                 .Cast<INode, string, IDocumentRef>(node => (IDocumentRef)node)
                 .Sort(
                     comparer: Comparer<IDocumentRef>.Create((vm1, vm2) =>
                          StringComparer.CurrentCultureIgnoreCase.Compare(
-                            strA: vm1.Title,
-                            strB: vm2.Title)))
+                            x: vm1.Title,
+                            y: vm2.Title)))
                 .BindAndSubscribe(
                     readOnlyObservableCollection: ref _documents,
                     viewModel: this,

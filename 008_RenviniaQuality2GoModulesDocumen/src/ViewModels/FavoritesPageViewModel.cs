@@ -34,7 +34,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
         public Term AdditionalTerm => _additionalTerm.Value;
         public Term BaseTerm { get; }
             = Term.Match(
-                facetName: WellKnownFacetNames.IsFavorite,
+                field: WellKnownFacetNames.IsFavorite,
                 value: true,
                 @operator: FacetQueryTermOperator.Equal)
                 .AndMatch(
@@ -47,7 +47,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
         /// </summary>
         public Term OtherResultsBaseTerm { get; }
             = Term.Match(
-                facetName: WellKnownFacetNames.IsApprovalTask,
+                field: WellKnownFacetNames.IsApprovalTask,
                 value: false);
         public string EmptyCollectionListText => _emptyCollectionListText.Value;
         public string EmptyCollectionSearchText { get; }
@@ -125,7 +125,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 
                     var term = Term
                         .Match(
-                            facetName: WellKnownFacetNames.Type,
+                            field: WellKnownFacetNames.Type,
                             value: ResultType.Collection)
                         .And(baseTerm);
 

@@ -52,7 +52,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                         loading.Dispose();
                 })
                 .SelectMany(f => f.PotentialValues, fv => fv.Value)
-                .Filter(this.WhenAnyValue(vm => vm.SearchText).CreateMatcher<FacetValue>(fv => new[] {fv.DisplayValue, fv.SortingValue}))
+                .Filter(SimpleTextSearchFactory.CreateMatcher<FacetValue>(this.WhenAnyValue(vm => vm.SearchText), fv => new[] {fv.DisplayValue, fv.SortingValue}))
                 .Transform(facetValue => new ItemViewModel(this, facetValue))
                 .DisposeMany()
                 .Sort(SortExpressionComparer<ItemViewModel>.Ascending(v => v.SortingValue), SortOptimisations.ComparesImmutableValuesOnly)

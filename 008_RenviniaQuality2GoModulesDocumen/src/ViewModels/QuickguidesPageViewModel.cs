@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using DynamicData;
 using Renvinia.Quality2Go.Common;
@@ -39,7 +40,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
         {
             // Matches items that have any category value and are not approval tasks;
             // OtherResultsBaseTerm keeps only the approval-task exclusion.
-            BaseTerm = Term.Match(WellKnownFacetNames.QuickguideCategory, null, FacetQueryTermOperator.HaveValue)
+            BaseTerm = Term.Match(WellKnownFacetNames.QuickguideCategory, null, FacetQueryTermOperator.NotEqual)
                            .AndMatch(WellKnownFacetNames.IsApprovalTask, false);
             OtherResultsBaseTerm = Term.Match(WellKnownFacetNames.IsApprovalTask, false);
 
@@ -51,7 +52,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             // Completing this subject is the single signal that ends loading, whichever path
             // reaches it first.
             var isLoading = new Subject<Unit>();
-            ConfigureIsLoading(isLoading);
+            ConfigureIsLoading(isLoading.LastOrDefaultAsync().Select(_ => false));
             searchProvider.ConnectFacets()
                           .Filter(f => f.Name == WellKnownFacetNames.QuickguideCategory, true)
                           .OnItemAdded(f =>

@@ -7,6 +7,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Windows.Input;
+using DynamicData;
 using DynamicData.Binding;
 using Renvinia.Quality2Go.Common;
 using Renvinia.Quality2Go.Common.Helpers;

@@ -98,7 +98,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 
             System.IObservable<bool> b = null;
             _searchProvider
-                .ConnectSearcher(filter, ref b)
+                .ConnectSearcher(filter, out b)
                 .ObserveOn(RxApp.TaskpoolScheduler)
                 .Cast(n => (ICollection)n)
                 .Transform(c => new SyncCollectionViewModel(c, _syncedCollections))

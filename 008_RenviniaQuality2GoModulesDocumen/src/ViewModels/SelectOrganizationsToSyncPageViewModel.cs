@@ -174,8 +174,8 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 					// FirstAsync keeps only the first tree change set, so later provider updates
 					// do not reshuffle the list while the user is picking.
 					connection = _organizationProvider
-						.ConnectAllOrganizations(ref initialLoad)
-						.Filter(o => OrganizationSyncType is not OrganizationSyncType.Functional || !o.IsRegion)
+						.ConnectAllOrganizations(out initialLoad)
+						.Filter(o => OrganizationSyncType is not Contracts.Documents.OrganizationSyncType.ValidFor || !o.IsRegion)
 						.ObserveOn(RxApp.TaskpoolScheduler)
 						.TransformToTree(o => o.ParentId)
 						.Sort(

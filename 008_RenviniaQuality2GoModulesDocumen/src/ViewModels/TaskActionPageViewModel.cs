@@ -89,16 +89,16 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
       _documentTitle = this.WhenAnyValue<TaskActionPageViewModel, IDocument>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, IDocument>>) (x => x.Document)).Where(d => d != null).Select(d => d.Title).ToProperty<TaskActionPageViewModel, string>(this, "DocumentTitle");
       // The comment box is shown only when rejecting an approval task. It stays hidden while
       // TaskModel is still null.
-      _showCommentField = this.WhenAnyValue<TaskActionPageViewModel, ITask, TaskActionType>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
+      _showCommentField = this.WhenAnyValue((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
       {
         task = task,
         actionType = actionType
       }).Select(t =>
       {
         ITask task = t.task;
-        return task != null && task.Type == TaskType.Approval && t.actionType == TaskActionType.Reject;
+        return task != null && task.Type == TaskType.ApproveDocument && t.actionType == TaskActionType.Reject;
       }).ToProperty<TaskActionPageViewModel, bool>(this, "ShowCommentField");
-      _titleText = this.WhenAnyValue<TaskActionPageViewModel, ITask, TaskActionType>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
+      _titleText = this.WhenAnyValue((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
       {
         task = task,
         actionType = actionType
@@ -133,7 +133,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             return "";
         }
       }).ToProperty<TaskActionPageViewModel, string>(this, "SubTitleText");
-      _actionButtonText = this.WhenAnyValue<TaskActionPageViewModel, ITask, TaskActionType>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
+      _actionButtonText = this.WhenAnyValue((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
       {
         task = task,
         actionType = actionType

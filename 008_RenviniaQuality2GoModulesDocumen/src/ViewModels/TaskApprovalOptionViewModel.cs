@@ -71,13 +71,13 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
           {
             // Approval tasks offer both approve and reject. The approve label depends on the
             // approval level.
-            case TaskType.Approval:
+            case TaskType.ApproveDocument:
               ApproveButtonText = GetApprovalButtonText(task.ApproveCode);
               ShowApproveButton = true;
               ShowRejectButton = true;
               ShowSignButton = false;
               return;
-            case TaskType.Receipt:
+            case TaskType.SignForDocument:
               ShowApproveButton = false;
               ShowRejectButton = false;
               ShowSignButton = true;

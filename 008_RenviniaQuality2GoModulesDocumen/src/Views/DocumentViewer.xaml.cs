@@ -14,7 +14,6 @@ using Prism.Ioc;
 
 namespace Renvinia.Quality2Go.Modules.Documents.Views
 {
-    [XamlFilePath("Views/DocumentViewer.xaml")]
     public partial class DocumentViewer : ContentViewWithViewModel<DocumentViewerViewModel>
     {
         public static readonly BindableProperty DocumentIdProperty = BindableProperty.Create(nameof(DocumentId), typeof(string), typeof(DocumentViewer), null, BindingMode.TwoWay);
@@ -106,7 +105,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.Views
                                 if (elems.length > 0)
                                     elems[0].scrollIntoView();
                             }}";
-                            _ = wv.Eval(script);
+                            wv.Eval(script);
                         }
                         else
                             wv.Source = url;

@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Renvinia.Quality2Go.Modules.Documents.Views
 {
-	[XamlFilePath("Views/EmergenciesPage.xaml")]
     public partial class EmergenciesPage : PageBase<EmergenciesPageViewModel>
     {
         /// <summary>

@@ -1,6 +1,5 @@
 using Renvinia.Quality2Go.Common;
 using Renvinia.Quality2Go.Contracts.Common.Search;
-using Renvinia.Quality2Go.Contracts.Common.Search.Filter;
 using Renvinia.Quality2Go.Modules.Documents.Controls;
 using Renvinia.Quality2Go.Modules.Documents.ViewModels;
 using Prism.Services.Dialogs;
@@ -10,15 +9,9 @@ using Xamarin.Forms.Xaml;
 
 namespace Renvinia.Quality2Go.Modules.Documents.Views
 {
-    [XamlFilePath("Views/FilterPage.xaml")]
     public partial class FilterPage : PageBase<FilterPageViewModel>
     {
         #region Private Methods
-
-        private void __InitComponentRuntime()
-        {
-            LoadFromXaml(this, typeof(FilterPage));
-        }
 
         /// <summary>
         /// Paths use nameof, so renaming a view-model member breaks the build instead of leaving a
@@ -62,12 +55,16 @@ namespace Renvinia.Quality2Go.Modules.Documents.Views
                 Children = { onlyFavoritesSwitch }
             };
             onlyFavoritesSection.SetBinding(IsVisibleProperty, nameof(FilterPageViewModel.ShowFilterOnlyFavorites));
+            var onlyFavoritesTap = new TapGestureRecognizer();
+            onlyFavoritesTap.Tapped += OnlyFavoritesTapGestureRecognizer_OnTapped;
+            onlyFavoritesSection.GestureRecognizers.Add(onlyFavoritesTap);
 
             var filterItemsLayout = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal
             };
             filterItemsLayout.SetBinding(BindableLayout.ItemsSourceProperty, nameof(FilterPageViewModel.FilterItems));
+            BindableLayout.SetItemTemplate(filterItemsLayout, FilterItemTemplate);
 
             var commitButton = new Button();
             commitButton.SetBinding(Button.CommandProperty, nameof(FilterPageViewModel.CommitFilter));

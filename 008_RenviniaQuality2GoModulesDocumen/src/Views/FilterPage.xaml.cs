@@ -11,6 +11,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.Views
         public FilterPage()
         {
             InitializeComponent();
+            BuildContent();
         }
 
         protected override bool OnBackButtonPressed()

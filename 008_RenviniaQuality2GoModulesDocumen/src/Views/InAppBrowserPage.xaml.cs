@@ -12,7 +12,6 @@ using ILogger = Serilog.ILogger;
 
 namespace Renvinia.Quality2Go.Modules.Documents.Views
 {
-    [XamlFilePath("Views/InAppBrowserPage.xaml")]
     public partial class InAppBrowserPage : PageBase<InAppBrowserPageViewModel>
     {
         #region Overrides

@@ -1,7 +1,6 @@
 using System;
 using System.Reactive.Linq;
 using Renvinia.Quality2Go.Common.Controls;
-using Renvinia.Quality2Go.Common.Implementation;
 using Renvinia.Quality2Go.Modules.Documents.ViewModels;
 using ReactiveUI;
 using ReactiveUI.XamForms;

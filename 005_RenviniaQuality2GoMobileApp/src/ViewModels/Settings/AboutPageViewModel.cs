@@ -1,7 +1,7 @@
 using System;
 using Renvinia.Quality2Go.Common;
 using Renvinia.Quality2Go.Common.Localization;
-using Renvinia.Quality2Go.MobileApp.Pages;
+using Renvinia.Quality2Go.MobileApp.Views;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;

@@ -7,7 +7,7 @@ using Renvinia.Quality2Go.Common.Helpers;
 using Renvinia.Quality2Go.Common.Localization;
 using Renvinia.Quality2Go.Contracts.Common;
 using Renvinia.Quality2Go.Contracts.Documents;
-using Renvinia.Quality2Go.MobileApp.Pages;
+using Renvinia.Quality2Go.MobileApp.Views;
 using Renvinia.Quality2Go.Modules.Documents.Helpers;
 using Prism.Navigation;
 using ReactiveUI;

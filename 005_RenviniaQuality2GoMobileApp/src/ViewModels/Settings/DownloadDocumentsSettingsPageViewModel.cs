@@ -10,7 +10,7 @@ using Renvinia.Quality2Go.Common;
 using Renvinia.Quality2Go.Common.Helpers;
 using Renvinia.Quality2Go.Common.Localization;
 using Renvinia.Quality2Go.Contracts.Documents;
-using Renvinia.Quality2Go.MobileApp.Pages;
+using Renvinia.Quality2Go.MobileApp.Views;
 using Renvinia.Quality2Go.MobileApp.Resources;
 using Prism.Navigation;
 using ReactiveUI;

@@ -1,5 +1,5 @@
 using Renvinia.Quality2Go.Common;
-using Renvinia.Quality2Go.MobileApp.Pages;
+using Renvinia.Quality2Go.MobileApp.Views;
 using Prism.Navigation;
 using ReactiveUI;
 using Serilog;

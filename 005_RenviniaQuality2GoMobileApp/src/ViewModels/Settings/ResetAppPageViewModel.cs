@@ -3,7 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Renvinia.Quality2Go.Common;
-using Renvinia.Quality2Go.MobileApp.Pages;
+using Renvinia.Quality2Go.MobileApp.Views;
 using Prism.Navigation;
 using System.Reactive.Linq;
 using System.Windows.Input;

@@ -12,6 +12,9 @@ namespace Renvinia.Quality2Go.Modules.Login
         {
         }
 
+        public override void RegisterTypes(IContainerRegistry containerRegistry) =>
+            containerRegistry.RegisterSingleton<ILoginService, CookieBasedLoginService>();
+
         /// <summary>
         /// Tries to sign in once at startup using any stored credential; with none stored this only
         /// sets the status to None.
