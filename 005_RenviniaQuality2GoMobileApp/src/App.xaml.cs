@@ -97,10 +97,10 @@ namespace Renvinia.Quality2Go.MobileApp
         {
             InitializeComponent();
 
-            // Each page that a coordinator is registered for gets one as it joins the app.
-            DescendantAdded += (_, e) =>
+            // Each page that a coordinator is registered for gets one when it first appears.
+            PageAppearing += (_, appearingPage) =>
             {
-                if (e.Element is ICoordinatedPage { Coordinator: null } page)
+                if (appearingPage is ICoordinatedPage { Coordinator: null } page)
                 {
                     page.Coordinator = Container.Resolve<ICoordinatorResolver>().TryResolveCoordinatorFor(page);
                 }

@@ -30,6 +30,9 @@ namespace Renvinia.Quality2Go.Modules.Common
             CategoryIconExtension.GraphicsProvider = containerProvider.Resolve<IGraphicsProvider>();
             TranslateExtension.Localizer = containerProvider.Resolve<ILocalizer>();
 
+            // Started before the first page asks for a text; it holds the texts stored on disc.
+            await containerProvider.Resolve<SyncingLocalizationSource>().StartAsync().ConfigureAwait(false);
+
             // Initialize environment manager
             var appEnv = containerProvider.GetContainer().Resolve<AppEnvironment?>(IfUnresolved.ReturnDefaultIfNotRegistered);
 

@@ -26,6 +26,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
         {
             // The profile service starts first, as the persisters and syncers after it read from
             // it or subscribe to it.
+            Views.FavoriteButton.ProfileService = containerProvider.Resolve<IProfileService>();
             containerProvider.Resolve<DefaultProfileService>().Start();
             await containerProvider.Resolve<PersistingFavoritesSyncer>().StartAsync().ConfigureAwait(false);
             await containerProvider.Resolve<PersistingTasksSyncer>().StartAsync().ConfigureAwait(false);

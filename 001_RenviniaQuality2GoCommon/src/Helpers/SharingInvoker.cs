@@ -43,7 +43,7 @@ namespace Renvinia.Quality2Go.Common.Helpers
                     }
                     // Only the first caller's token reaches func, so that caller's cancellation
                     // affects everyone sharing the task.
-                    _sharedPerformLoginTask = _func(cancellationToken);
+                    var task = _sharedPerformLoginTask = _func(cancellationToken);
                     _sharedPerformLoginTask.ContinueWith(t =>
                     {
                         // Clearing the field once the call ends lets the next caller start a fresh
@@ -54,7 +54,9 @@ namespace Renvinia.Quality2Go.Common.Helpers
                             return t.Result;
                         }
                     }, TaskContinuationOptions.ExecuteSynchronously);
-                    return _sharedPerformLoginTask;
+                    // A call that completes at once has already cleared the field, so the local is
+                    // returned.
+                    return task;
                 }
             }
         }

@@ -88,7 +88,7 @@ namespace Renvinia.Quality2Go.MobileApp.Coordinators
 
             // delay the sync request on startup
             Task.Delay(TimeSpan.FromSeconds(15))
-                .ContinueWith(_ => _syncCoordinator.RequestSync(SyncReason.AppOpened));
+                .ContinueWith(_ => _syncCoordinator.RequestSync(SyncReason.Startup));
         }
 
         // no ui to deal with

@@ -8,6 +8,7 @@ using Renvinia.Quality2Go.Contracts.Documents;
 using Renvinia.Quality2Go.Contracts.Profile;
 using Renvinia.Quality2Go.MobileApp.ViewModels;
 using Renvinia.Quality2Go.MobileApp.Views;
+using Renvinia.Quality2Go.MobileApp.Views.Settings;
 using Prism.Navigation;
 using Serilog;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
+using DynamicData;
 using DynamicData.Binding;
 using Renvinia.Quality2Go.Common;
 using Renvinia.Quality2Go.Common.Helpers;

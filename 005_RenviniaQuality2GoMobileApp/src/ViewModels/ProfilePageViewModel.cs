@@ -223,7 +223,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
                 // keeps a failed request from faulting the command.
                 StartingSync = true;
 
-                return syncCoordinator.RequestSyncAsync(SyncReason.User)
+                return syncCoordinator.RequestSyncAsync(SyncReason.Manual)
                     .ContinueSilenced();
             });
 

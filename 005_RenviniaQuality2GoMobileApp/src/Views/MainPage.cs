@@ -14,7 +14,7 @@ namespace Renvinia.Quality2Go.MobileApp.Views
     {
         public MainPage(ILogger logger, IContainer container, IModuleManager moduleManager) : base(logger, container, moduleManager)
         {
-            SetBinding(TabsProperty, nameof(MainPageViewModel.Tabs));
+            SetBinding(TabsProperty, new Binding(nameof(MainPageViewModel.Tabs)));
             NavigationPage.SetTitleView(this, new NavigationBar());
         }
     }

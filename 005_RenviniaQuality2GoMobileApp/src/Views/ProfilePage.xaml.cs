@@ -22,7 +22,7 @@ namespace Renvinia.Quality2Go.MobileApp.Views
 
             // Idle is filtered out, so only Starting, Running and Stopped change the spin.
             ViewModel.WhenAnyValue(vm => vm.IsSyncing)
-                .Where(v => v != ProfilePageViewModel.SyncingStatus.Idle)
+                .Where(v => v != ProfilePageViewModel.SyncingStatus.None)
                 .Subscribe((status) =>
                 {
                     // The animation starts before the switch, so a first Stopped status still runs

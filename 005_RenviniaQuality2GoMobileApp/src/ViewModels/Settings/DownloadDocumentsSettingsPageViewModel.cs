@@ -48,8 +48,8 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels.Settings
             // used, so the lists live only as long as those subscriptions.
             MenuItems = ImmutableList.ToImmutableList(new[]
             {
-                CreateMenuItem("DownloadDocumentsSettingsPage_MenuItem_ValidFor", organizationProvider.ConnectSyncedOrganizations(OrganizationSyncType.Validity, out var organizationsValidFor).Count(), "SelectOrganizationsToSyncPage", new[] {(nameof(OrganizationSyncType), (object)OrganizationSyncType.Validity)}),
-                CreateMenuItem("DownloadDocumentsSettingsPage_MenuItem_PublishedBy", organizationProvider.ConnectSyncedOrganizations(OrganizationSyncType.Publisher, out var organizationsPublisher).Count(), "SelectOrganizationsToSyncPage", new[] {(nameof(OrganizationSyncType), (object)OrganizationSyncType.Publisher)}),
+                CreateMenuItem("DownloadDocumentsSettingsPage_MenuItem_ValidFor", organizationProvider.ConnectSyncedOrganizations(OrganizationSyncType.ValidFor, out var organizationsValidFor).Count(), "SelectOrganizationsToSyncPage", new[] {(nameof(OrganizationSyncType), (object)OrganizationSyncType.ValidFor)}),
+                CreateMenuItem("DownloadDocumentsSettingsPage_MenuItem_PublishedBy", organizationProvider.ConnectSyncedOrganizations(OrganizationSyncType.PublishedBy, out var organizationsPublisher).Count(), "SelectOrganizationsToSyncPage", new[] {(nameof(OrganizationSyncType), (object)OrganizationSyncType.PublishedBy)}),
                 CreateMenuItem("DownloadDocumentsSettingsPage_MenuItem_Collections", collectionProvider.ConnectSyncedCollections(out var collections).Count(), "SelectCollectionToSyncPage", Array.Empty<(string Name, object Value)>()),
             });
         }

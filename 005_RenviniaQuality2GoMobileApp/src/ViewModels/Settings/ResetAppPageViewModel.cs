@@ -58,7 +58,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels.Settings
             Environment = environmentManager.CurrentEnvironment;
             // The Development environment always starts with the debug menu on, whatever the
             // stored preference says, and that choice is saved back through the setter.
-            ShowDebugMenu = _preferences.ShowDebugMenu() || Environment == AppEnvironment.Development;
+            ShowDebugMenu = _preferences.ShowDebugMenu() || Environment == AppEnvironment.Test;
             // Turning the debug menu on shows the fuller informational version; otherwise the file
             // version is shown.
             _version = this
@@ -69,7 +69,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels.Settings
             // The switch runs on a background thread so erasing data does not block the UI; it
             // uses the environment selected when the command runs.
             PerformReset = ReactiveCommand.CreateFromTask(() =>
-                Task.Run(() => environmentManager.SwitchEnvironmentAsync(environment: Environment, eraseData: true)));
+                Task.Run(() => environmentManager.SwitchEnvironmentAsync(environment: Environment, force: true)));
         }
 
         string GetAssemblyInformationalVersion()

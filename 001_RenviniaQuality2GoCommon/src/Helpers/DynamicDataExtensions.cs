@@ -9,7 +9,7 @@ namespace Renvinia.Quality2Go.Common.Helpers
     /// Binds a change set stream to a collection, calls onNext after each change set and ends with
     /// the view model. Sorted change sets keep their order in the collection.
     /// </summary>
-    public static class BindExtensions
+    public static class DynamicDataExtensions
     {
         public static IDisposable BindAndSubscribe<T, TKey>(this IObservable<ISortedChangeSet<T, TKey>> source,
             ref ReadOnlyObservableCollection<T> readOnlyObservableCollection, ViewModelBase viewModel, Action<IChangeSet<T, TKey>> onNext = null) =>
