@@ -12,6 +12,7 @@
 //   tab <n|title>                choose a bottom tab (choosing the selected one again reselects it)
 //   back                         hardware back (on an open dialog: dismiss it)
 //   wait [ms]                    without ms: until no activity indicator runs (at most 60 s); with ms: sleep that long first
+//   waitfor <text>               until the screen shows <text> (at most 60 s)
 //   work                         run the enqueued background work (WorkManager) and print each result
 //   culture <name>               change the device language (Java.Util.Locale.Default), e.g. culture de-CH
 //   quit                         stop the activity and exit with code 0
@@ -167,6 +168,14 @@ namespace Android.Runner
                         Thread.Sleep(ms);
                     else
                         Settle(true);
+                    return null;
+                case "waitfor":
+                    for (var until = DateTime.UtcNow.AddSeconds(60); !FormsPlatformHost.RunOnUiThread(Screen.Build).ToString().Contains(arg, StringComparison.OrdinalIgnoreCase);)
+                    {
+                        if (DateTime.UtcNow > until)
+                            return "not shown within 60 s: " + arg;
+                        Thread.Sleep(200);
+                    }
                     return null;
                 case "work":
                     var results = WorkManager.GetInstance(AndroidHost.Activity).RunEnqueuedWork();

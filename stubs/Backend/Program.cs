@@ -2,7 +2,8 @@
 // URLs the app requests (app setup, login, translations, graphics, organisation, collections, documents,
 // templates, favorites, private notes, tasks), computed from the read-only data/ folder plus a JSON state
 // file of what the app posted. Listens on 127.0.0.1 only: "Urls" in appsettings.json, overridden by
-// --urls or ASPNETCORE_URLS; state folder from setting/env BACKEND_STATE_DIR (default <temp>/q2g-backend-state).
+// --urls or ASPNETCORE_URLS; state folder from setting/env BACKEND_STATE_DIR (default <temp>/q2g-backend-state),
+// data folder from BACKEND_DATA_DIR (default data/ beside the program).
 // Prints one line per request: method, path, status.
 //
 // data/ (read-only; a record counts as changed since a sync's "date" when its file was written later):
@@ -49,7 +50,8 @@ if (urls.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(u => Uri.TryCr
 }
 
 var app = builder.Build();
-var data = new DataFolder(Path.Combine(AppContext.BaseDirectory, "data"));
+var dataDir = builder.Configuration["BACKEND_DATA_DIR"];
+var data = new DataFolder(string.IsNullOrWhiteSpace(dataDir) ? Path.Combine(AppContext.BaseDirectory, "data") : dataDir);
 var stateDir = builder.Configuration["BACKEND_STATE_DIR"];
 var state = new StateFile(string.IsNullOrWhiteSpace(stateDir) ? Path.Combine(Path.GetTempPath(), "q2g-backend-state") : stateDir);
 var sessions = new ConcurrentDictionary<string, string>();
