@@ -2,7 +2,8 @@
 //
 // Run: dotnet run --project stubs/Android.Runner < script.txt   (or type the commands)
 // Each screen: "==== <page type> ====", the bottom tabs (*selected*), the navigation bar (title or title view) and
-// toolbar items, then the page's visible elements in order; the ones a command can use are numbered [n].
+// toolbar items, then the page's visible elements in order (not those a translation moved off the page); the ones a
+// command can use are numbered [n].
 // After each command the runner waits until the UI thread is idle and no web page is loading, then prints the screen.
 // Commands, one a line (empty lines and lines starting with # are skipped; end of input = quit):
 //   tap <n|text>                 press element n, or the first whose text is (else contains) <text>; the touch (down, up)
@@ -18,7 +19,8 @@
 //   quit                         stop the activity and exit with code 0
 // Dialogs (DisplayAlert, DisplayActionSheet) stay open until answered, as on a phone: while one is shown, "tap <n|button text>"
 // presses its button (numbered on their own), "back" dismisses it (alert: false, action sheet: its cancel), and
-// type/toggle/tab are refused. An exception that escapes to the UI thread ends the run with exit code 1, as the app would crash.
+// type/toggle/tab are refused. A picker shows as 'Picker "<title>": <chosen item>'; tapping it opens its items as such a
+// dialog, and "tap <n|item>" chooses one. An exception that escapes to the UI thread ends the run with exit code 1, as the app would crash.
 using System;
 using System.Linq;
 using System.Text;

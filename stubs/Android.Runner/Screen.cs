@@ -144,7 +144,7 @@ namespace Android.Runner
 
         private void Walk(Element element, int indent, bool textShown = false)
         {
-            if (element is VisualElement { IsVisible: false })
+            if (element is VisualElement visual && (!visual.IsVisible || OffScreen(visual)))
                 return;
             if (element is View view && view is not Button && Taps(view).Any())
             {
@@ -174,6 +174,10 @@ namespace Android.Runner
                     var value = (string)input.GetValue(input is SearchBar ? SearchBar.TextProperty : InputView.TextProperty);
                     var shown = input is Entry { IsPassword: true } ? new string('*', value?.Length ?? 0) : value;
                     Add(indent, $"{input.GetType().Name} \"{Placeholder(input)}\": {shown}{Disabled(input)}", new Target(TargetKind.Input, input, () => AndroidHost.Focus(input)));
+                    return;
+                case Picker picker:
+                    Add(indent, $"Picker \"{picker.Title}\": {(picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : "")}{Disabled(picker)}",
+                        new Target(TargetKind.Tap, picker, () => AndroidHost.OpenPicker(picker)));
                     return;
                 case Switch toggle:
                     Add(indent, "Switch: " + (toggle.IsToggled ? "on" : "off") + Disabled(toggle),
@@ -380,6 +384,10 @@ namespace Android.Runner
             null => "(none)",
             _ => source.GetType().Name
         };
+
+        /// <summary>Moved out of the app's area by its translation (a panel waiting off the page).</summary>
+        private static bool OffScreen(VisualElement element) =>
+            Math.Abs(element.TranslationX) >= AndroidHost.ContentBounds.Width || Math.Abs(element.TranslationY) >= AndroidHost.ContentBounds.Height;
 
         private static string Disabled(VisualElement element) => element.IsEnabled ? "" : " (disabled)";
     }

@@ -158,6 +158,13 @@ namespace Android.Host
                 ((IElementController)element).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
         }
 
+        /// <summary>Opens a picker's items as Android's picker dialog does: choosing one selects it, back leaves the selection (UI thread).</summary>
+        public static void OpenPicker(Picker picker) => Open(new HostDialog(picker.Title, null, picker.Items, i =>
+        {
+            if (i >= 0)
+                ((IElementController)picker).SetValueFromRenderer(Picker.SelectedIndexProperty, i);
+        }));
+
         internal static void BeginWork() => Interlocked.Increment(ref _work);
 
         internal static void EndWork() => Interlocked.Decrement(ref _work);
