@@ -144,7 +144,7 @@ namespace Android.Runner
 
         private void Walk(Element element, int indent, bool textShown = false)
         {
-            if (element is VisualElement { IsVisible: false })
+            if (element is VisualElement { IsVisible: false } or VisualElement { Opacity: <= 0 })
                 return;
             if (element is View view && view is not Button && Taps(view).Any())
             {
@@ -286,9 +286,14 @@ namespace Android.Runner
             var links = new List<(string Text, string Href)>();
             foreach (var line in HtmlText(html, links))
                 Add(indent + 1, line);
+            // Relative links resolve against the page's <base href> when it has one, as in a browser.
+            var baseHref = Regex.Match(html ?? "", @"<base\b[^>]*?href\s*=\s*[""']([^""']*)", RegexOptions.IgnoreCase);
+            var baseUri = new Uri(url ?? "about:blank");
+            if (baseHref.Success && Uri.TryCreate(baseUri, WebUtility.HtmlDecode(baseHref.Groups[1].Value), out var pageBase))
+                baseUri = pageBase;
             foreach (var (text, href) in links)
             {
-                var target = Uri.TryCreate(new Uri(url ?? "about:blank"), href, out var absolute) ? absolute.OriginalString : href;
+                var target = Uri.TryCreate(baseUri, href, out var absolute) ? absolute.OriginalString : href;
                 Add(indent + 1, $"link: {text} -> {href}", native == null ? null : new Target(TargetKind.Tap, webView, () => native.ClickLink(target)));
             }
         }

@@ -80,6 +80,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                 // Re-evaluates on a new collection and on each change inside it; Prepend gives the
                 // current state at once rather than waiting for the first change.
                 _isSelected = _owner.WhenAnyValue(vm => vm.SelectedDocumentTypes)
+                    .Where(s => s != null)
                     .SelectMany(s =>
                         s.ObserveCollectionChanges()
                             .ToUnit()

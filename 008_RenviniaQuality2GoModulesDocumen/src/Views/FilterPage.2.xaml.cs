@@ -1,7 +1,11 @@
+using System;
+using DynamicData.Binding;
 using Renvinia.Quality2Go.Common;
+using Renvinia.Quality2Go.Common.Localization;
 using Renvinia.Quality2Go.Contracts.Common.Search;
 using Renvinia.Quality2Go.Modules.Documents.Controls;
 using Renvinia.Quality2Go.Modules.Documents.ViewModels;
+using Prism.Navigation;
 using Prism.Services.Dialogs;
 using ReactiveUI;
 using Xamarin.Forms;
@@ -19,32 +23,38 @@ namespace Renvinia.Quality2Go.Modules.Documents.Views
         /// </summary>
         private void BuildContent()
         {
-            var goBackButton = new Button();
+            var goBackButton = new Button { Text = "<" };
             goBackButton.SetBinding(Button.CommandProperty, nameof(FilterPageViewModel.GoBack));
 
-            var resetFilterButton = new Button();
+            var resetFilterButton = new Button { Text = Translate("FilterPage_ResetButton") };
             resetFilterButton.SetBinding(Button.CommandProperty, nameof(FilterPageViewModel.ResetFilter));
 
             var header = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
-                Children = { goBackButton, resetFilterButton }
+                Children = { goBackButton, new Label { Text = Translate("FilterPage_Title") }, resetFilterButton }
             };
+
+            var documentTypeSelector = new DocumentTypeFilterSelector();
+            documentTypeSelector.SetBinding(DocumentTypeFilterSelector.SelectedDocumentTypesProperty, nameof(FilterPageViewModel.DocumentTypes));
 
             var documentTypesSection = CreateFacetSection(
                 nameof(FilterPageViewModel.ShowFilterDocumentType),
                 nameof(FilterPageViewModel.DocumentTypes),
-                nameof(FilterPageViewModel.DocumentTypesCountVisible));
+                nameof(FilterPageViewModel.DocumentTypesCountVisible),
+                new StackLayout { Children = { new Label { Text = Translate("FilterPage_DocumentTypeFilterTitle") }, documentTypeSelector } });
 
             var publishedByOrganizationsSection = CreateFacetSection(
                 nameof(FilterPageViewModel.ShowFilterPublishedByOrganization),
                 nameof(FilterPageViewModel.PublishedByOrganizations),
-                nameof(FilterPageViewModel.ShowPublishedByOrganizationsCount));
+                nameof(FilterPageViewModel.ShowPublishedByOrganizationsCount),
+                ChooseButton(WellKnownFacetNames.PublishedByOrganization, "FilterPage_PublishedByOrganizationFilterTitle", () => ViewModel.PublishedByOrganizations));
 
             var validForOrganizationsSection = CreateFacetSection(
                 nameof(FilterPageViewModel.ShowFilterValidForOrganization),
                 nameof(FilterPageViewModel.ValidForOrganizations),
-                nameof(FilterPageViewModel.ShowValidForOrganizationsCount));
+                nameof(FilterPageViewModel.ShowValidForOrganizationsCount),
+                ChooseButton(WellKnownFacetNames.ValidForOrganization, "FilterPage_ValidForOrganizationFilterTitle", () => ViewModel.ValidForOrganizations));
 
             var onlyFavoritesSwitch = new Switch();
             // TwoWay makes toggling the switch write back to OnlyFavorites.
@@ -106,10 +116,10 @@ namespace Renvinia.Quality2Go.Modules.Documents.Views
         }
 
         /// <summary>
-        /// Builds one facet from a count label and an item list. The section shows only while the
+        /// Builds one facet from its chooser, a count label and an item list. The section shows only while the
         /// showPath property is true, and all paths resolve against the page's binding context.
         /// </summary>
-        private static View CreateFacetSection(string showPath, string itemsPath, string countVisiblePath)
+        private static View CreateFacetSection(string showPath, string itemsPath, string countVisiblePath, View chooser)
         {
             var countLabel = new Label();
             countLabel.SetBinding(IsVisibleProperty, countVisiblePath);
@@ -126,11 +136,24 @@ namespace Renvinia.Quality2Go.Modules.Documents.Views
 
             var section = new StackLayout
             {
-                Children = { countLabel, itemsLayout }
+                Children = { chooser, countLabel, itemsLayout }
             };
             section.SetBinding(IsVisibleProperty, showPath);
             return section;
         }
+
+        /// <summary>
+        /// Opens the list of the facet's values; the page ticks them in the filter's own collection.
+        /// </summary>
+        private View ChooseButton(string facetName, string titleKey, Func<IObservableCollection<FacetValue>> selected) =>
+            new Button
+            {
+                Text = Translate(titleKey),
+                Command = new Command(() => ViewModel.NavigationService.NavigateAsync("FilterFromListSelectorPage",
+                    ("FacetName", facetName), ("Selected", selected()), ("Subtitle", Translate(titleKey))))
+            };
+
+        private static string Translate(string key) => new TranslateExtension { Text = key }.ProvideValue(null);
 
         #endregion
     }
