@@ -57,7 +57,11 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 .Throttle(UpdateDelay) // throttle changes in the list of favorite items
                 .DoAsync( // call this when the list of favorite items has changed
                     fs => RaiseFavoritesUpdated(fs.ToImmutableList())
-                ).Subscribe()
+                )
+                // A failed handler (e.g. a request refused while sync is prevented) drops that
+                // change only; the list is connected again instead of ending the subscription.
+                .Retry()
+                .Subscribe()
                 .DisposeWith(Disposables);
 
             return Task.CompletedTask;

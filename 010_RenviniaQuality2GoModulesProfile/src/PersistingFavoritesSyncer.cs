@@ -61,12 +61,12 @@ namespace Renvinia.Quality2Go.Modules.Profile
         {
             var firstLoad = new TaskCompletionSource<System.Reactive.Unit>();
 
-            // DistinctUntilChanged runs before the filter here, so a status other than User or
-            // None between two equal statuses lets the same status through again and reloads.
+            // Filtered before DistinctUntilChanged, so a re-login (Processing) in between does not
+            // reload the file over favourites not yet saved.
             _loginService
                 .ConnectLoginStatus()
-                .DistinctUntilChanged()
                 .Where(status => status == LoginStatus.Verified || status == LoginStatus.None)
+                .DistinctUntilChanged()
                 .DoAsync(async status =>
                 {
                     // On logout the user file is removed and the local file is then loaded,

@@ -10,7 +10,8 @@ namespace Renvinia.Quality2Go.Modules.Profile.Views
     public class FavoriteButton : Button
     {
         public static readonly BindableProperty NodeIdProperty =
-            BindableProperty.Create(nameof(NodeId), typeof(string), typeof(FavoriteButton));
+            BindableProperty.Create(nameof(NodeId), typeof(string), typeof(FavoriteButton),
+                propertyChanged: (bindable, _, newValue) => ((FavoriteButton)bindable).FollowFavorite((string)newValue));
 
         public static readonly BindableProperty IsFavoriteProperty =
             BindableProperty.Create(nameof(IsFavorite), typeof(bool), typeof(FavoriteButton), false,
@@ -28,6 +29,8 @@ namespace Renvinia.Quality2Go.Modules.Profile.Views
             Clicked += async (_, _) => await ProfileService.UpdateFavorite(FavoriteType, NodeId, !IsFavorite).ConfigureAwait(true);
         }
 
+        private IDisposable _isFavorite;
+
         public FavoriteType FavoriteType { get; set; }
 
         public string NodeId
@@ -40,6 +43,18 @@ namespace Renvinia.Quality2Go.Modules.Profile.Views
         {
             get => (bool)GetValue(IsFavoriteProperty);
             set => SetValue(IsFavoriteProperty, value);
+        }
+
+        /// <summary>
+        /// Keeps the star in step with the favourites of the profile service, which change after a
+        /// tap or a sync while the bound node stays the same.
+        /// </summary>
+        private void FollowFavorite(string id)
+        {
+            _isFavorite?.Dispose();
+            _isFavorite = id == null
+                ? null
+                : ProfileService.ConnectIsFavorite(FavoriteType, id).Subscribe(isFavorite => Device.BeginInvokeOnMainThread(() => IsFavorite = isFavorite));
         }
     }
 }
