@@ -82,10 +82,10 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
       // Blank or whitespace ids are dropped, and SelectAndSwitch drops the previous document when
       // the id changes. Only DocumentFound results set Document, so other provider results leave
       // the last document in place.
-      _document = this.WhenAnyValue<TaskActionPageViewModel, string>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, string>>) (x => x.DocumentId)).Where(d => !string.IsNullOrWhiteSpace(d)).SelectAndSwitch(d => documentProvider.ConnectToDocument(d, false)).OfType<DocumentFound>().Select(d => d.Document).ToPropertyWithDisposer(this, "Document", null, false);
+      _document = this.WhenAnyValue<TaskActionPageViewModel, string>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, string>>) (x => x.DocumentId)).Where(d => !string.IsNullOrWhiteSpace(d)).SelectAndSwitch(d => documentProvider.ConnectToDocument(d, false)).OfType<DocumentFound>().Select(d => d.Document).ToPropertyWithDisposer(this, "Document", (IDocument)null, false);
       // The task is looked up by the loaded document's Id rather than by DocumentId, so TaskModel
       // stays null until the document has been found.
-      _taskModel = this.WhenAnyValue<TaskActionPageViewModel, IDocument>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, IDocument>>) (x => x.Document)).Where(d => d != null).SelectAndSwitch(d => tasksManager.ConnectTask(d.Id)).ToPropertyWithDisposer(this, "TaskModel", null, false);
+      _taskModel = this.WhenAnyValue<TaskActionPageViewModel, IDocument>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, IDocument>>) (x => x.Document)).Where(d => d != null).SelectAndSwitch(d => tasksManager.ConnectTask(d.Id)).ToPropertyWithDisposer(this, "TaskModel", (ITask)null, false);
       _documentTitle = this.WhenAnyValue<TaskActionPageViewModel, IDocument>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, IDocument>>) (x => x.Document)).Where(d => d != null).Select(d => d.Title).ToProperty<TaskActionPageViewModel, string>(this, "DocumentTitle");
       // The comment box is shown only when rejecting an approval task. It stays hidden while
       // TaskModel is still null.

@@ -3,9 +3,12 @@ using Renvinia.Quality2Go.Common;
 using Renvinia.Quality2Go.Common.Helpers;
 using Renvinia.Quality2Go.Modules.Documents.ViewModels;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace Renvinia.Quality2Go.Modules.Documents.Views
 {
+    // Compiled, as the handlers below need the named elements set before ScrollView.Content is.
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TasksPage : PageBase<TasksPageViewModel>
     {
         public TasksPage()
