@@ -37,12 +37,12 @@ namespace Renvinia.Quality2Go.Tests.Jobs
         {
             using var backend = new Backend();
             var output = new Phone(backend).Run(LoggedIn(
-                "tap Hand hygiene", "tap 8",
+                "tap Hand hygiene", "tap 9",
                 "tap New note", "type 2 Use the pump by the door.", "tap Save note", "wait 500",
                 "tap Procedure", "tap Gloves are in the blue cabinet.", "type 2 Gloves are in the green cabinet.", "tap Save note",
                 "tap Purpose", "tap Use the pump by the door.", "tap Delete note", "wait 700"));
 
-            Assert.Contains("Procedure | Gloves are in the blue cabinet.", Phone.ScreenAfter(output, "tap 8"));
+            Assert.Contains("Procedure | Gloves are in the blue cabinet.", Phone.ScreenAfter(output, "tap 9"));
             Assert.Contains("Purpose | Use the pump by the door.", Phone.ScreenAfter(output, "wait 500"));
             var screen = Phone.ScreenAfter(output, "wait 700");
             Assert.Contains("Procedure | Gloves are in the green cabinet.", screen);
