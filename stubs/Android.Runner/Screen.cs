@@ -144,7 +144,8 @@ namespace Android.Runner
 
         private void Walk(Element element, int indent, bool textShown = false)
         {
-            if (element is VisualElement { IsVisible: false })
+            // A laid-out element of no height or width shows nothing: Android clips children to it.
+            if (element is VisualElement { IsVisible: false } or VisualElement { Height: 0 } or VisualElement { Width: 0 })
                 return;
             if (element is View view && view is not Button && Taps(view).Any())
             {

@@ -121,7 +121,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
 
             _userName = profileService.ConnectUserName()
                 .Select(u => string.IsNullOrWhiteSpace(u) ? localizer["ProfilePage_UserName_NotLoggedIn"] : u)
-                .ToPropertyWithDisposer(this, nameof(UserName), null, false)
+                .ToPropertyWithDisposer<string>(this, nameof(UserName), null, false)
                 .DisposeWith(this);
 
             _organization = profileService.ConnectSearchProfile()
@@ -154,13 +154,13 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
                     }
                 })
                 .Select(n => string.IsNullOrWhiteSpace(n) && loginService.LoginStatus == LoginStatus.None ? localizer["ProfilePage_Organization_NotLoggedIn"] : n)
-                .ToPropertyWithDisposer(this, nameof(Organization), null, false);
+                .ToPropertyWithDisposer<string>(this, nameof(Organization), null, false);
 
             _syncStatus = syncCoordinator.ConnectProgressChanged()
                 .Select(p => p.Status.IsInProgress())
                 .DistinctUntilChanged()
                 .Select(isInProgress => isInProgress ? localizer["ProfilePage_SyncInProgress"] : string.Format(localizer["ProfilePage_LastUpdated"], syncCoordinator.LastSyncTime))
-                .ToPropertyWithDisposer(this, nameof(SyncStatus), null, false)
+                .ToPropertyWithDisposer<string>(this, nameof(SyncStatus), null, false)
                 .DisposeWith(this);
 
             _isSyncing = syncCoordinator.ConnectProgressChanged()

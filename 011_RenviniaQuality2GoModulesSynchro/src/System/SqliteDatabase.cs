@@ -102,7 +102,9 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine.System
 
                 DatabasePath = CreateDatabaseFileName(_databaseIncarnation);
 
-                await InitializeAsync(this).ConfigureAwait(false);
+                // A second instance on the new file builds the schema, as this one's operations wait
+                // on the lock held here.
+                await InitializeAsync(new SqliteDatabase(_logger, DatabasePath)).ConfigureAwait(false);
             }
             finally
             {

@@ -56,7 +56,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels.Settings
             _preferences = preferences ?? throw new ArgumentNullException(nameof(preferences));
 
             Environment = environmentManager.CurrentEnvironment;
-            // The Development environment always starts with the debug menu on, whatever the
+            // The Test environment always starts with the debug menu on, whatever the
             // stored preference says, and that choice is saved back through the setter.
             ShowDebugMenu = _preferences.ShowDebugMenu() || Environment == AppEnvironment.Test;
             // Turning the debug menu on shows the fuller informational version; otherwise the file
