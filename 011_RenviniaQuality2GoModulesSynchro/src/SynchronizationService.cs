@@ -99,8 +99,10 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 _syncEnginePreferences.Clear();
                 await _dataProvider.DeleteAndReinitializeDatabaseAsync().ConfigureAwait(false);
 
-                _switchingEnvironment = false;
                 _logger.Information("Cleared sync database due to environment switch.");
+                // Syncing stays off until every handler is done, so no sync runs against the old
+                // environment's app setup.
+                await environmentSwitching.WhenAllHandlersCompleted().ConfigureAwait(false);
             }
             finally
             {

@@ -42,10 +42,10 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels.Settings
             Apply = ReactiveCommand.CreateFromTask(async () =>
             {
                 using var _ = StartLoading();
-                // Levels are positional (hospital, department, section) and unselected levels stay
-                // null, so choosing only a hospital saves { hospitalId, null, null }. The existing
+                // Levels are positional (hospital, department, section) and unselected levels are
+                // left out, so choosing only a hospital saves { hospitalId }. The existing
                 // profile passed in is ignored and replaced by this single reference.
-                await profileService.UpdateSearchProfile(a => new[] { new OrganizationRef(new[] { SelectedHospital?.Id, SelectedDepartment?.Id, SelectedSection?.Id }) }).ConfigureAwait(true);
+                await profileService.UpdateSearchProfile(a => new[] { new OrganizationRef(new[] { SelectedHospital?.Id, SelectedDepartment?.Id, SelectedSection?.Id }.Where(id => id != null)) }).ConfigureAwait(true);
                 await NavigationService.GoBackAsync().ConfigureAwait(true);
             });
 
