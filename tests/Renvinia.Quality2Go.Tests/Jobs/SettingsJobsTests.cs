@@ -61,7 +61,10 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             Assert.Contains("1.0.1754+f73c51c054", Phone.ScreenAfter(output, "tap Reset app"));
             Assert.StartsWith("> wait 2000\n==== LoginPage ====", Phone.ScreenAfter(output, "wait 2000"));
             Assert.Contains("\"CurrentEnvironment\": \"Test\"", File.ReadAllText(Path.Combine(phone.DataDir, "Preferences.DefaultEnvironmentManager.json")));
-            Assert.DoesNotContain("StartTab", File.ReadAllText(Path.Combine(phone.DataDir, "Preferences.json")));
+            Assert.Equal("{}", File.ReadAllText(Path.Combine(phone.DataDir, "SecureStorage.json")));
+            var preferences = File.ReadAllText(Path.Combine(phone.DataDir, "Preferences.json"));
+            Assert.DoesNotContain("AskedToLoginAtStartup", preferences);
+            Assert.Contains("\"ShowDebugMenu\": \"True\"", preferences);
             using var db = new SqliteConnection($"Data Source={Path.Combine(phone.DataDir, "home", "appdata1.sqlite")}");
             db.Open();
             using var query = new SqliteCommand("SELECT name FROM orglevel WHERE _id = 'NH01'", db);
