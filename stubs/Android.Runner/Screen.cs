@@ -144,7 +144,8 @@ namespace Android.Runner
 
         private void Walk(Element element, int indent, bool textShown = false)
         {
-            if (element is VisualElement visual && (!visual.IsVisible || visual.Opacity <= 0 || OffScreen(visual)))
+            // A laid-out element of no height or width shows nothing: Android clips children to it.
+            if (element is VisualElement visual && (!visual.IsVisible || visual.Opacity <= 0 || visual.Height == 0 || visual.Width == 0 || OffScreen(visual)))
                 return;
             if (element is View view && view is not Button && Taps(view).Any())
             {
