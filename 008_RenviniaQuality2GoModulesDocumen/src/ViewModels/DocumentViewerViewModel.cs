@@ -166,7 +166,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
         [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "Xamarin.")]
         public async Task<string> BrowserNavigationStarted(WebNavigatingEventArgs args)
         {
-            const bool openDeviceBrowser = false;
+            const bool openDeviceBrowser = true;
 
             if (!Uri.TryCreate(args.Url, UriKind.RelativeOrAbsolute, out var url))
             {

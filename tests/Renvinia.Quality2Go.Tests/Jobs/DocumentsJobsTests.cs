@@ -97,7 +97,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
         }
 
         [Fact]
-        public void QuickguidesEmergenciesAndALinkInTheInAppBrowserOpenTheSyncedDocuments()
+        public void QuickguidesEmergenciesAndADocumentLinkOpenTheSyncedDocuments()
         {
             using var backend = new Backend();
             var output = new Phone(backend).Run(LoggedInAndSynced.Concat(new[]
@@ -112,9 +112,9 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             Assert.Contains("Put on gloves.", Phone.ScreenAfter(output, "tap Quickguide: gloves"));
             Assert.Contains("==== EmergenciesPage ====", Phone.ScreenAfter(output, "tap Emergency"));
             Assert.Contains("Call 2222 , start compressions", Phone.ScreenAfter(output, "tap Cardiac arrest"));
-            var browser = Phone.ScreenAfter(output, "tap hand hygiene poster");
-            Assert.Contains("==== InAppBrowserPage ====", browser);
-            Assert.Contains("Clean hands before and after every patient contact.", browser);
+            // The viewer's own switch (openDeviceBrowser) sends links to the device's browser.
+            Assert.Matches(@"\[launcher\] open http://127\.0\.0\.1:\d+/names\.nsf\?login=&username=anna&password=anna123&redirectTo=.*hygiene-poster\.html",
+                Phone.ScreenAfter(output, "tap hand hygiene poster"));
         }
 
         private static string CopyOfServedData()
