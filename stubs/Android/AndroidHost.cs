@@ -258,7 +258,8 @@ namespace Android.Host
 
             var old = state.Views.ToList();
             var views = new List<(object Item, View View)>();
-            foreach (var item in (itemsView.ItemsSource ?? Array.Empty<object>()).Cast<object>())
+            // A copy: building an item's view can change the source on this same thread.
+            foreach (var item in (itemsView.ItemsSource ?? Array.Empty<object>()).Cast<object>().ToList())
             {
                 var index = old.FindIndex(o => Equals(o.Item, item));
                 if (index >= 0)
