@@ -14,7 +14,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
         // Logs in and waits for the start-up sync, which brings the documents valid for anna's ward
         // (Hand hygiene, Quickguide: gloves, Wound care), so the screens below are numbered alike.
         private static readonly string[] LoggedInAndSynced =
-            { "type 1 anna", "type 2 anna123", "tap 4", "waitfor Quickguide: gloves", "wait" };
+            { "wait 3000", "type 1 anna", "type 2 anna123", "tap 4", "waitfor Quickguide: gloves", "wait" };
 
         // From the documents list above: Download documents, Collections, the n-th collection, Apply, back.
         private static string[] SyncCollection(int n) => new[] { "tap 12", "tap 4", $"tap {n}", "tap 7", "tap 1" };
@@ -28,7 +28,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
 
             // Valid for: South Hospital > Medicine, applied on the branch and the root page; then the
             // collection Acute care.
-            var output = phone.Run(new[] { "type 1 anna", "type 2 anna123", "tap 4", "waitfor Progress:", "waitfor Quickguide: gloves", "wait",
+            var output = phone.Run(new[] { "wait 3000", "type 1 anna", "type 2 anna123", "tap 4", "waitfor Progress:", "waitfor Quickguide: gloves", "wait",
                 "tap 12", "tap 2", "tap 2", "tap 3", "tap 8", "tap 4", "tap 4", "tap 3", "tap 7", "tap 1", "waitfor Cardiac arrest", "wait" });
 
             Assert.Matches(@"Progress: \d+ %", output);

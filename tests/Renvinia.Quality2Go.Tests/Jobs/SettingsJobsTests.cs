@@ -7,7 +7,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
 {
     public class SettingsJobsTests
     {
-        private static readonly string[] LogIn = { "type 1 ben", "type 2 ben123", "tap 4", "waitfor DocumentsMainPage", "wait" };
+        private static readonly string[] LogIn = { "wait 3000", "type 1 ben", "type 2 ben123", "tap 4", "waitfor DocumentsMainPage", "wait" };
 
         [Fact]
         public void SettingsChooseDownloadsSearchProfileAndStartTabAndShowAboutAndHelp()
@@ -126,7 +126,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
         {
             using var backend = new Backend();
             var output = new Phone(backend).Run(
-                "type 1 anna", "type 2 anna123", "tap 4", "waitfor Hand hygiene",
+                "wait 3000", "type 1 anna", "type 2 anna123", "tap 4", "waitfor Hand hygiene",
                 "tap Hand hygiene", "wait", "tab Documents",
                 "tap Profile", "tap Reset app", "tap 4", "wait 500", "tap 1.0", "wait 500");
 
@@ -142,7 +142,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
         {
             using var backend = new Backend();
             var output = new Phone(backend).Run(
-                "type 1 ben", "type 2 ben123", "tap 4", "waitfor Cardiac arrest",
+                "wait 3000", "type 1 ben", "type 2 ben123", "tap 4", "waitfor Cardiac arrest",
                 "tap Cardiac arrest", "wait", "tap 6", "tap New note", "type 2 Call 112 first", "tap Save note");
 
             Assert.Contains("StackLayout: Alarm", Phone.ScreenAfter(output, "tap 6"));
