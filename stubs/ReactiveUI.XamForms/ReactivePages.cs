@@ -72,32 +72,4 @@ namespace ReactiveUI.XamForms
             ViewModel = BindingContext as TViewModel;
         }
     }
-
-    public class ReactiveContentView<TViewModel> : ContentView, IViewFor<TViewModel>
-        where TViewModel : class
-    {
-        public static readonly BindableProperty ViewModelProperty = ViewModelSync.Create<ReactiveContentView<TViewModel>, TViewModel>();
-
-        static ReactiveContentView() => ActivationForViewFetcher.EnsureRegistered();
-
-        public ReactiveContentView() => ActivationForViewFetcher.EnsureRegistered();
-
-        public TViewModel ViewModel
-        {
-            get => (TViewModel)GetValue(ViewModelProperty);
-            set => SetValue(ViewModelProperty, value);
-        }
-
-        object IViewFor.ViewModel
-        {
-            get => ViewModel;
-            set => ViewModel = (TViewModel)value;
-        }
-
-        protected override void OnBindingContextChanged()
-        {
-            base.OnBindingContextChanged();
-            ViewModel = BindingContext as TViewModel;
-        }
-    }
 }
