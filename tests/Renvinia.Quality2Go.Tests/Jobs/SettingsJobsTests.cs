@@ -17,7 +17,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             var output = phone.Run(LogIn.Concat(new[]
             {
                 // Download documents > Valid for > North Hospital; the next sync brings its documents.
-                "tap Profile", "tap 3", "tap 2", "wait", "tap 1", "wait", "tap 1", "tap Apply", "tap Apply", "back",
+                "tap Profile", "wait", "tap 3", "wait", "tap 2", "wait", "tap 1", "wait", "tap 1", "tap Apply", "tap Apply", "back",
                 "tap syncing", "back", "waitfor Quickguide: gloves", "wait", "tap Profile",
                 // Search profile: North Hospital instead of ben's Medicine, South Hospital.
                 "tap 5", "tap 4", "tap North Hospital", "tap Apply",
