@@ -20,13 +20,14 @@ namespace Renvinia.Quality2Go.Tests.Jobs
                 "tap Profile", "wait", "tap 3", "wait", "tap 2", "wait", "tap 1", "wait", "tap 1", "tap Apply", "tap Apply", "back",
                 "tap syncing", "back", "waitfor Quickguide: gloves", "wait", "tap Profile",
                 // Search profile: North Hospital instead of ben's Medicine, South Hospital.
-                "tap 5", "tap 4", "tap North Hospital", "tap Apply",
+                "tap 5", "tap 4", "waitfor Label: North Hospital", "tap North Hospital", "tap Apply",
                 // Settings: start on Favorites.
-                "tap 6", "tap 4", "tap Favorites", "tap Apply",
+                "tap 6", "tap 4", "waitfor Label: Favorites", "tap Favorites", "tap Apply",
                 "tap 8", "back", "tap 7"
             }).ToArray());
 
-            Assert.Contains("Valid for\n  1", output);
+            // ben's own affiliation (Medicine) is selected as well when a sync brought his profile after the organisations.
+            Assert.Matches("Valid for\n  [12]\n", output);
             Assert.Contains("ben\nNorth Hospital", output);
             Assert.Equal("[[\"NH01\"]]", File.ReadAllText(Path.Combine(phone.DataDir, "home", "search-profile.json")));
             Assert.Contains("About Quality2Go", Phone.ScreenAfter(output, "tap 8"));
@@ -56,7 +57,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             var setup = Path.Combine(phone.DataDir, "Preferences.AppSetup.json");
             File.WriteAllText(setup, File.ReadAllText(setup).Replace("}", $",\"TestAppSetupEndpoint\":\"{testBackend.Url("q2g/admin.nsf/GetAppSetup")}\"}}"));
 
-            var output = phone.Run(LogIn.Concat(new[] { "tap Profile", "tap Reset app", "tap 4", "tap Test", "tap Reset", "wait", "wait 2000" }).ToArray());
+            var output = phone.Run(LogIn.Concat(new[] { "tap Profile", "tap Reset app", "tap 4", "waitfor Label: Test", "tap Test", "tap Reset", "wait", "wait 2000" }).ToArray());
 
             Assert.Contains("1.0.1754+f73c51c054", Phone.ScreenAfter(output, "tap Reset app"));
             Assert.StartsWith("> wait 2000\n==== LoginPage ====", Phone.ScreenAfter(output, "wait 2000"));
