@@ -1,4 +1,5 @@
 using System;
+using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Prism.Navigation;
@@ -40,6 +41,12 @@ namespace Renvinia.Quality2Go.Common
                 .ToProperty(this, nameof(IsLoading), initialValue, false, RxApp.MainThreadScheduler)
                 .DisposeWith(this);
         }
+
+        /// <summary>
+        /// IsLoading is true until the first-load signal completes.
+        /// </summary>
+        protected void ConfigureIsLoading(IObservable<Unit> firstLoad) =>
+            ConfigureIsLoading(firstLoad.LastOrDefaultAsync().Select(_ => false));
 
         /// <summary>
         /// Disposes the item with this view model; disposing the result takes it out again.

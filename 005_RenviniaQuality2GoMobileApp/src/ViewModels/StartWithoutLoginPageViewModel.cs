@@ -69,7 +69,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
                 
             // IsLoading follows the hospital load only; the department and section loads ignore
             // their loading flags.
-            ConfigureIsLoading(hospitalsLoading.LastOrDefaultAsync().Select(_ => false));
+            ConfigureIsLoading(hospitalsLoading);
 
             Back = ReactiveCommand.Create(GoBack);
             // Skip goes straight to page 3; Back from there returns to the page Skip was pressed

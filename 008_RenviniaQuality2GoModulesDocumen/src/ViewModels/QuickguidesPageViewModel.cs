@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
-using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using DynamicData;
 using Renvinia.Quality2Go.Common;
@@ -52,7 +51,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
             // Completing this subject is the single signal that ends loading, whichever path
             // reaches it first.
             var isLoading = new Subject<Unit>();
-            ConfigureIsLoading(isLoading.LastOrDefaultAsync().Select(_ => false));
+            ConfigureIsLoading(isLoading);
             searchProvider.ConnectFacets()
                           .Filter(f => f.Name == WellKnownFacetNames.QuickguideCategory, true)
                           .OnItemAdded(f =>
