@@ -13,7 +13,8 @@
 //   tab <n|title>                choose a bottom tab (choosing the selected one again reselects it)
 //   back                         hardware back (on an open dialog: dismiss it)
 //   wait [ms]                    without ms: until no activity indicator runs (at most 60 s); with ms: sleep that long first
-//   waitfor <text>               until the screen shows <text> (at most 60 s)
+//   waitfor <text>               until the screen shows <text> (at most 60 s); after the screen, "(seen: <line>)" gives
+//                                the line it showed it in, which may be gone by then
 //   work                         run the enqueued background work (WorkManager) and print each result
 //   culture <name>               change the device language (Java.Util.Locale.Default), e.g. culture de-CH
 //   quit                         stop the activity and exit with code 0
@@ -41,6 +42,7 @@ namespace Android.Runner
     internal static class Program
     {
         private static Screen _screen = new Screen();
+        private static string _seen;
 
         private static int Main()
         {
@@ -78,6 +80,9 @@ namespace Android.Runner
                     }
 
                     Show();
+                    if (_seen != null)
+                        Console.WriteLine("(seen: " + _seen + ")");
+                    _seen = null;
                 }
 
                 AndroidHost.Stop();
@@ -172,13 +177,15 @@ namespace Android.Runner
                         Settle(true);
                     return null;
                 case "waitfor":
-                    for (var until = DateTime.UtcNow.AddSeconds(60); !FormsPlatformHost.RunOnUiThread(Screen.Build).ToString().Contains(arg, StringComparison.OrdinalIgnoreCase);)
+                    for (var until = DateTime.UtcNow.AddSeconds(60);;)
                     {
+                        _seen = FormsPlatformHost.RunOnUiThread(Screen.Build).ToString().Split('\n').FirstOrDefault(l => l.Contains(arg, StringComparison.OrdinalIgnoreCase))?.Trim();
+                        if (_seen != null)
+                            return null;
                         if (DateTime.UtcNow > until)
                             return "not shown within 60 s: " + arg;
                         Thread.Sleep(200);
                     }
-                    return null;
                 case "work":
                     var results = WorkManager.GetInstance(AndroidHost.Activity).RunEnqueuedWork();
                     foreach (var result in results)
