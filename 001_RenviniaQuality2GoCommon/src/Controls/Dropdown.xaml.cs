@@ -362,7 +362,7 @@ namespace Renvinia.Quality2Go.Common.Controls
 			// its siblings.
 			dropdownParent.RaiseChild(this);
 
-			var expandedHeight = dropdownParent.Height - this.X;
+			var expandedHeight = dropdownParent.Height - this.Y;
 
 			await this.WhenAnimationsComplete(ToggleExpandedAnimationName).ConfigureAwait(true);
 
