@@ -50,9 +50,9 @@ namespace Renvinia.Quality2Go.Common
                             case IEnumerable enumerable:
                                 return !enumerable.Cast<object>().Any();
                             // Non-collection values count as "empty" only when null, so this
-                            // returns true for any non-null non-list value.
+                            // returns false for any non-null non-list value.
                             default:
-                                return !(v.Value is null);
+                                return v.Value is null;
                         }
 
                     case "EmptyListToFalse":
