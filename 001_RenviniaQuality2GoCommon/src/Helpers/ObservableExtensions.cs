@@ -223,10 +223,11 @@ namespace Renvinia.Quality2Go.Common.Helpers
                     tcs.TrySetResult(Unit.Default);
                 }));
 
-            // Cancelling only disposes the subscription; the returned task then never completes.
+            // Cancelling disposes the subscription and cancels the returned task.
             cancellationToken.Register(() =>
             {
                 subscription.Dispose();
+                tcs.TrySetCanceled(cancellationToken);
             });
 
             return tcs.Task;
