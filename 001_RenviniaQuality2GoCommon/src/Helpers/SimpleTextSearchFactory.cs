@@ -43,7 +43,7 @@ namespace Renvinia.Quality2Go.Common.Helpers
             }
             var matcher = CreateMatcher(searchString);
             // An item matches when any one of its selected strings contains all the search words.
-            return o => selector(o).Any(matcher);
+            return o => string.IsNullOrWhiteSpace(searchString) || selector(o).Any(matcher);
         }
 
         public static Func<T, bool> CreateMatcher<T>(string searchString, Func<T, string> selector)
