@@ -39,7 +39,7 @@ namespace Renvinia.Quality2Go.Common.Helpers
             if (uri.Scheme == Uri.UriSchemeHttps)
                 return uri;
 
-            return new UriBuilder(uri) { Scheme = Uri.UriSchemeHttps }.Uri;
+            return new UriBuilder(uri) { Scheme = Uri.UriSchemeHttps, Port = uri.IsDefaultPort ? -1 : uri.Port }.Uri;
         }
 
         /// <summary>
