@@ -62,7 +62,7 @@ namespace Renvinia.Quality2Go.Common.Helpers
 
             //bubble up and sum positions of parents up to the target parent
             var parentElement = view.Parent as VisualElement;
-            while (parentElement != null)
+            while (parentElement != null && parentElement != targetParent)
             {
                 x += parentElement.X;
                 y += parentElement.Y;
