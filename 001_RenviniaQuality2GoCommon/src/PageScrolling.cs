@@ -63,7 +63,7 @@ namespace Renvinia.Quality2Go.Common
       // that is attached before its ancestors reach a page. A new Parent cancels a pending poll.
       return view.WhenAnyValue(e => e.Parent)
         .DistinctUntilChanged()
-        .SelectAndSwitch(async _ =>
+        .SelectAndSwitch(_ => Observable.FromAsync(async ct =>
         {
           while (true)
           {
@@ -73,9 +73,9 @@ namespace Renvinia.Quality2Go.Common
               return p;
             }
 
-            await Task.Delay(10);
+            await Task.Delay(10, ct);
           }
-        })
+        }))
         .DistinctUntilChanged()
         .Select(GetScrollPositionSubject)
         .CombineLatest(scrollPosition, (scrollPositionObserver, c) => (scrollPositionObserver, c))
@@ -273,7 +273,7 @@ namespace Renvinia.Quality2Go.Common
       {
         return element.WhenAnyValue(e => e.Parent)
           .DistinctUntilChanged()
-          .SelectAndSwitch(async _ =>
+          .SelectAndSwitch(_ => Observable.FromAsync(async ct =>
           {
             while (true)
             {
@@ -283,9 +283,9 @@ namespace Renvinia.Quality2Go.Common
                 return page;
               }
 
-              await Task.Delay(10);
+              await Task.Delay(10, ct);
             }
-          })
+          }))
           .DistinctUntilChanged();
       }
 
