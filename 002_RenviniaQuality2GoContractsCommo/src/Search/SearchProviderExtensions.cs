@@ -32,11 +32,11 @@ namespace Renvinia.Quality2Go.Contracts.Common.Search
                 throw new ArgumentNullException(nameof(queryExecutor));
             }
 
-            // With no refresh source, a single immediate signal stands in, so CombineLatest below
-            // can still emit.
+            // With no refresh source, a silent stream stands in; the leading signal below still
+            // lets CombineLatest emit.
             if (forceRefresh == null)
             {
-                forceRefresh = _ => Observable.Return(Unit.Default);
+                forceRefresh = _ => Observable.Never<Unit>();
             }
 
             void DefaultCacheUpdater(QueryRequest queryRequest, ISourceCache<TNode, string> cache, IEnumerable<TNode> results)
@@ -103,9 +103,12 @@ namespace Renvinia.Quality2Go.Contracts.Common.Search
                                     queryRequest.UpdateTotalResultCount(totalResultCount);
                                 }
                                 cacheUpdater(queryRequest, cache, results);
-                                // Cleared only after the cache update; if the executor throws,
-                                // this call is never reached.
+                                // Cleared only after the cache update; an error clears it below.
                                 isSearching(false);
+                            }, ex =>
+                            {
+                                isSearching(false);
+                                RxApp.DefaultExceptionHandler.OnNext(ex);
                             });
                         }, n => n.Id)
                     .Cast<TNode, string, INode>(tn => tn);
