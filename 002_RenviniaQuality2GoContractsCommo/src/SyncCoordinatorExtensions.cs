@@ -107,7 +107,7 @@ namespace Renvinia.Quality2Go.Contracts.Common
             }
 
             /// <inheritdoc />
-            public IObservable<Sync> ConnectPerformSync(int order, string? tag, bool ignoreForProgressCalculation = false) => this._wrapee.ConnectPerformSync(order, tag, ignoreForProgressCalculation: false);
+            public IObservable<Sync> ConnectPerformSync(int order, string? tag, bool ignoreForProgressCalculation = false) => this._wrapee.ConnectPerformSync(order, tag, ignoreForProgressCalculation: ignoreForProgressCalculation);
 
             /// <inheritdoc />
             public IObservable<bool> ConnectPreventionChanged() => this._wrapee.ConnectPreventionChanged();
