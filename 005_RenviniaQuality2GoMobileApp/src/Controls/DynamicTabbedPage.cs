@@ -394,6 +394,12 @@ namespace Renvinia.Quality2Go.MobileApp.Controls
 				{
 					RemoveTab(tab);
 				}
+
+				// Then the collection's current tabs are added back in order.
+				foreach (var tab in Tabs)
+				{
+					InsertTab(tab, Children.Count);
+				}
 			}
 			else
 			{
