@@ -79,7 +79,9 @@ namespace Renvinia.Quality2Go.MobileApp.Helpers
         /// several items.
         /// </summary>
         public IReadOnlyCollection<string> Get(string key, IReadOnlyCollection<string> defaultValue) =>
-            global::Xamarin.Essentials.Preferences.Get(key, null, _sharedName)?.Split(',').ToArray() ?? defaultValue;
+            global::Xamarin.Essentials.Preferences.Get(key, null, _sharedName) is { } stored
+                ? (stored.Length == 0 ? Array.Empty<string>() : stored.Split(',').ToArray())
+                : defaultValue;
 
         public void Remove(string key) => global::Xamarin.Essentials.Preferences.Remove(key, _sharedName);
 
