@@ -82,7 +82,7 @@ namespace Renvinia.Quality2Go.Tests.Jobs
 
             var output = phone.Run(LogIn.Concat(new[] { "tap Profile", "tap Reset app" })
                 .Concat(Enumerable.Repeat("tap 1.0", 10))
-                .Concat(new[] { "back", "tap 9", "toggle 2" }).ToArray());
+                .Concat(new[] { "back", "tap 9", "toggle 2", "toggle 4", "tap 1", "tap 9" }).ToArray());
 
             Assert.DoesNotContain("Debug menu", Phone.ScreenAfter(output, "tap Profile"));
             var resetPage = Phone.ScreenAfter(output, "tap Reset app");
@@ -91,6 +91,10 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             Assert.Contains("Select environment", Phone.ScreenAfter(output, "tap 1.0"));
             Assert.Contains("Debug menu", Phone.ScreenAfter(output, "back"));
             Assert.Contains("[2] CheckBox: [x]", Phone.ScreenAfter(output, "toggle 2"));
+            // Opened again, the menu shows the stored flags: filtering and the document type filter.
+            var reopened = Phone.ScreenAfter(output, "tap 9");
+            Assert.Contains("[2] CheckBox: [x]", reopened);
+            Assert.Contains("[4] CheckBox: [x]", reopened);
             Assert.Contains("\"EnableFiltering\": \"True\"", File.ReadAllText(preferences));
         }
 

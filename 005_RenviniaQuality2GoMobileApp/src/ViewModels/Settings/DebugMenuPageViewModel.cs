@@ -84,8 +84,7 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels.Settings
         }
 
         /// <summary>
-        /// Only EnableFiltering is loaded from preferences here; the four ShowFilter flags start
-        /// false on each page visit.
+        /// EnableFiltering and the four ShowFilter flags are loaded from preferences here.
         /// </summary>
         public DebugMenuPageViewModel(INavigationService navigationService, ILogger logger, IPreferences preferences)
             : base(navigationService, logger)
@@ -94,6 +93,10 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels.Settings
             // Going through the setter also writes the loaded value back to preferences, which is
             // harmless since it is the same value.
             EnableFiltering = _preferences.EnableFiltering();
+            ShowFilterDocumentType = _preferences.ShowFilterDocumentType();
+            ShowFilterOnlyFavorites = _preferences.ShowFilterOnlyFavorites();
+            ShowFilterPublishedByOrganization = _preferences.ShowFilterPublishedByOrganization();
+            ShowFilterValidForOrganization = _preferences.ShowFilterValidForOrganization();
         }
     }
 }
