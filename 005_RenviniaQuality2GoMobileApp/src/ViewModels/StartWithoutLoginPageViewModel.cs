@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -111,25 +112,31 @@ namespace Renvinia.Quality2Go.MobileApp.ViewModels
             // organization list.
             Page3Next = ReactiveCommand.Create(() => Completed?.Execute(null));
 
-            _page1NextText = this.WhenAnyValue(vm => vm.SelectedHospital, vm => vm.IsLoading,
-                    (selectedHospital, isLoading) => (selectedHospital, isLoading))
-                .Select(p =>
+            _page1NextText = Renvinia.Quality2Go.Common.Helpers.ObservableExtensions.SelectAndSwitch(this.WhenAnyValue(vm => vm.SelectedHospital, vm => vm.IsLoading,
+                    (selectedHospital, isLoading) => (selectedHospital, isLoading)),
+                p =>
                 {
                     var (selectedHospital, isLoading) = p;
-                    // Departments is read directly instead of being observed, so this text is
-                    // recomputed only when SelectedHospital or IsLoading changes, not when
-                    // departments arrive later.
+                    // Departments is observed for collection changes, so this text is also
+                    // recomputed when departments arrive later.
                     var departments = _departments;
                     
                     if (isLoading)
-                        return "";
+                        return Observable.Return("");
 
                     // "Use" only when a hospital is chosen and its department list is known to be
                     // empty; a null list falls through to "Next".
-                    if (selectedHospital != null && departments?.Count == 0)
-                        return localizer["StartWithoutLoginPage_NextButtonUse"];
-                   
-                    return localizer["StartWithoutLoginPage_NextButtonNext"];
+                    if (selectedHospital == null || departments == null)
+                        return Observable.Return(localizer["StartWithoutLoginPage_NextButtonNext"]);
+
+                    return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(
+                            h => ((INotifyCollectionChanged)departments).CollectionChanged += h,
+                            h => ((INotifyCollectionChanged)departments).CollectionChanged -= h)
+                        .Select(_ => departments.Count)
+                        .StartWith(departments.Count)
+                        .Select(count => count == 0
+                            ? localizer["StartWithoutLoginPage_NextButtonUse"]
+                            : localizer["StartWithoutLoginPage_NextButtonNext"]);
                 })
                 .ToPropertyWithDisposer(this, nameof(Page1NextText));
 

@@ -74,6 +74,8 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             var output = new Phone(backend).Run("wait 16000", "tap 5", "tap 1", "tap North Hospital", "wait 1000", "tap 2", "waitfor Select the department",
                 "tap 1", "tap Emergency Department", "tap Use", "waitfor DocumentsMainPage", "wait", "tap Profile");
 
+            // North Hospital's departments come after the choice; the button then names the step it takes.
+            Assert.Contains("[2] Button: Next", Phone.ScreenAfter(output, "wait 1000"));
             Assert.Contains("[2] Surgery", Phone.ScreenAfter(output, "tap 1"));
             var profile = Phone.ScreenAfter(output, "tap Profile");
             Assert.Contains("You are not logged in\nEmergency Department, North Hospital\n[2] Button: Log in", profile);
