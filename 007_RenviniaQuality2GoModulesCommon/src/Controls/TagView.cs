@@ -49,9 +49,9 @@ namespace Renvinia.Quality2Go.Modules.Common.Controls
             BackgroundColor = tag.BackgroundColor;
             _label.Text = tag.DisplayValue;
             _label.TextColor = tag.TextColor;
-            // The label's current attributes are passed in. Italic replaces them, and bold is then
+            // The label's initial attributes (bold) are passed in. Italic replaces them, and bold is then
             // added on top.
-            _label.FontAttributes = GetFontAttributes(_label.FontAttributes, tag.FontStyles);
+            _label.FontAttributes = GetFontAttributes(FontAttributes.Bold, tag.FontStyles);
             _label.TextDecorations = tag.FontStyles.Contains(FontStyle.Underline) ? TextDecorations.Underline : TextDecorations.None;
 
             // iOS only
