@@ -270,7 +270,7 @@ namespace Renvinia.Quality2Go.Modules.Common
                         // loop keeps waiting on the same task until it completes or the
                         // coordinator is disposed.
                         try { await task.WithTimeout(TimeSpan.FromSeconds(30)).ConfigureAwait(false); }
-                        catch (OperationCanceledException)
+                        catch (OperationCanceledException) when (!_cancelledWhenDisposed.IsCancellationRequested)
                         {
                             _logger.Information(
                                 "Still waiting for sync group {Order} containing {SyncerCount} syncers ({Syncers})...",
@@ -293,6 +293,11 @@ namespace Renvinia.Quality2Go.Modules.Common
                 _progressUpdater.OnNext(ProgressInfo.Success("Sync completed."));
                 Complete(onComplete);
                 _logger.Information("Sync completed.");
+            }
+            catch (OperationCanceledException) when (_cancelledWhenDisposed.IsCancellationRequested)
+            {
+                _logger.Information("Cancelling outstanding sync requests due to coordinator being disposed...");
+                Cancel(onComplete);
             }
             catch (Exception ex)
             {
