@@ -80,6 +80,11 @@ namespace Renvinia.Quality2Go.Modules.Common
                     {
                         await SwitchEnvironmentAsync().ConfigureAwait(false);
                     }
+                    catch (Exception)
+                    {
+                        // Already logged by SwitchEnvironmentAsync; kept here so the subscription
+                        // stays alive for later switches.
+                    }
                     finally
                     {
                         // Must run even when the switch fails, because the environment manager
