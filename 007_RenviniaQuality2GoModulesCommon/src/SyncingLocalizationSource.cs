@@ -109,8 +109,17 @@ namespace Renvinia.Quality2Go.Modules.Common
                 raw = "{}";
             }
 
-            var values = Json.Deserialize<Dictionary<string, string>>(raw);
-            _dictionary = values.ToImmutableDictionary();
+            Dictionary<string, string> values = null;
+            try
+            {
+                values = Json.Deserialize<Dictionary<string, string>>(raw);
+            }
+            catch (Exception e)
+            {
+                _logger.Debug(e, "Couldn't parse localized dictionary from disc: " + e.Message);
+            }
+
+            _dictionary = (values ?? new Dictionary<string, string>()).ToImmutableDictionary();
 
             _logger.Information("{Count} language elements loaded", _dictionary.Count);
         }
