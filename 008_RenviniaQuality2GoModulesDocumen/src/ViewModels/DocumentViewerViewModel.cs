@@ -80,13 +80,14 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                         case DocumentFound documentFound:
                             var documentContent = documentFound.Document;
                             var content = await documentContent.GetHtmlContentAsync().ConfigureAwait(false);
+                            string documentStyles;
                             if (content.IndexOf("collapsible-item", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
-                                styles = styles.Replace("[DocumentContentOverflow]", "hidden");
+                                documentStyles = styles.Replace("[DocumentContentOverflow]", "hidden");
                             }
                             else
                             {
-                                styles = styles.Replace("[DocumentContentOverflow]", "auto");
+                                documentStyles = styles.Replace("[DocumentContentOverflow]", "auto");
                             }
 
                             var header = $@"
@@ -94,7 +95,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 <head>
     <meta name=""viewport"" content=""width=device-width,user-scalable=yes"" />
     <base href=""{baseUrl}"">
-    <style>{styles}</style>
+    <style>{documentStyles}</style>
 </head>
 <body>";
                             if (InjectTitleAndPublisher)
