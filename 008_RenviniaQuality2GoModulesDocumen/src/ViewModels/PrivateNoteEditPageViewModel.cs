@@ -60,7 +60,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
       if (!deleteNote)
       {
         // Line breaks are stored as <br> markup, so saved text is not the raw editor text.
-        text = Section.Text.Replace("\n", "<br>");
+        text = (Section.Text ?? "").Replace("\n", "<br>");
       }
       // The empty string and false are fixed for every note written here.
       var privateNote = new PrivateNote(Section.DocumentId, Section.SectionId, Section.Title, text, "", false);
