@@ -108,9 +108,9 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                     this,
                     _ =>
                     {
-                        // The indicator stays on until at least one row has arrived, so an empty
-                        // result keeps the page showing as busy.
-                        _isLoading.OnNext(!CollectionsAndHeaders.Any());
+                        // The indicator turns off once a result set has arrived, including an
+                        // empty one.
+                        _isLoading.OnNext(false);
                     });
 
             // Only the loading of stored selections is awaited; search results keep arriving

@@ -27,9 +27,9 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             var phone = new Phone(backend);
 
             // Valid for: South Hospital > Medicine, applied on the branch and the root page; then the
-            // collection Acute care.
+            // collection Acute care, applied while a search matches no collection.
             var output = phone.Run(new[] { "wait 3000", "type 1 anna", "type 2 anna123", "tap 4", "waitfor Progress:", "waitfor Quickguide: gloves", "wait",
-                "tap 12", "tap 2", "tap 2", "tap 3", "tap 8", "tap 4", "tap 4", "tap 3", "tap 7", "tap 1", "waitfor Cardiac arrest", "wait" });
+                "tap 12", "tap 2", "tap 2", "tap 3", "tap 8", "tap 4", "tap 4", "tap 3", "type Search xyz", "wait 1000", "tap Apply", "tap 1", "waitfor Cardiac arrest", "wait" });
 
             Assert.Matches(@"Progress: \d+ %", output);
             var documents = Phone.ScreenAfter(output, "wait");
