@@ -78,7 +78,9 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
       if (documentProvider == null)
         throw new ArgumentNullException(nameof (documentProvider));
       _localizer = localizer ?? throw new ArgumentNullException(nameof (localizer));
-      ActionCommand = ReactiveCommand.Create(new Func<System.Threading.Tasks.Task>(UpdateTaskStatus));
+      var actionCommand = ReactiveCommand.CreateFromTask(new Func<System.Threading.Tasks.Task>(UpdateTaskStatus));
+      actionCommand.ThrownExceptions.Subscribe(ex => Logger.Error(ex, "Exception running task action"));
+      ActionCommand = actionCommand;
       // Blank or whitespace ids are dropped, and SelectAndSwitch drops the previous document when
       // the id changes. Only DocumentFound results set Document, so other provider results leave
       // the last document in place.
