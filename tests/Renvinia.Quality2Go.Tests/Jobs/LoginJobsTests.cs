@@ -155,6 +155,20 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             Assert.Null(await service.GetCredentialAsync());
         }
 
+        [Fact]
+        public async Task LoginThatCannotReachTheServerEndsUnverified()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/names.nsf?login";
+            free.Stop();
+            var preferences = new Preferences();
+            using var service = new CookieBasedLoginService(Logger.None, new Urls(new Uri(url)), new Storage(), new Environments(),
+                new DefaultSyncCoordinator(Logger.None, preferences), preferences);
+
+            Assert.Equal(LoginStatus.Unverified, await service.SetCredentialAsync("anna", "anna123").WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+
         [Theory]
         [InlineData(" ", ConnectivityLevel.UnMetered, null, "LoginPage_Alert_MissingCredentials")]
         [InlineData("anna", ConnectivityLevel.Offline, null, "LoginPage_Alert_Offline")]

@@ -224,6 +224,7 @@ namespace Renvinia.Quality2Go.Modules.Login
             catch (HttpRequestException hre)
             {
                 _logger.Debug(hre, "Connectivity issue performing login.");
+                UpdateLoginStatus(LoginStatus.Unverified);
             }
 
             if (_syncCoordinator.IsPrevented)
