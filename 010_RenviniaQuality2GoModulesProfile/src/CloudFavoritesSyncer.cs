@@ -69,7 +69,17 @@ namespace Renvinia.Quality2Go.Modules.Profile
                     {
                         _logger.Debug("Starting sync: logged in");
 
-                        await LoadFavoritesAsync(progressReporter).ConfigureAwait(false);
+                        try
+                        {
+                            await LoadFavoritesAsync(progressReporter).ConfigureAwait(false);
+                        }
+                        catch
+                        {
+                            // The reporter must be completed on failure too, or the coordinator
+                            // would wait on this syncer.
+                            progressReporter.OnCompleted();
+                            throw;
+                        }
                         _favoritesLoaded = true;
                     }
                     else
