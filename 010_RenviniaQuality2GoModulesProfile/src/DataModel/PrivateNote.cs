@@ -52,7 +52,16 @@ namespace Renvinia.Quality2Go.Modules.Profile.DataModel
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (DocumentId?.GetHashCode() ?? 0);
+                hash = hash * 31 + (SectionId?.GetHashCode() ?? 0);
+                hash = hash * 31 + (SectionName?.GetHashCode() ?? 0);
+                hash = hash * 31 + (Modified?.GetHashCode() ?? 0);
+                hash = hash * 31 + (Text?.GetHashCode() ?? 0);
+                return hash;
+            }
         }
     }
 }
