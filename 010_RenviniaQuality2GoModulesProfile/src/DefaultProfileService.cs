@@ -156,7 +156,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
         {
             if (organizationalAffiliationsUpdater == null) throw new ArgumentNullException(nameof(organizationalAffiliationsUpdater));
 
-            var organizationRefsOrNull = organizationalAffiliationsUpdater(OrganizationalAffiliations);
+            var organizationRefsOrNull = organizationalAffiliationsUpdater(SearchProfile);
             // Null or empty resets the search profile to null, so searches fall back to the user's
             // own affiliations.
             var searchProfile = organizationRefsOrNull == null || !organizationRefsOrNull.Any()
