@@ -107,8 +107,15 @@ namespace Renvinia.Quality2Go.Modules.Profile
 		{
 			var organizationRefs = EnumerateOrganizationRefs(organizationalAffiliations).ToArray();
 			var json = Json.Serialize(organizationRefs, OrganizationRefJsonConverter.Instance);
-			using StreamWriter sw = new StreamWriter(_filePath);
-			await sw.WriteAsync(json).ConfigureAwait(false);
+			try
+			{
+				using StreamWriter sw = new StreamWriter(_filePath);
+				await sw.WriteAsync(json).ConfigureAwait(false);
+			}
+			catch (IOException ex)
+			{
+				_logger.Error(ex, "Failed to write organizational affiliations to disk.");
+			}
 		}
 
 		private static IEnumerable<OrganizationRef> EnumerateOrganizationRefs(
