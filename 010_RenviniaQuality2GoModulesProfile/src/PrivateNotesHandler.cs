@@ -13,6 +13,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
     public class PrivateNotesHandler
     {
         private static readonly string _applicationDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+        private static readonly object _privateNotesLock = new object();
 
         private readonly ILogger _logger;
         private readonly string? _pathTemp;
@@ -65,8 +66,9 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 }
                 catch (Exception ex)
                 {
-                    // Read failures are only logged, and an empty root is returned in their place.
+                    // Read failures are logged and passed on to the caller.
                     _logger.Error(ex, "Couldn't read private notes from disc: " + ex.Message);
+                    throw;
                 }
             }
 
@@ -124,12 +126,15 @@ namespace Renvinia.Quality2Go.Modules.Profile
             {
                 _logger.Debug("Deleting private note (" + privateNote.DocumentId + " - " + privateNote.SectionId + ")");
 
-                // Read, change and write run without a lock, so two calls for the same document at
-                // once can overwrite each other's change.
-                var privateNotes = LoadPrivateNotes(privateNote.DocumentId);
-                privateNotes.Data.RemoveWhere(note => note.SectionId == privateNote.SectionId);
+                // Read, change and write run under the same lock as saves, so a save and a delete
+                // for the same document cannot overwrite each other's change.
+                lock (_privateNotesLock)
+                {
+                    var privateNotes = LoadPrivateNotes(privateNote.DocumentId);
+                    privateNotes.Data.RemoveWhere(note => note.SectionId == privateNote.SectionId);
 
-                SavePrivateNotesDocument(privateNote.DocumentId, privateNotes);
+                    SavePrivateNotesDocument(privateNote.DocumentId, privateNotes);
+                }
             }
             catch (Exception ex)
             {
@@ -146,18 +151,21 @@ namespace Renvinia.Quality2Go.Modules.Profile
             {
                 _logger.Debug("Saving private note (synced = " + synced + ")");
 
-                var privateNotes = LoadPrivateNotes(privateNote.DocumentId);
-                // Synced is set on the caller's object before it is compared, so an equal note
-                // already on disc with the same flag means nothing is written.
-                privateNote.Synced = synced;
-
-                if (!privateNotes.Data.Exists(note => note.Equals(privateNote)))
+                lock (_privateNotesLock)
                 {
-                    // Only one note per section is kept: an older note for the section is
-                    // replaced.
-                    privateNotes.Data.RemoveWhere(note => note.SectionId == privateNote.SectionId);
-                    privateNotes.Data.Add(privateNote);
-                    SavePrivateNotesDocument(privateNote.DocumentId, privateNotes);
+                    var privateNotes = LoadPrivateNotes(privateNote.DocumentId);
+                    // Synced is set on the caller's object before it is compared, so an equal note
+                    // already on disc with the same flag means nothing is written.
+                    privateNote.Synced = synced;
+
+                    if (!privateNotes.Data.Exists(note => note.Equals(privateNote)))
+                    {
+                        // Only one note per section is kept: an older note for the section is
+                        // replaced.
+                        privateNotes.Data.RemoveWhere(note => note.SectionId == privateNote.SectionId);
+                        privateNotes.Data.Add(privateNote);
+                        SavePrivateNotesDocument(privateNote.DocumentId, privateNotes);
+                    }
                 }
             }
             catch (Exception ex)
