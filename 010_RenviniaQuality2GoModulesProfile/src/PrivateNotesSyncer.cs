@@ -243,10 +243,29 @@ namespace Renvinia.Quality2Go.Modules.Profile
                             
                             // Gem til disk
                             _logger.Debug("Saving private notes to disc");
+                            List<PrivateNote> unsyncedNotes = new List<PrivateNote>();
+                            if (di.Exists)
+                            {
+                                foreach (FileInfo localFile in di.GetFiles())
+                                {
+                                    string localDocId = localFile.Name.Substring(0, localFile.Name.IndexOf("."));
+                                    foreach (PrivateNote localNote in _privateNotesHandler.LoadPrivateNotes(localDocId).Data!)
+                                    {
+                                        if (localNote.Synced == false)
+                                        {
+                                            unsyncedNotes.Add(localNote);
+                                        }
+                                    }
+                                }
+                            }
                             foreach (PrivateNote privateNote in privateNotes)
                             {
-                                // Server notes overwrite local copies of the same note and are
-                                // marked as synced.
+                                // Server notes overwrite synced local copies of the same note and
+                                // are marked as synced; unsynced local copies are kept.
+                                if (unsyncedNotes.Exists(n => n.DocumentId == privateNote.DocumentId && n.SectionId == privateNote.SectionId))
+                                {
+                                    continue;
+                                }
                                 _privateNotesHandler.SavePrivateNote(privateNote, true);
                             }
                             
