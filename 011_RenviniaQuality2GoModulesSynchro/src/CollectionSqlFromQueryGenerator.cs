@@ -64,7 +64,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         /// <summary>
         /// Arms are tried in order: the "MANUAL" string, any int, then true, then false. An int or
         /// true matches when any one of the three sync columns holds that value. False matches when
-        /// any one column differs from Selected.
+        /// every column differs from Selected.
         /// </summary>
         protected override IResult HandleIsSyncedFacetTerm(FacetTerm term) =>
             term.Value switch {
@@ -79,7 +79,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                     Sql($"{TableColumns.PubSync} = {ManualSelectType.Selected}"),
                     Sql($"{TableColumns.FavoriteSync} = {ManualSelectType.Selected}")
                 ),
-                false => Or(
+                false => And(
                     Sql($"{TableColumns.Sync} != {ManualSelectType.Selected}"),
                     Sql($"{TableColumns.PubSync} != {ManualSelectType.Selected}"),
                     Sql($"{TableColumns.FavoriteSync} != {ManualSelectType.Selected}")
