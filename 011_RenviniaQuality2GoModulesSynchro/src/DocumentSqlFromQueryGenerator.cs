@@ -63,10 +63,10 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         protected override IResult HandleIsFavoriteFacetTerm(FacetTerm term)
         {
             // With no favorites, "IN ()" would be invalid SQL, so a constant result is returned
-            // instead, and it is false for both true and false facet values.
+            // instead: false when including favorites, true when excluding them.
             if (this._favoriteIds.Count == 0)
             {
-                return ConstantTermResult.False;
+                return term.Value is Boolean include && include ? ConstantTermResult.False : ConstantTermResult.True;
             }
 
             // Any value other than a boolean true is treated as "not favorite".
