@@ -134,16 +134,18 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                         // Inserts after the first section body that follows the anchor, and falls
                         // back to the next "</h1>".
                         nextTagInd = html.IndexOf("collapsible-item-body\">", insertPos);
+                        var tagLength = 23;
                         if (nextTagInd == -1)
                         {
                             nextTagInd = html.IndexOf("</h1>", insertPos);
+                            tagLength = 5;
                         }
 
                         if (nextTagInd > -1)
                         {
                             // 23 is the length of collapsible-item-body">, so insertion happens
-                            // just after the tag. For the "</h1>" fallback the offset is the same.
-                            insertPos = nextTagInd + 23;
+                            // just after the tag. For the "</h1>" fallback the offset is 5.
+                            insertPos = nextTagInd + tagLength;
                         }
                     }
                     else
