@@ -662,15 +662,15 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                             id,
                             async () =>
                             {
-                                // Decoding happens lazily on each call. It overwrites the captured
-                                // html, so a second call decodes an already-decoded value.
-                                html = DatabaseFormatUtilities.DecodeAndExpand(html);
+                                // Decoding happens lazily on each call, always from the stored
+                                // html.
+                                var decodedHtml = DatabaseFormatUtilities.DecodeAndExpand(html);
 
                                 if (_htmlProcessorManager is null)
                                 {
-                                    return html;
+                                    return decodedHtml;
                                 }
-                                return await _htmlProcessorManager.Process(documentId: documentId, html: html).ConfigureAwait(false);
+                                return await _htmlProcessorManager.Process(documentId: documentId, html: decodedHtml).ConfigureAwait(false);
                             })
                         {
                             Title = documentTitle,
@@ -726,13 +726,13 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                             id,
                             async () =>
                             {
-                                html = DatabaseFormatUtilities.DecodeAndExpand(html);
+                                var decodedHtml = DatabaseFormatUtilities.DecodeAndExpand(html);
 
                                 if (_htmlProcessorManager is null)
                                 {
-                                    return html;
+                                    return decodedHtml;
                                 }
-                                return await _htmlProcessorManager.Process(documentId: documentId, html: html).ConfigureAwait(false);
+                                return await _htmlProcessorManager.Process(documentId: documentId, html: decodedHtml).ConfigureAwait(false);
                             })
                         {
                             Title = name,
@@ -993,14 +993,9 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                                      break;
 
                                  case DocumentFound found:
+                                     // The found document's own loader already applies the
+                                     // processor.
                                      returnHtml = await found.Document.GetHtmlContentAsync().ConfigureAwait(false);
-
-                                     // The processor runs here on top of the processing already
-                                     // done inside the found document's own loader.
-                                     if (_htmlProcessorManager != null)
-                                     {
-                                         returnHtml = await _htmlProcessorManager.Process(documentId: id, html: returnHtml).ConfigureAwait(false);
-                                     }
 
                                      break;
 
