@@ -23,6 +23,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         private readonly IProfileService _profileService;
         private readonly ISyncCoordinator _syncCoordinator;
         private readonly AsyncMutex _mutex = new AsyncMutex();
+        private readonly Dictionary<string, ITask> _tasks = new Dictionary<string, ITask>();
 
         public SyncTasksManager(
             IProfileService profileService,
@@ -75,8 +76,21 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                                           .Select(c => (c.Current.DocumentId, c.Current.DbFilePath))
                                           .ToList();
 
+            foreach (var c in changeSet)
+            {
+                if (c.Reason == ChangeReason.Remove)
+                {
+                    _tasks.Remove(c.Key);
+                }
+                else
+                {
+                    _tasks[c.Key] = c.Current;
+                }
+            }
+
             var documentsToRemove = changeSet.Where(c => c.Reason == ChangeReason.Remove)
                                              .Select(c => (c.Current.DocumentId, c.Current.DbFilePath))
+                                             .Where(d => !_tasks.Values.Any(t => (t.DocumentId, t.DbFilePath).Equals(d)))
                                              .ToList();
 
             // Removals happen before additions, so a document removed and added in the same change
