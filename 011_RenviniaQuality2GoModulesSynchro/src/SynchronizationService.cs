@@ -86,7 +86,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
 
         private async Task HandleSwitchEnvironmentAsync(IEnvironmentSwitching environmentSwitching)
         {
-            _switchingEnvironment = true;
+            lock (this) _switchingEnvironment = true;
             try
             {
                 // Waits for any running sync so its writes cannot land after the database is
@@ -132,7 +132,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 await localSyncTask.ConfigureAwait(false);
                 lock (this)
                 {
-                    if (localSyncTask == _syncTask)
+                    if (localSyncTask == _syncTask && !_switchingEnvironment)
                     {
                         progressReporter.OnProgress(0, "Starting...");
                         // The continuation swallows the sync's exception, so _syncTask never
