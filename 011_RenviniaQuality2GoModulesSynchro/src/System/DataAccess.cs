@@ -143,6 +143,15 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine.System
         public override bool NextResult() => _wrapee.NextResult();
 
         public override bool Read() => _wrapee.Read();
+
+        public override void Close() => _wrapee.Close();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                _wrapee.Dispose();
+            base.Dispose(disposing);
+        }
     }
 
     /// <summary>
