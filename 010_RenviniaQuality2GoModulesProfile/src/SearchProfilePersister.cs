@@ -103,13 +103,20 @@ namespace Renvinia.Quality2Go.Modules.Profile
 
         private async Task SaveToDiskAsync(IOrganizationalAffiliations searchProfile)
         {
-            // We need to delete the file before writing to it since trying to write to a file opened with `FileMode.OpenOrCreate` will lead to broken JSON if the existing content length is greater than what we're writing.
-            if (File.Exists(_filePath))
-            { 
-                File.Delete(_filePath);
+            try
+            {
+                // We need to delete the file before writing to it since trying to write to a file opened with `FileMode.OpenOrCreate` will lead to broken JSON if the existing content length is greater than what we're writing.
+                if (File.Exists(_filePath))
+                { 
+                    File.Delete(_filePath);
+                }
+                using var writer = new StreamWriter(_filePath, false);
+                await writer.WriteAsync(Json.Serialize(EnumerateOrganizationRefs(searchProfile).ToArray(), OrganizationRefJsonConverter.Instance)).ConfigureAwait(false);
             }
-            using var writer = new StreamWriter(_filePath, false);
-            await writer.WriteAsync(Json.Serialize(EnumerateOrganizationRefs(searchProfile).ToArray(), OrganizationRefJsonConverter.Instance)).ConfigureAwait(false);
+            catch (IOException ex)
+            {
+                _logger.Error(ex, "Failed to write search profiles to disk.");
+            }
         }
 
         private static IEnumerable<OrganizationRef> EnumerateOrganizationRefs(IOrganizationalAffiliations? searchProfile)
