@@ -78,20 +78,20 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
       if (documentProvider == null)
         throw new ArgumentNullException(nameof (documentProvider));
       _localizer = localizer ?? throw new ArgumentNullException(nameof (localizer));
-      var actionCommand = ReactiveCommand.CreateFromTask(new Func<System.Threading.Tasks.Task>(UpdateTaskStatus));
+      var actionCommand = ReactiveCommand.CreateFromTask(UpdateTaskStatus);
       actionCommand.ThrownExceptions.Subscribe(ex => Logger.Error(ex, "Exception running task action"));
       ActionCommand = actionCommand;
       // Blank or whitespace ids are dropped, and SelectAndSwitch drops the previous document when
       // the id changes. Only DocumentFound results set Document, so other provider results leave
       // the last document in place.
-      _document = this.WhenAnyValue<TaskActionPageViewModel, string>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, string>>) (x => x.DocumentId)).Where(d => !string.IsNullOrWhiteSpace(d)).SelectAndSwitch(d => documentProvider.ConnectToDocument(d, false)).OfType<DocumentFound>().Select(d => d.Document).ToPropertyWithDisposer(this, "Document", (IDocument)null, false);
+      _document = this.WhenAnyValue(x => x.DocumentId).Where(d => !string.IsNullOrWhiteSpace(d)).SelectAndSwitch(d => documentProvider.ConnectToDocument(d, false)).OfType<DocumentFound>().Select(d => d.Document).ToPropertyWithDisposer(this, "Document", (IDocument)null, false);
       // The task is looked up by the loaded document's Id rather than by DocumentId, so TaskModel
       // stays null until the document has been found.
-      _taskModel = this.WhenAnyValue<TaskActionPageViewModel, IDocument>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, IDocument>>) (x => x.Document)).Where(d => d != null).SelectAndSwitch(d => tasksManager.ConnectTask(d.Id)).ToPropertyWithDisposer(this, "TaskModel", (ITask)null, false);
-      _documentTitle = this.WhenAnyValue<TaskActionPageViewModel, IDocument>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, IDocument>>) (x => x.Document)).Where(d => d != null).Select(d => d.Title).ToProperty<TaskActionPageViewModel, string>(this, "DocumentTitle");
+      _taskModel = this.WhenAnyValue(x => x.Document).Where(d => d != null).SelectAndSwitch(d => tasksManager.ConnectTask(d.Id)).ToPropertyWithDisposer(this, "TaskModel", (ITask)null, false);
+      _documentTitle = this.WhenAnyValue(x => x.Document).Where(d => d != null).Select(d => d.Title).ToProperty(this, "DocumentTitle");
       // The comment box is shown only when rejecting an approval task. It stays hidden while
       // TaskModel is still null.
-      _showCommentField = this.WhenAnyValue((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
+      _showCommentField = this.WhenAnyValue(x => x.TaskModel, x => x.ActionType, (task, actionType) => new
       {
         task = task,
         actionType = actionType
@@ -99,8 +99,8 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
       {
         ITask task = t.task;
         return task != null && task.Type == TaskType.ApproveDocument && t.actionType == TaskActionType.Reject;
-      }).ToProperty<TaskActionPageViewModel, bool>(this, "ShowCommentField");
-      _titleText = this.WhenAnyValue((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
+      }).ToProperty(this, "ShowCommentField");
+      _titleText = this.WhenAnyValue(x => x.TaskModel, x => x.ActionType, (task, actionType) => new
       {
         task = task,
         actionType = actionType
@@ -119,9 +119,9 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
           default:
             return "";
         }
-      }).ToProperty<TaskActionPageViewModel, string>(this, "TitleText");
+      }).ToProperty(this, "TitleText");
       // Depends on ActionType only, so the prompt appears before the task has loaded.
-      _subTitleText = this.WhenAnyValue<TaskActionPageViewModel, TaskActionType>((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType)).Select(t =>
+      _subTitleText = this.WhenAnyValue(x => x.ActionType).Select(t =>
       {
         switch (t)
         {
@@ -134,8 +134,8 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
           default:
             return "";
         }
-      }).ToProperty<TaskActionPageViewModel, string>(this, "SubTitleText");
-      _actionButtonText = this.WhenAnyValue((System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, ITask>>) (x => x.TaskModel), (System.Linq.Expressions.Expression<Func<TaskActionPageViewModel, TaskActionType>>) (x => x.ActionType), (task, actionType) => new
+      }).ToProperty(this, "SubTitleText");
+      _actionButtonText = this.WhenAnyValue(x => x.TaskModel, x => x.ActionType, (task, actionType) => new
       {
         task = task,
         actionType = actionType
@@ -152,7 +152,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
           default:
             return "";
         }
-      }).ToProperty<TaskActionPageViewModel, string>(this, "ActionButtonText");
+      }).ToProperty(this, "ActionButtonText");
     }
 
     /// <summary>

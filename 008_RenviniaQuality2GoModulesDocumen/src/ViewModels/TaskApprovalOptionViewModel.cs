@@ -61,7 +61,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
       _localizer = localizer ?? throw new ArgumentNullException(nameof (localizer));
       // Null ids are skipped, but an empty string is still passed to ConnectTask. SelectAndSwitch
       // keeps only the task for the latest id.
-      this.WhenAnyValue<TaskApprovalOptionViewModel, string>((System.Linq.Expressions.Expression<Func<TaskApprovalOptionViewModel, string>>) (vm => vm.DocumentId)).Where(v => v != null).SelectAndSwitch<string, ITask>(new Func<string, IObservable<ITask>>(tasksManager.ConnectTask)).Subscribe((Action<ITask>) (task =>
+      this.WhenAnyValue(vm => vm.DocumentId).Where(v => v != null).SelectAndSwitch(tasksManager.ConnectTask).Subscribe(task =>
       {
         // A null task or an unhandled type falls through and hides all three buttons.
         TaskType? taskType = task?.Type;
@@ -87,7 +87,7 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
         ShowApproveButton = false;
         ShowRejectButton = false;
         ShowSignButton = false;
-      }));
+      });
     }
 
     /// <summary>

@@ -26,12 +26,12 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
     /// <summary>
     /// Lists only tasks that are synced and are approval tasks.
     /// </summary>
-    public Term ApproveTerm { get; } = Term.And((Term) Term.Match(WellKnownFacetNames.IsSynced, (object) true), (Term) Term.Match(WellKnownFacetNames.IsApprovalTask, (object) true));
+    public Term ApproveTerm { get; } = Term.And(Term.Match(WellKnownFacetNames.IsSynced, true), Term.Match(WellKnownFacetNames.IsApprovalTask, true));
 
     /// <summary>
     /// Lists only tasks that are synced and are read-receipt tasks.
     /// </summary>
-    public Term SignTerm { get; } = Term.And((Term) Term.Match(WellKnownFacetNames.IsSynced, (object) true), (Term) Term.Match(WellKnownFacetNames.IsReceiptTask, (object) true));
+    public Term SignTerm { get; } = Term.And(Term.Match(WellKnownFacetNames.IsSynced, true), Term.Match(WellKnownFacetNames.IsReceiptTask, true));
 
     public string SearchText { get; set; } = string.Empty;
 
