@@ -69,17 +69,7 @@ namespace Renvinia.Quality2Go.Modules.Profile
                     {
                         _logger.Debug("Starting sync: logged in");
 
-                        try
-                        {
-                            await LoadFavoritesAsync(progressReporter).ConfigureAwait(false);
-                        }
-                        catch
-                        {
-                            // The reporter must be completed on failure too, or the coordinator
-                            // would wait on this syncer.
-                            progressReporter.OnCompleted();
-                            throw;
-                        }
+                        await LoadFavoritesAsync(progressReporter).ConfigureAwait(false);
                         _favoritesLoaded = true;
                     }
                     else
@@ -133,6 +123,9 @@ namespace Renvinia.Quality2Go.Modules.Profile
         /// </summary>
         private async Task LoadFavoritesAsync(ISyncProgressReporter progressReporter)
         {
+            // The reporter is disposed on every exit, including when the request throws, or the
+            // coordinator would wait on this syncer.
+            using var _ = progressReporter;
             // A random time value makes each URL different, presumably so a cached response is not
             // reused.
             var uri = await _urlProvider.GetProfileAsync("wechat_my_zsdt_by_ajax", ("p", "1"), ("pagesize", "1000"), ("time", new Random().Next().ToString())).ConfigureAwait(false);
