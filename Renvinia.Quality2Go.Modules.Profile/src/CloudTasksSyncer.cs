@@ -140,8 +140,10 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 .Where((t) => t.Type == TaskType.SignForDocument && useReaderReceipt || t.Type == TaskType.ApproveDocument && useApproval)
                 .ToList();
 
-            // The downloaded set replaces the local tasks completely.
-            await TasksManager.UpdateTasks((_) => models);
+            // The downloaded set replaces the local tasks, except a result not yet sent, which stays
+            // in place of its open task so that the next sync sends it again.
+            await TasksManager.UpdateTasks((current) => models.Select((m) =>
+                current.FirstOrDefault((t) => t.Status == TaskStatus.CompletedByUser && t.CacheKey() == m.CacheKey()) ?? m));
         }
 
         private async Task SyncResult(ITask taskModel)

@@ -73,6 +73,27 @@ namespace Renvinia.Quality2Go.Tests.Jobs
         }
 
         [Fact]
+        public void ARejectionThatTheServerRefusesStaysDoneThroughTheNextSync()
+        {
+            using var backend = new Backend();
+            var phone = new Phone(backend);
+            // Task results go to an address the back end has no route for, while the task list is served.
+            foreach (var file in new[] { "Preferences.json", "Preferences.AppSetup.json" })
+            {
+                var path = Path.Combine(phone.DataDir, file);
+                File.WriteAllText(path, File.ReadAllText(path).Replace(backend.Url("") + "\"", backend.Url("gone/") + "\""));
+            }
+            var output = phone.Run(LoggedIn(
+                "tap Profile", "tap 4", "wait",
+                "tap Sepsis screening", "wait", "tap Reject", "type 1 Add the lactate threshold.", "tap 3", "wait 4000"));
+
+            var screen = Phone.ScreenAfter(output, "wait 4000");
+            Assert.StartsWith("> wait 4000\n==== TasksPage", screen);
+            Assert.DoesNotContain("Sepsis screening", screen);
+            Assert.Contains("Add the lactate threshold.", File.ReadAllText(Path.Combine(phone.DataDir, "home", "tasks.json")));
+        }
+
+        [Fact]
         public void ProfileShowsTheUserAndAffiliationFromTheServerAndOpensShiftsAndContacts()
         {
             using var backend = new Backend();
