@@ -58,16 +58,14 @@ namespace Renvinia.Quality2Go.Modules.Profile
                 .DistinctUntilChanged()
                 .DoAsync(async status =>
                 {
-                    // On logout the file is deleted and the in-memory tasks are left unchanged;
-                    // only a User status loads from disc.
+                    // On logout the file is deleted and then loaded, which empties the in-memory
+                    // tasks, so the previous user's tasks are neither shown nor written back.
                     if (status != LoginStatus.Verified)
                     {
                         DeleteTasksFile();
                     }
-                    else
-                    {
-                        await LoadTasksFromDisc().ConfigureAwait(false);
-                    }
+
+                    await LoadTasksFromDisc().ConfigureAwait(false);
                     firstLoad.TrySetResult(System.Reactive.Unit.Default);
                 })
                 .Subscribe()

@@ -65,6 +65,26 @@ namespace Renvinia.Quality2Go.Tests
         }
 
         [Fact]
+        public async Task PersistedTasksLeaveWithTheUser()
+        {
+            var prefix = Path.Combine(Path.GetTempPath(), "q2g-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.GetDirectoryName(prefix));
+            var status = new BehaviorSubject<LoginStatus>(LoginStatus.Verified);
+            var login = Fake<ILoginService>((name, _) => name == "ConnectLoginStatus" ? status : null);
+            var manager = new InMemoryTasksManager(Logger.None);
+            var syncer = new PersistingTasksSyncer(Logger.None, manager, Environments(), login, prefix);
+            await syncer.StartAsync();
+
+            await manager.UpdateTasks(_ => new[] { new TaskModel(manager, "ApproveDocument", "D5", "q2g/drafts.nsf", "", "A", "R") });
+            Assert.True(await Until(() => File.Exists(prefix + ".json") && File.ReadAllText(prefix + ".json").Contains("D5")));
+
+            status.OnNext(LoginStatus.None);
+            Assert.True(await Until(() => manager.Tasks.Count == 0));
+            Assert.True(await Until(() => !File.Exists(prefix + ".json") || !File.ReadAllText(prefix + ".json").Contains("D5")));
+            syncer.Dispose();
+        }
+
+        [Fact]
         public async Task ApprovalResultSendsTheCodeOfTheDecisionAndTheCommentOnlyOnRejection()
         {
             var server = new Server();
