@@ -105,6 +105,21 @@ namespace Renvinia.Quality2Go.Tests
             Assert.Equal(1, calls);
         }
 
+        [Fact]
+        public async Task PauseWaitsOutAFailingCallAndLetsTheNextCallRunOnceLifted()
+        {
+            var failing = new TaskCompletionSource<int>();
+            var calls = 0;
+            var invoker = ThreadingHelper.ShareInvocations(() => ++calls == 1 ? failing.Task : Task.FromResult(8));
+            var first = invoker.InvokeAsync();
+            var pause = invoker.PauseInvocationsAsync();
+            failing.SetException(new InvalidOperationException());
+
+            (await pause.WaitAsync(TimeSpan.FromSeconds(5))).Dispose();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => first);
+            Assert.Equal(8, await invoker.InvokeAsync().WaitAsync(TimeSpan.FromSeconds(5)));
+        }
+
         private sealed class English : ICultureInfoManager
         {
             public CultureInfo GetCurrentCultureInfo() => CultureInfo.GetCultureInfo("en-GB");

@@ -70,8 +70,10 @@ namespace Renvinia.Quality2Go.Common.Helpers
             var tcsPauseUntilCompleted = new TaskCompletionSource<Unit>();
             _pauseTask = tcsPauseUntilCompleted.Task;
 
+            // The call's own callers see how it ended; the pause only waits for it to end, so a
+            // failed call cannot leave the pause in place.
             var toWait = _sharedPerformLoginTask;
-            if (toWait != null) await toWait.ConfigureAwait(false);
+            if (toWait != null) await toWait.ContinueSilenced().ConfigureAwait(false);
 
             return Disposable.Create(() => tcsPauseUntilCompleted.TrySetResult(Unit.Default));
         }
