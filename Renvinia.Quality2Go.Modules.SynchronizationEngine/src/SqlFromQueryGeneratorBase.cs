@@ -56,11 +56,14 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 return string.Empty;
             }
 
-            return "ORDER BY " + string.Join(", ",
+            string columns = string.Join(", ",
                 sorting.OrderByProperties
                     .Select(o => (propertyName: MapOrderByProperty(o.PropertyName), o.Ascending))
                     .Where(p => !string.IsNullOrWhiteSpace(p.propertyName))
                     .Select(p => p.propertyName + " " + (p.Ascending ? "ASC" : "DESC")));
+
+            // Properties that map to no column are left out; with none left there is no ORDER BY.
+            return columns.Length == 0 ? string.Empty : "ORDER BY " + columns;
         }
 
         protected abstract string MapOrderByProperty(string propertyName);
@@ -214,6 +217,7 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
         {
             StringBuilder sb = new StringBuilder();
             int index = 0;
+            bool anyFalse = false;
 
             foreach (IResult term in terms)
             {
@@ -227,6 +231,11 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                         {
                             return ConstantTermResult.False;
                         }
+                        if (result && @operator == OpOr)
+                        {
+                            return ConstantTermResult.True;
+                        }
+                        anyFalse |= !result;
                         break;
 
                     case SqlResult result:
@@ -245,9 +254,10 @@ namespace Renvinia.Quality2Go.Modules.SynchronizationEngine
                 }
             }
 
+            // No SQL: an OR whose branches are all false is false; otherwise every term was true.
             if (index == 0)
             {
-                return ConstantTermResult.True;
+                return anyFalse ? ConstantTermResult.False : ConstantTermResult.True;
             }
 
             string sql = sb.ToString();

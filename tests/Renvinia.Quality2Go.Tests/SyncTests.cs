@@ -37,6 +37,25 @@ namespace Renvinia.Quality2Go.Tests
         }
 
         [Fact]
+        public void AConstantTrueBranchMakesAnOrMatchEverythingAndOnlyFalseBranchesMatchNothing()
+        {
+            Assert.Equal("", Generator.GenerateWhereClause(Term.Or(
+                Term.Match(WellKnownFacetNames.Type, ResultType.Document), Term.Match(WellKnownFacetNames.DocumentType, "Instruction"))));
+            // With no favourites, the favourite branch is false, as is the collection type for documents.
+            Assert.Null(Generator.GenerateWhereClause(Term.Or(
+                Term.Match(WellKnownFacetNames.IsFavorite, true), Term.Match(WellKnownFacetNames.Type, ResultType.Collection))));
+        }
+
+        [Fact]
+        public void SortingOnlyByWhatCollectionsHaveNoColumnForGivesNoOrderBy()
+        {
+            var collections = new CollectionSqlFromQueryGenerator(new SourceCache<(FavoriteType, string), (FavoriteType, string)>(f => f));
+
+            Assert.Equal("", collections.GenerateOrderByClause(Sorting.Parse("!modified")));
+            Assert.Equal("ORDER BY title ASC", collections.GenerateOrderByClause(Sorting.Parse("!modified,title")));
+        }
+
+        [Fact]
         public void QuickguideCategoriesAreStoredBetweenSemicolonsAndMatchWholeIdsOnly()
         {
             using var connection = new SqliteConnection("Data Source=:memory:");
