@@ -87,13 +87,21 @@ app.Use(async (c, next) =>
 });
 
 // Login: the app posts "username=..&password=.." as plain text and looks for the session cookie; the
-// document viewer sends the browser here with the same fields in the query and a redirectTo path.
+// document viewer sends the browser here with the username and a redirectTo path in the query, and gets
+// a login form that posts the same fields back.
 app.MapMethods("/names.nsf", new[] { "GET", "POST" }, async (HttpContext c) =>
 {
     var form = c.Request.Method == "POST"
         ? QueryHelpers.ParseQuery(await new StreamReader(c.Request.Body).ReadToEndAsync())
         : c.Request.Query.ToDictionary(q => q.Key, q => q.Value);
     string Field(string key) => form.TryGetValue(key, out var v) ? v.ToString() : "";
+    string Input(string type, string key) => $"<input type=\"{type}\" name=\"{key}\" value=\"{System.Net.WebUtility.HtmlEncode(Field(key))}\">";
+
+    if (c.Request.Method == "GET" && !form.ContainsKey("password"))
+    {
+        return Results.Text($"<html><body><form method=\"post\">{Input("text", "username")}{Input("password", "password")}"
+            + $"{Input("hidden", "redirectTo")}<button>Log in</button></form></body></html>", "text/html");
+    }
 
     var user = data.User(Field("username"));
     if (user == null || S(user, "password") != Field("password"))

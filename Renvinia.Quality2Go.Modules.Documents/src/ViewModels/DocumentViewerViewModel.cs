@@ -206,6 +206,8 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
 
             if (absolutePathUpper.IndexOf("$FILE") > -1 || absolutePathUpper.IndexOf("/VUPLOAD/") > -1)
             {
+                // The browser signs in on the server's own login form, so the password stays out
+                // of the address, the browser's history and the log.
                 var credential = await _loginService.GetCredentialAsync().ConfigureAwait(false);
                 if (credential != null)
                 {
@@ -214,7 +216,6 @@ namespace Renvinia.Quality2Go.Modules.Documents.ViewModels
                             "/names.nsf", 
                             ("login", ""), 
                             ("username", credential.Value.Item1),
-                            ("password", credential.Value.Item2),
                             ("redirectTo", url.AbsolutePath))
                         .ConfigureAwait(true);
                 }

@@ -112,9 +112,11 @@ namespace Renvinia.Quality2Go.Tests.Jobs
             Assert.Contains("Put on gloves.", Phone.ScreenAfter(output, "tap Quickguide: gloves"));
             Assert.Contains("==== EmergenciesPage ====", Phone.ScreenAfter(output, "tap Emergency"));
             Assert.Contains("Call 2222 , start compressions", Phone.ScreenAfter(output, "tap Cardiac arrest"));
-            // The viewer's own switch (openDeviceBrowser) sends links to the device's browser.
-            Assert.Matches(@"\[launcher\] open http://127\.0\.0\.1:\d+/names\.nsf\?login=&username=anna&password=anna123&redirectTo=.*hygiene-poster\.html",
-                Phone.ScreenAfter(output, "tap hand hygiene poster"));
+            // The viewer's own switch (openDeviceBrowser) sends links to the device's browser, which signs
+            // in on the server's form: the password is not in the address.
+            var opened = Phone.ScreenAfter(output, "tap hand hygiene poster");
+            Assert.Matches(@"\[launcher\] open http://127\.0\.0\.1:\d+/names\.nsf\?login=&username=anna&redirectTo=.*hygiene-poster\.html", opened);
+            Assert.DoesNotContain("anna123", opened);
         }
 
         private static string CopyOfServedData()
